@@ -35,7 +35,7 @@ namespace IxraRio.Patches
                 string itemName = req?.m_resItem?.m_itemData?.m_shared?.m_name;
                 if (root == null || itemName == null) return;
 
-                int fromChests = Runtime.CountNearby(itemName);
+                int fromChests = Runtime.CountNearby(itemName, -1);
                 // With nothing nearby the vanilla count is left untouched.
                 if (fromChests <= 0) return;
 
@@ -77,7 +77,7 @@ namespace IxraRio.Patches
             // Repair: no quality filter.
             if (!craft || maxQuality <= 1)
             {
-                return Runtime.CountInInventory(inv, itemName) + fromChestsAnyQuality;
+                return Runtime.CountInInventory(inv, itemName, -1) + fromChestsAnyQuality;
             }
 
             int best = 0;

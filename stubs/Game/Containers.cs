@@ -1,0 +1,348 @@
+// Stand-in for the game's chests and inventory window (Container, TombStone, PrivateArea,
+// InventoryGui, InventoryGrid): a chest's inventory is saved into its ZDO and read back, opening
+// asks the chest's owner, and the window crafts and moves items for real.
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.Linq;
+using UnityEngine;
+
+public class Container : MonoBehaviour
+{
+    public enum PrivacySetting { Private, Group, Public }
+
+    public string m_name = "Chest";
+    public int m_width = 4;
+    public int m_height = 2;
+    public PrivacySetting m_privacy = PrivacySetting.Public;
+    public bool m_checkGuardStone;
+    private bool m_inUse;
+    private ZNetView m_nview;
+    private Inventory m_inventory;
+    private uint m_lastRevision = uint.MaxValue;
+    private bool m_loading;
+
+    private void Awake()
+    {
+        m_nview = GetComponentInParent<ZNetView>();
+        m_inventory = new Inventory(m_name, null, m_width, m_height);
+        m_inventory.m_onChanged = OnContainerChanged;
+        if (m_nview == null || !m_nview.IsValid()) return;
+        m_nview.Register<long>("RequestOpen", RPC_RequestOpen);
+        m_nview.Register<bool>("OpenRespons", RPC_OpenResponse);
+        m_nview.Register<long>("RPC_RequestStack", RPC_RequestStack);
+        m_nview.Register<bool>("RPC_StackResponse", RPC_StackResponse);
+        Load();
+    }
+
+    public Inventory GetInventory() => m_inventory;
+    public bool IsInUse() => m_inUse;
+    public void SetInUse(bool inUse)
+    {
+        m_inUse = inUse;
+        if (m_nview.IsOwner()) m_nview.GetZDO().Set("InUse", inUse ? 1 : 0);
+    }
+    public bool IsOwner() => m_nview.IsOwner();
+
+    private bool CheckAccess(long playerID) =>
+        m_privacy != PrivacySetting.Private || m_nview.GetZDO().GetLong("creator", 0L) == playerID;
+
+    public string GetHoverText() => Localization.instance.Localize(m_name) + (m_inventory.NrOfItems() == 0 ? " ( $piece_container_empty )" : "");
+
+    /// <summary>Asks the chest's owner to open it for the player.</summary>
+    public bool Interact(Humanoid character, bool hold, bool alt)
+    {
+        var player = character as Player;
+        if (hold || player == null) return false;
+        if (!CheckAccess(player.GetPlayerID()))
+        {
+            character.Message(MessageHud.MessageType.Center, "$msg_cantopen");
+            return true;
+        }
+        m_nview.InvokeRPC("RequestOpen", player.GetPlayerID());
+        return true;
+    }
+
+    private void RPC_RequestOpen(long uid, long playerID)
+    {
+        if (!m_nview.IsOwner()) return;
+        bool granted = !(m_inUse || (InventoryGui.instance != null && InventoryGui.instance.IsContainerOpen(this) && uid != ZDOMan.GetSessionID())) && CheckAccess(playerID);
+        if (granted)
+        {
+            ZDOMan.instance.ForceSendZDO(uid, m_nview.GetZDO().m_uid);
+            m_nview.GetZDO().SetOwner(uid);
+        }
+        m_nview.InvokeRPC(uid, "OpenRespons", granted);
+    }
+
+    private void RPC_OpenResponse(long uid, bool granted)
+    {
+        if (Player.m_localPlayer == null) return;
+        if (granted) InventoryGui.instance?.Show(this, 1);
+        else Player.m_localPlayer.Message(MessageHud.MessageType.Center, "$msg_inuse");
+    }
+
+    /// <summary>On the owner: hands the chest over to the asking peer unless it is in use.</summary>
+    private void RPC_RequestStack(long uid, long playerID)
+    {
+        if (!m_nview.IsOwner()) return;
+        bool granted = !m_inUse && CheckAccess(playerID);
+        if (granted)
+        {
+            ZDOMan.instance.ForceSendZDO(uid, m_nview.GetZDO().m_uid);
+            m_nview.GetZDO().SetOwner(uid);
+        }
+        m_nview.InvokeRPC(uid, "RPC_StackResponse", granted);
+    }
+
+    private void RPC_StackResponse(long uid, bool granted)
+    {
+        if (!granted) Player.m_localPlayer?.Message(MessageHud.MessageType.Center, "$msg_inuse");
+    }
+
+    private void OnContainerChanged()
+    {
+        if (!m_loading && m_nview != null && m_nview.IsOwner()) Save();
+    }
+
+    /// <summary>Writes the inventory into the chest's ZDO, one item a line.</summary>
+    private void Save()
+    {
+        string text = string.Join("\n", m_inventory.GetAllItems().Select(i => string.Join("\t",
+            i.m_dropPrefab != null ? i.m_dropPrefab.name : "", i.m_stack, i.m_quality, i.m_worldLevel, i.m_gridPos.x, i.m_gridPos.y,
+            i.m_durability.ToString(CultureInfo.InvariantCulture))));
+        ZDO zdo = m_nview.GetZDO();
+        zdo.Set("items", text);
+        m_lastRevision = zdo.DataRevision;
+    }
+
+    /// <summary>Reads the inventory back from the ZDO when it changed since the last read.</summary>
+    private void Load()
+    {
+        ZDO zdo = m_nview.GetZDO();
+        if (zdo.DataRevision == m_lastRevision) return;
+        m_lastRevision = zdo.DataRevision;
+        m_loading = true;
+        try
+        {
+            m_inventory.GetAllItems().Clear();
+            foreach (string line in zdo.GetString("items").Split(new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries))
+            {
+                string[] f = line.Split('\t');
+                GameObject prefab = ObjectDB.instance?.GetItemPrefab(f[0]);
+                if (prefab == null) continue;
+                ItemDrop.ItemData item = prefab.GetComponent<ItemDrop>().m_itemData.Clone();
+                item.m_dropPrefab = prefab;
+                item.m_stack = int.Parse(f[1]);
+                item.m_quality = int.Parse(f[2]);
+                item.m_worldLevel = int.Parse(f[3]);
+                item.m_gridPos = new Vector2i(int.Parse(f[4]), int.Parse(f[5]));
+                item.m_durability = float.Parse(f[6], CultureInfo.InvariantCulture);
+                m_inventory.GetAllItems().Add(item);
+            }
+            m_inventory.Changed();
+        }
+        finally
+        {
+            m_loading = false;
+        }
+    }
+}
+
+public class TombStone : MonoBehaviour
+{
+}
+
+/// <summary>A ward: inside its radius only its creator and the players it permits have access.</summary>
+public class PrivateArea : MonoBehaviour
+{
+    public static readonly List<PrivateArea> m_allAreas = new List<PrivateArea>();
+    public float m_radius = 32f;
+    public bool m_enabled = true;
+    public long m_creator;
+    public readonly HashSet<long> m_permitted = new HashSet<long>();
+
+    private void Awake() => m_allAreas.Add(this);
+    private void OnDestroy() => m_allAreas.Remove(this);
+
+    public static bool CheckAccess(Vector3 point, float radius = 0f, bool flash = true, bool wardCheck = false)
+    {
+        long id = Player.m_localPlayer != null ? Player.m_localPlayer.GetPlayerID() : 0L;
+        foreach (PrivateArea area in m_allAreas)
+        {
+            if (!area || !area.m_enabled || Vector3.Distance(area.transform.position, point) > area.m_radius + radius) continue;
+            if (area.m_creator != id && !area.m_permitted.Contains(id)) return false;
+        }
+        return true;
+    }
+}
+
+public class InventoryGrid : MonoBehaviour
+{
+    public enum Modifier { Select, Split, Move, Drop }
+    private Inventory m_inventory;
+
+    public Inventory GetInventory() => m_inventory;
+    public void SetInventory(Inventory inventory) => m_inventory = inventory;
+}
+
+/// <summary>The inventory window: the player's grid, an open chest, the dragged item and crafting.</summary>
+public class InventoryGui : MonoBehaviour
+{
+    public static InventoryGui instance;
+    public InventoryGrid m_playerGrid;
+    public InventoryGrid m_containerGrid;
+    public Recipe m_craftRecipe;
+    private Container m_currentContainer;
+    private GameObject m_dragGo;
+    private ItemDrop.ItemData m_dragItem;
+    private Inventory m_dragInventory;
+    private int m_dragAmount;
+    private bool m_visible;
+
+    private void Awake()
+    {
+        instance = this;
+        m_playerGrid = new GameObject("PlayerGrid").AddComponent<InventoryGrid>();
+        m_playerGrid.transform.SetParent(transform);
+        m_containerGrid = new GameObject("ContainerGrid").AddComponent<InventoryGrid>();
+        m_containerGrid.transform.SetParent(transform);
+    }
+
+    public static bool IsVisible() => instance != null && instance.m_visible;
+    public bool IsContainerOpen(Container container) => m_currentContainer == container && container != null;
+
+    public void Show(Container container, int activeGroup = 1)
+    {
+        m_visible = true;
+        m_playerGrid.SetInventory(Player.m_localPlayer?.GetInventory());
+        m_currentContainer = container;
+        if (container != null)
+        {
+            container.SetInUse(true);
+            m_containerGrid.SetInventory(container.GetInventory());
+        }
+    }
+
+    public void Hide()
+    {
+        m_visible = false;
+        if (m_currentContainer != null && m_currentContainer.IsOwner()) m_currentContainer.SetInUse(false);
+        m_currentContainer = null;
+        SetupDragItem(null, null, 1);
+    }
+
+    private void Update()
+    {
+        if (m_visible && Player.m_localPlayer != null) UpdateContainer(Player.m_localPlayer);
+    }
+
+    /// <summary>Closes the chest when this peer no longer owns it.</summary>
+    private void UpdateContainer(Player player)
+    {
+        if (m_currentContainer == null) return;
+        if (!m_currentContainer.IsOwner())
+        {
+            m_currentContainer = null;
+            m_containerGrid.SetInventory(null);
+        }
+    }
+
+    /// <summary>Crafts the selected recipe when the player has what it takes.</summary>
+    private void DoCrafting(Player player)
+    {
+        Recipe recipe = m_craftRecipe;
+        if (recipe == null || recipe.m_item == null) return;
+        if (!player.HaveRequirements(recipe, false, 1) && !player.NoCostCheat())
+        {
+            player.Message(MessageHud.MessageType.Center, "$msg_missingrequirement");
+            return;
+        }
+        if (!player.NoCostCheat()) player.ConsumeResources(recipe.m_resources, 1);
+        ItemDrop.ItemData made = recipe.m_item.m_itemData.Clone();
+        made.m_dropPrefab = recipe.m_item.gameObject;
+        made.m_stack = recipe.m_amount;
+        made.m_worldLevel = Game.m_worldLevel;
+        player.GetInventory().AddItem(made);
+    }
+
+    /// <summary>Fills a requirement row: the item's name and the amount needed.</summary>
+    public static bool SetupRequirement(Transform elementRoot, Piece.Requirement req, Player player, bool craft, int quality)
+    {
+        if (req?.m_resItem == null) return false;
+        int amount = req.GetAmount(quality);
+        if (amount <= 0) return false;
+        var text = elementRoot.Find("res_amount")?.GetComponent<TMPro.TMP_Text>();
+        if (text != null) text.text = amount.ToString();
+        var name = elementRoot.Find("res_name")?.GetComponent<TMPro.TMP_Text>();
+        if (name != null) name.text = Localization.instance.Localize(req.m_resItem.m_itemData.m_shared.m_name);
+        return true;
+    }
+
+    private void SetupDragItem(ItemDrop.ItemData item, Inventory inventory, int amount)
+    {
+        if (m_dragGo) Destroy(m_dragGo);
+        m_dragGo = null;
+        m_dragItem = item;
+        m_dragInventory = inventory;
+        m_dragAmount = amount;
+        if (item != null) m_dragGo = new GameObject("DragItem");
+    }
+
+    /// <summary>Picks up an item, or drops the dragged one into the grid: a move takes it across at once.</summary>
+    private void OnSelectedItem(InventoryGrid grid, ItemDrop.ItemData item, Vector2i pos, InventoryGrid.Modifier mod)
+    {
+        Inventory inventory = grid.GetInventory();
+        if (inventory == null) return;
+        if (mod == InventoryGrid.Modifier.Move && item != null)
+        {
+            Inventory other = inventory == m_playerGrid.GetInventory() ? m_containerGrid.GetInventory() : m_playerGrid.GetInventory();
+            if (other != null && other.CanAddItem(item))
+            {
+                inventory.RemoveItem(item);
+                other.AddItem(item);
+            }
+            return;
+        }
+        if (m_dragGo)
+        {
+            if (m_dragInventory != inventory && inventory.CanAddItem(m_dragItem))
+            {
+                m_dragInventory.RemoveItem(m_dragItem);
+                inventory.AddItem(m_dragItem);
+            }
+            SetupDragItem(null, null, 1);
+        }
+        else if (item != null) SetupDragItem(item, inventory, item.m_stack);
+    }
+
+    private void OnRightClickItem(InventoryGrid grid, ItemDrop.ItemData item, Vector2i pos)
+    {
+        if (item != null && Player.m_localPlayer != null && grid.GetInventory() == Player.m_localPlayer.GetInventory())
+            Player.m_localPlayer.Message(MessageHud.MessageType.TopLeft, "Used " + item.m_shared.m_name);
+    }
+
+    /// <summary>Moves everything from the open chest into the player's inventory.</summary>
+    private void OnTakeAll()
+    {
+        Inventory from = m_currentContainer?.GetInventory(), to = Player.m_localPlayer?.GetInventory();
+        if (from == null || to == null) return;
+        foreach (ItemDrop.ItemData item in from.GetAllItems().ToList())
+            if (to.AddItem(item.Clone())) from.RemoveItem(item);
+    }
+
+    /// <summary>Moves the player's items that the open chest already holds into it.</summary>
+    private void OnStackAll()
+    {
+        Inventory to = m_currentContainer?.GetInventory(), from = Player.m_localPlayer?.GetInventory();
+        if (from == null || to == null) return;
+        foreach (ItemDrop.ItemData item in from.GetAllItems().ToList())
+            if (to.HaveItem(item.m_shared.m_name, false) && to.AddItem(item.Clone())) from.RemoveItem(item);
+    }
+
+    private void OnDropOutside()
+    {
+        if (m_dragGo && m_dragInventory != null) m_dragInventory.RemoveItem(m_dragItem, m_dragAmount);
+        SetupDragItem(null, null, 1);
+    }
+}

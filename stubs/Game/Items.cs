@@ -1,0 +1,295 @@
+// Stand-in for the game's items, inventories, recipes and pieces (ItemDrop, Inventory, ObjectDB,
+// Recipe, Piece, PieceTable, Skills, Vector2i, Utils, Localization): plain data, and an inventory
+// that really stacks, counts and removes items on a width x height grid.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using UnityEngine;
+
+public struct Vector2i
+{
+    public int x, y;
+    public Vector2i(int x, int y) { this.x = x; this.y = y; }
+    public override string ToString() => "(" + x + ", " + y + ")";
+}
+
+public class ItemDrop : MonoBehaviour
+{
+    public ItemData m_itemData = new ItemData();
+
+    public class ItemData
+    {
+        public enum ItemType
+        {
+            None, Material, Consumable, OneHandedWeapon, Bow, Shield, Helmet, Chest, Ammo, Customization,
+            Legs, Hands, Trophy, TwoHandedWeapon, Torch, Misc, Shoulder, Utility, Tool, Attach_Atgeir, Fish,
+            TwoHandedWeaponLeft, AmmoNonEquipable, Trinket
+        }
+
+        public class SharedData
+        {
+            public string m_name = "";
+            public string m_description = "";
+            public ItemType m_itemType = ItemType.Material;
+            public int m_maxStackSize = 1;
+            public int m_maxQuality = 1;
+            public float m_weight = 1f;
+            public int m_value;
+            public float m_food;
+            public float m_foodStamina;
+            public float m_foodEitr;
+            public Skills.SkillType m_skillType;
+            public PieceTable m_buildPieces;
+            public int m_toolTier;
+            public float m_maxDurability = 100f;
+            public bool m_useDurability;
+            public Sprite[] m_icons = new Sprite[0];
+        }
+
+        public SharedData m_shared = new SharedData();
+        public int m_stack = 1;
+        public int m_quality = 1;
+        public int m_variant;
+        public int m_worldLevel;
+        public float m_durability = 100f;
+        public bool m_equipped;
+        public Vector2i m_gridPos;
+        public GameObject m_dropPrefab;
+        public long m_crafterID;
+        public string m_crafterName = "";
+        public Dictionary<string, string> m_customData = new Dictionary<string, string>();
+
+        public ItemData Clone()
+        {
+            var copy = (ItemData)MemberwiseClone();
+            copy.m_customData = new Dictionary<string, string>(m_customData);
+            return copy;
+        }
+
+        public Sprite GetIcon() => m_shared.m_icons.Length > 0 ? m_shared.m_icons[Math.Min(m_variant, m_shared.m_icons.Length - 1)] : null;
+        public float GetWeight() => m_shared.m_weight * m_stack;
+
+        /// <summary>The item's description and weight.</summary>
+        public static string GetTooltip(ItemData item, int qualityLevel, bool crafting, int worldLevel, bool appending = false) =>
+            Localization.instance.Localize(item.m_shared.m_description) + "\nWeight: " + item.GetWeight().ToString("0.0");
+    }
+}
+
+/// <summary>Items on a width x height grid.</summary>
+public class Inventory
+{
+    private readonly string m_name;
+    private int m_width, m_height;
+    private readonly List<ItemDrop.ItemData> m_inventory = new List<ItemDrop.ItemData>();
+    public Action m_onChanged;
+
+    public Inventory(string name, Sprite bkg, int w, int h)
+    {
+        m_name = name;
+        m_width = w;
+        m_height = h;
+    }
+
+    public string GetName() => m_name;
+    public int GetWidth() => m_width;
+    public int GetHeight() => m_height;
+    public List<ItemDrop.ItemData> GetAllItems() => m_inventory;
+    public int NrOfItems() => m_inventory.Count;
+    public ItemDrop.ItemData GetItemAt(int x, int y) => m_inventory.FirstOrDefault(i => i.m_gridPos.x == x && i.m_gridPos.y == y);
+    public bool ContainsItem(ItemDrop.ItemData item) => m_inventory.Contains(item);
+
+    private static bool SameKind(ItemDrop.ItemData a, ItemDrop.ItemData b) =>
+        a.m_shared.m_name == b.m_shared.m_name && a.m_quality == b.m_quality && a.m_worldLevel == b.m_worldLevel;
+
+    private Vector2i? FindEmptySlot()
+    {
+        for (int y = 0; y < m_height; y++)
+            for (int x = 0; x < m_width; x++)
+                if (GetItemAt(x, y) == null) return new Vector2i(x, y);
+        return null;
+    }
+
+    public int GetEmptySlots() => m_width * m_height - m_inventory.Count;
+    public bool HaveEmptySlot() => GetEmptySlots() > 0;
+
+    /// <summary>Room for the whole stack: free space on stacks of the same kind plus empty cells.</summary>
+    public bool CanAddItem(ItemDrop.ItemData item, int stack = -1)
+    {
+        if (stack < 0) stack = item.m_stack;
+        int room = GetEmptySlots() * item.m_shared.m_maxStackSize;
+        foreach (ItemDrop.ItemData it in m_inventory)
+            if (SameKind(it, item)) room += Math.Max(0, it.m_shared.m_maxStackSize - it.m_stack);
+        return room >= stack;
+    }
+
+    /// <summary>Adds the whole stack onto stacks of the same kind, then into empty cells; all or nothing.</summary>
+    public bool AddItem(ItemDrop.ItemData item)
+    {
+        if (item == null || !CanAddItem(item)) return false;
+        int left = item.m_stack;
+        foreach (ItemDrop.ItemData it in m_inventory)
+        {
+            if (left == 0) break;
+            if (it == item || !SameKind(it, item)) continue;
+            int n = Math.Min(left, it.m_shared.m_maxStackSize - it.m_stack);
+            if (n <= 0) continue;
+            it.m_stack += n;
+            left -= n;
+        }
+        while (left > 0)
+        {
+            Vector2i cell = FindEmptySlot().Value;
+            ItemDrop.ItemData stack = left == item.m_stack ? item : item.Clone();
+            stack.m_stack = Math.Min(left, item.m_shared.m_maxStackSize);
+            stack.m_gridPos = cell;
+            m_inventory.Add(stack);
+            left -= stack.m_stack;
+        }
+        Changed();
+        return true;
+    }
+
+    public bool RemoveItem(ItemDrop.ItemData item)
+    {
+        if (!m_inventory.Remove(item)) return false;
+        Changed();
+        return true;
+    }
+
+    public bool RemoveItem(ItemDrop.ItemData item, int amount)
+    {
+        if (!m_inventory.Contains(item) || amount > item.m_stack) return false;
+        item.m_stack -= amount;
+        if (item.m_stack <= 0) m_inventory.Remove(item);
+        Changed();
+        return true;
+    }
+
+    /// <summary>Removes up to amount of an item by name, quality -1 meaning any.</summary>
+    public void RemoveItem(string name, int amount, int itemQuality = -1, bool worldLevelBased = true)
+    {
+        foreach (ItemDrop.ItemData it in m_inventory.ToList())
+        {
+            if (amount <= 0) break;
+            if (!Matches(it, name, itemQuality, worldLevelBased)) continue;
+            int n = Math.Min(amount, it.m_stack);
+            it.m_stack -= n;
+            amount -= n;
+            if (it.m_stack <= 0) m_inventory.Remove(it);
+        }
+        Changed();
+    }
+
+    private static bool Matches(ItemDrop.ItemData it, string name, int quality, bool worldLevelBased) =>
+        it.m_shared.m_name == name && (quality < 0 || it.m_quality == quality) && (!worldLevelBased || it.m_worldLevel >= Game.m_worldLevel);
+
+    public int CountItems(string name, int quality = -1, bool matchWorldLevel = true) =>
+        m_inventory.Where(i => Matches(i, name, quality, matchWorldLevel)).Sum(i => i.m_stack);
+
+    public bool HaveItem(string name, bool matchWorldLevel = true) => m_inventory.Any(i => Matches(i, name, -1, matchWorldLevel));
+
+    public void RemoveAll()
+    {
+        m_inventory.Clear();
+        Changed();
+    }
+
+    public void Changed() => m_onChanged?.Invoke();
+}
+
+public class ObjectDB : MonoBehaviour
+{
+    public static ObjectDB instance;
+    public List<GameObject> m_items = new List<GameObject>();
+    public List<Recipe> m_recipes = new List<Recipe>();
+
+    private void Awake() { instance = this; }
+
+    public GameObject GetItemPrefab(string name) => m_items.FirstOrDefault(i => i != null && i.name == name);
+    public Recipe GetRecipe(ItemDrop.ItemData item) => m_recipes.FirstOrDefault(r => r.m_item != null && r.m_item.m_itemData.m_shared.m_name == item.m_shared.m_name);
+}
+
+public class Recipe : ScriptableObject
+{
+    public ItemDrop m_item;
+    public int m_amount = 1;
+    public bool m_enabled = true;
+    public CraftingStation m_craftingStation;
+    public int m_minStationLevel = 1;
+    public bool m_requireOnlyOneIngredient;
+    public Piece.Requirement[] m_resources = new Piece.Requirement[0];
+}
+
+public class CraftingStation : MonoBehaviour
+{
+    public string m_name = "";
+}
+
+public class Piece : MonoBehaviour
+{
+    public string m_name = "";
+    public Requirement[] m_resources = new Requirement[0];
+    public CraftingStation m_craftingStation;
+
+    public class Requirement
+    {
+        public ItemDrop m_resItem;
+        public int m_amount = 1;
+        public int m_amountPerLevel = 1;
+        public bool m_recover = true;
+
+        /// <summary>The amount at a quality level: the base amount at level 1, then per level.</summary>
+        public int GetAmount(int qualityLevel) => qualityLevel <= 1 ? m_amount : (qualityLevel - 1) * m_amountPerLevel;
+    }
+}
+
+public class PieceTable : MonoBehaviour
+{
+    public List<GameObject> m_pieces = new List<GameObject>();
+}
+
+public class Skills
+{
+    public enum SkillType
+    {
+        None, Swords, Knives, Clubs, Polearms, Spears, Blocking, Axes, Bows, ElementalMagic, BloodMagic, Unarmed,
+        Pickaxes, WoodCutting, Crossbows, Jump = 100, Sneak, Run, Swim, Fishing, Cooking, Farming, Crafting, Ride = 110
+    }
+}
+
+public static class Utils
+{
+    /// <summary>The prefab's name: the object's name without a "(Clone)" suffix.</summary>
+    public static string GetPrefabName(GameObject gameObject)
+    {
+        string name = gameObject.name;
+        int clone = name.IndexOf("(Clone)", StringComparison.Ordinal);
+        return clone >= 0 ? name.Substring(0, clone) : name;
+    }
+}
+
+/// <summary>Turns $tokens into text through a plain table; an unknown token shows as itself.</summary>
+public class Localization
+{
+    public static Localization instance = new Localization();
+    public readonly Dictionary<string, string> m_translations = new Dictionary<string, string>();
+
+    public string Localize(string text)
+    {
+        if (string.IsNullOrEmpty(text)) return text;
+        return System.Text.RegularExpressions.Regex.Replace(text, @"\$[A-Za-z0-9_]+",
+            m => m_translations.TryGetValue(m.Value.Substring(1), out string t) ? t : m.Value);
+    }
+}
+
+public class Plant : MonoBehaviour
+{
+    public string m_name = "Plant";
+    public GameObject[] m_grownPrefabs = new GameObject[0];
+}
+
+public class Pickable : MonoBehaviour
+{
+    public GameObject m_itemPrefab;
+    public int m_amount = 1;
+}

@@ -1,0 +1,102 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using HarmonyLib;
+using UnityEngine;
+
+namespace IxraRio.Tests
+{
+    /// <summary>
+    /// A small game world for one test: the game's managers, a local player at the origin, item
+    /// prefabs and chests. Everything it made is destroyed when the test ends; the patches stay.
+    /// </summary>
+    public sealed class World : IDisposable
+    {
+        private static bool s_patched;
+        private readonly List<GameObject> _made = new List<GameObject>();
+        public readonly Player Player;
+
+        public World()
+        {
+            if (!s_patched)
+            {
+                s_patched = true;
+                var harmony = new Harmony("tests");
+                foreach (Type t in typeof(IxraRio.Integration.Runtime).Assembly.GetTypes().Where(t => t.IsDefined(typeof(HarmonyPatch), false)))
+                    harmony.CreateClassProcessor(t).Patch();
+            }
+            IxraRio.Integration.Runtime.Settings = new IxraRio.Core.ModSettings();
+            IxraRio.Integration.Runtime.SetRules(null);
+            var main = Make("_GameMain");
+            main.AddComponent<ZNet>();
+            main.AddComponent<Game>();
+            main.AddComponent<ObjectDB>();
+            main.AddComponent<ZNetScene>();
+            main.AddComponent<InventoryGui>();
+            var player = Make("Player");
+            player.AddComponent<ZNetView>();
+            Player = player.AddComponent<Player>();
+            Player.m_localPlayer = Player;
+            MessageHud.Shown.Clear();
+            Step();
+        }
+
+        public GameObject Make(string name, Vector3 position = default)
+        {
+            var go = new GameObject(name);
+            go.transform.position = position;
+            _made.Add(go);
+            return go;
+        }
+
+        /// <summary>An item prefab registered in ObjectDB; its shared name is "$item_" + the prefab name in lower case.</summary>
+        public ItemDrop Item(string prefab, int maxStack = 50, ItemDrop.ItemData.ItemType type = ItemDrop.ItemData.ItemType.Material)
+        {
+            GameObject existing = ObjectDB.instance.GetItemPrefab(prefab);
+            if (existing != null) return existing.GetComponent<ItemDrop>();
+            var drop = Make(prefab).AddComponent<ItemDrop>();
+            drop.m_itemData.m_shared = new ItemDrop.ItemData.SharedData { m_name = "$item_" + prefab.ToLowerInvariant(), m_maxStackSize = maxStack, m_itemType = type };
+            drop.m_itemData.m_dropPrefab = drop.gameObject;
+            ObjectDB.instance.m_items.Add(drop.gameObject);
+            return drop;
+        }
+
+        public ItemDrop.ItemData Stack(string prefab, int amount)
+        {
+            ItemDrop.ItemData item = Item(prefab).m_itemData.Clone();
+            item.m_stack = amount;
+            return item;
+        }
+
+        /// <summary>A player-built chest holding stacks of (prefab, amount).</summary>
+        public Container Chest(Vector3 position, params (string prefab, int amount)[] stacks) => Chest("piece_chest_wood", position, stacks);
+
+        public Container Chest(string prefab, Vector3 position, params (string prefab, int amount)[] stacks)
+        {
+            GameObject go = Make(prefab, position);
+            go.AddComponent<ZNetView>().GetZDO().Set("creator", Player.GetPlayerID());
+            var chest = go.AddComponent<Container>();
+            foreach (var (item, amount) in stacks) chest.GetInventory().AddItem(Stack(item, amount));
+            return chest;
+        }
+
+        public Piece.Requirement Needs(string prefab, int amount) =>
+            new Piece.Requirement { m_resItem = Item(prefab), m_amount = amount, m_amountPerLevel = amount };
+
+        /// <summary>Runs frames for the given game seconds.</summary>
+        public void Step(float seconds = 0.02f)
+        {
+            for (float t = 0; t < seconds; t += 0.02f) MonoBehaviour.StepFrame(0.02f);
+        }
+
+        public static object Call(object target, string method, params object[] args) =>
+            AccessTools.Method(target.GetType(), method).Invoke(target, args);
+
+        public void Dispose()
+        {
+            foreach (GameObject go in _made) UnityEngine.Object.Destroy(go);
+            Player.m_localPlayer = null;
+            IxraRio.Integration.Runtime.Index.Invalidate();
+        }
+    }
+}
