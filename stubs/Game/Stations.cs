@@ -74,6 +74,11 @@ public class Smelter : MonoBehaviour
 
     private bool OnAddOre(Switch sw, Humanoid user, ItemDrop.ItemData item)
     {
+        if (GetQueueSize() >= m_maxOre)
+        {
+            user.Message(MessageHud.MessageType.Center, "$msg_itsfull");
+            return false;
+        }
         item = item ?? StationItems.Find(user, IsItemAllowed);
         if (item == null)
         {
@@ -81,11 +86,6 @@ public class Smelter : MonoBehaviour
             return false;
         }
         if (!IsItemAllowed(item)) return false;
-        if (GetQueueSize() >= m_maxOre)
-        {
-            user.Message(MessageHud.MessageType.Center, "$msg_itsfull");
-            return false;
-        }
         user.GetInventory().RemoveItem(item, 1);
         ZDO zdo = m_nview.GetZDO();
         int queued = GetQueueSize();
@@ -96,16 +96,16 @@ public class Smelter : MonoBehaviour
 
     private bool OnAddFuel(Switch sw, Humanoid user, ItemDrop.ItemData item)
     {
+        if (GetFuel() > m_maxFuel - 1)
+        {
+            user.Message(MessageHud.MessageType.Center, "$msg_itsfull");
+            return false;
+        }
         string fuel = m_fuelItem.m_itemData.m_shared.m_name;
         item = item ?? StationItems.Find(user, i => i.m_shared.m_name == fuel);
         if (item == null || item.m_shared.m_name != fuel)
         {
             user.Message(MessageHud.MessageType.Center, "$msg_donthaveany " + fuel);
-            return false;
-        }
-        if (GetFuel() > m_maxFuel - 1)
-        {
-            user.Message(MessageHud.MessageType.Center, "$msg_itsfull");
             return false;
         }
         user.GetInventory().RemoveItem(item, 1);
@@ -199,8 +199,10 @@ public class CookingStation : MonoBehaviour
     private float GetFuel() => m_nview.GetZDO().GetFloat("fuel");
     public bool IsFireLit() => !m_useFuel || GetFuel() > 0f;
 
+    private void Update() => UpdateCooking(Time.deltaTime);
+
     /// <summary>Cooks every slot by dt seconds while the fire burns: done at the cook time, burnt at twice it.</summary>
-    public void Cook(float dt)
+    private void UpdateCooking(float dt)
     {
         if (!m_nview.IsOwner() || !IsFireLit()) return;
         for (int i = 0; i < m_slots.Length; i++)
