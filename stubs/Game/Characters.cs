@@ -32,14 +32,17 @@ public class Character : MonoBehaviour
         m_nview = GetComponent<ZNetView>();
     }
 
-    public virtual void Message(MessageHud.MessageType type, string msg, int amount = 0, Sprite icon = null) => MessageHud.Show(type, msg);
+    public virtual void Message(MessageHud.MessageType type, string msg, int amount = 0, Sprite icon = null, bool fromServer = false) => MessageHud.Show(type, msg);
 }
 
 public class Humanoid : Character
 {
     protected Inventory m_inventory = new Inventory("Inventory", null, 8, 4);
+    /// <summary>The item in the right hand: a weapon or a tool.</summary>
+    public ItemDrop.ItemData m_rightItem;
 
     public Inventory GetInventory() => m_inventory;
+    public ItemDrop.ItemData GetRightItem() => m_rightItem;
 }
 
 public class Player : Humanoid
@@ -48,6 +51,15 @@ public class Player : Humanoid
     public static readonly List<Player> s_players = new List<Player>();
 
     public enum RequirementMode { CanBuild, IsKnown, CanAlmostBuild }
+    public enum PlacementStatus { Valid, Invalid, BlockedbyPlayer, NoBuildZone, PrivateZone, MoreSpace, NoTeleportArea, ExtensionMissingStation, WrongBiome, NeedCultivated, NeedDirt, NotInDungeon }
+
+    /// <summary>Where the crosshair meets the ground; whoever hosts the game aims with it.</summary>
+    public Vector3 m_placementPoint;
+    private GameObject m_placementGhost;
+    private Piece m_selectedPiece;
+    private PlacementStatus m_placementStatus;
+    private bool m_placementGhostValid;
+    public float m_stamina = 100f, m_maxStamina = 100f, m_eitr = 100f;
 
     private long m_playerID = 1;
     private bool m_noPlacementCost;
@@ -121,19 +133,105 @@ public class Player : Humanoid
         }
     }
 
-    /// <summary>Places a copy of the piece in front of the player when its cost is met, and pays it.</summary>
+    public float GetStamina() => m_stamina;
+    public bool HaveStamina(float amount = 0f) => m_stamina >= amount;
+    public void UseStamina(float v) => m_stamina = Math.Max(0f, m_stamina - v);
+    public bool HaveEitr(float amount = 0f) => m_eitr >= amount;
+    public void UseEitr(float v) => m_eitr = Math.Max(0f, m_eitr - v);
+
+    /// <summary>Takes a piece in hand to build: its ghost follows the placement point.</summary>
+    public void SetSelectedPiece(Piece piece)
+    {
+        if (m_placementGhost) Destroy(m_placementGhost);
+        m_placementGhost = null;
+        m_selectedPiece = piece;
+        if (piece == null) return;
+        ZNetView.m_forceDisableInit = true;
+        try
+        {
+            m_placementGhost = Instantiate(piece.gameObject);
+            m_placementGhost.name = piece.gameObject.name;
+            m_placementGhost.layer = LayerMask.NameToLayer("ghost");
+            m_placementGhost.SetActive(true);
+        }
+        finally
+        {
+            ZNetView.m_forceDisableInit = false;
+        }
+        UpdatePlacementGhost(false);
+    }
+
+    public bool InPlaceMode() => m_selectedPiece != null;
+
+    private void Update()
+    {
+        if (this == m_localPlayer && m_placementGhost != null) UpdatePlacementGhost(false);
+    }
+
+    /// <summary>Moves the ghost to the placement point on the ground and says whether it can be placed there.</summary>
+    private void UpdatePlacementGhost(bool flashGuardStone)
+    {
+        if (m_placementGhost == null) return;
+        Vector3 p = m_placementPoint;
+        if (ZoneSystem.instance != null) p.y = ZoneSystem.instance.GetGroundHeight(p);
+        m_placementGhost.transform.position = p;
+        m_placementGhost.transform.rotation = transform.rotation;
+        Plant plant = m_placementGhost.GetComponent<Plant>();
+        Heightmap hm = Heightmap.FindHeightmap(p);
+        if (hm == null) m_placementStatus = PlacementStatus.Invalid;
+        else if (plant != null && plant.m_needCultivatedGround && !hm.IsCultivated(p)) m_placementStatus = PlacementStatus.NeedCultivated;
+        else if (!PrivateArea.CheckAccess(p, 0f, flashGuardStone)) m_placementStatus = PlacementStatus.PrivateZone;
+        else m_placementStatus = PlacementStatus.Valid;
+        SetPlacementGhostValid(m_placementStatus == PlacementStatus.Valid);
+    }
+
+    private void SetPlacementGhostValid(bool valid) => m_placementGhostValid = valid;
+    public bool IsPlacementGhostValid() => m_placementGhostValid;
+
+    /// <summary>The stamina one use of the building tool in hand costs.</summary>
+    private float GetBuildStamina() => m_rightItem != null ? m_rightItem.m_shared.m_attack.m_attackStamina : 0f;
+
+    /// <summary>Places the selected piece at its ghost (or in front of the player) when the spot and its cost allow, and pays it.</summary>
     public bool TryPlacePiece(Piece piece)
     {
+        if (m_placementGhost != null && m_placementStatus != PlacementStatus.Valid)
+        {
+            Message(MessageHud.MessageType.Center, "$msg_invalidplacement");
+            return false;
+        }
         if (!HaveRequirements(piece, RequirementMode.CanBuild))
         {
             Message(MessageHud.MessageType.Center, "$msg_missingrequirement");
             return false;
         }
-        Piece placed = Instantiate(piece, transform.position + transform.forward * 2f, transform.rotation);
-        placed.gameObject.SetActive(true);
+        Vector3 at = m_placementGhost != null ? m_placementGhost.transform.position : transform.position + transform.forward * 2f;
+        PlacePiece(piece, at, transform.rotation, true, true);
         if (!m_noPlacementCost) ConsumeResources(piece.m_resources, 0);
+        UseStamina(GetBuildStamina());
         return true;
     }
+
+    /// <summary>Puts a new copy of the piece into the world, built by this player.</summary>
+    public void PlacePiece(Piece piece, Vector3 pos, Quaternion rot, bool doAttack, bool flashGuardStone)
+    {
+        GameObject placed = Instantiate(piece.gameObject, pos, rot);
+        placed.name = piece.gameObject.name;
+        placed.layer = piece.gameObject.layer;
+        placed.SetActive(true);
+        placed.GetComponent<Piece>()?.SetCreator(GetPlayerID());
+    }
+
+    /// <summary>Whether the player may take the piece down.</summary>
+    public bool CheckCanRemovePiece(Piece piece) => piece != null && piece.m_canBeRemoved;
+
+    /// <summary>Rebuilds the list of pieces the tool in hand can build.</summary>
+    private void UpdateAvailablePiecesList()
+    {
+        m_availablePieces.Clear();
+        PieceTable table = m_rightItem?.m_shared.m_buildPieces;
+        if (table != null) m_availablePieces.AddRange(table.m_pieces.Where(p => p != null).Select(p => p.GetComponent<Piece>()).Where(p => p != null));
+    }
+    public readonly List<Piece> m_availablePieces = new List<Piece>();
 
     private void OnDestroy()
     {

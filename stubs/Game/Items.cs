@@ -30,6 +30,8 @@ public class ItemDrop : MonoBehaviour
         {
             public string m_name = "";
             public string m_description = "";
+            public Attack m_attack = new Attack();
+            public float m_useDurabilityDrain = 1f;
             public ItemType m_itemType = ItemType.Material;
             public int m_maxStackSize = 1;
             public int m_maxQuality = 1;
@@ -209,6 +211,14 @@ public class ObjectDB : MonoBehaviour
     public Recipe GetRecipe(ItemDrop.ItemData item) => m_recipes.FirstOrDefault(r => r.m_item != null && r.m_item.m_itemData.m_shared.m_name == item.m_shared.m_name);
 }
 
+/// <summary>What using an item costs: its animation, stamina and eitr.</summary>
+public class Attack
+{
+    public string m_attackAnimation = "";
+    public float m_attackStamina;
+    public float m_attackEitr;
+}
+
 public class Recipe : ScriptableObject
 {
     public ItemDrop m_item;
@@ -227,9 +237,31 @@ public class CraftingStation : MonoBehaviour
 
 public class Piece : MonoBehaviour
 {
+    public enum PieceCategory { Misc, Crafting, BuildingWorkbench, BuildingStonecutter, Furniture, Feasts, Food, Meads }
+
     public string m_name = "";
+    public string m_description = "";
+    public Sprite m_icon;
+    public PieceCategory m_category;
     public Requirement[] m_resources = new Requirement[0];
     public CraftingStation m_craftingStation;
+    public Heightmap.Biome m_onlyInBiome;
+    public bool m_cultivatedGroundOnly, m_groundOnly, m_clipGround, m_canBeRemoved = true, m_targetNonPlayerBuilt = true;
+    public bool m_notOnWood, m_notOnTiltingSurface, m_notOnFloor, m_noInWater, m_allowedInDungeons;
+    public EffectList m_placeEffect = new EffectList();
+    private ZNetView m_nview;
+
+    private void Awake() { m_nview = GetComponent<ZNetView>(); }
+
+    public void SetCreator(long uid)
+    {
+        if (m_nview != null && m_nview.IsValid() && m_nview.IsOwner()) m_nview.GetZDO().Set("creator", uid);
+    }
+    public long GetCreator() => m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().GetLong("creator", 0L) : 0L;
+    public bool IsPlacedByPlayer() => GetCreator() != 0L;
+    public bool IsCreator() => Player.m_localPlayer != null && GetCreator() == Player.m_localPlayer.GetPlayerID();
+    /// <summary>The world key that makes this piece cost nothing.</summary>
+    public GlobalKeys FreeBuildKey() => GlobalKeys.NoBuildCost;
 
     public class Requirement
     {
@@ -282,14 +314,3 @@ public class Localization
     }
 }
 
-public class Plant : MonoBehaviour
-{
-    public string m_name = "Plant";
-    public GameObject[] m_grownPrefabs = new GameObject[0];
-}
-
-public class Pickable : MonoBehaviour
-{
-    public GameObject m_itemPrefab;
-    public int m_amount = 1;
-}

@@ -31,6 +31,7 @@ public partial class ZNet : MonoBehaviour
 
     /// <summary>The world's clock in seconds; it runs with the game clock.</summary>
     public double GetTimeSeconds() => m_netTime;
+    public DateTime GetTime() => new DateTime((long)(m_netTime * TimeSpan.TicksPerSecond));
     public void SetNetTime(double seconds) => m_netTime = seconds;
 }
 
@@ -131,12 +132,14 @@ public class ZDOMan
 public class ZNetView : MonoBehaviour
 {
     public const long Everybody = 0L;
+    /// <summary>While set, new views get no ZDO (used for placement ghosts).</summary>
+    public static bool m_forceDisableInit;
     private ZDO m_zdo;
     private readonly Dictionary<string, Delegate> m_functions = new Dictionary<string, Delegate>();
 
     private void Awake()
     {
-        m_zdo = ZDOMan.instance.CreateNewZDO(transform.position);
+        if (!m_forceDisableInit) m_zdo = ZDOMan.instance.CreateNewZDO(transform.position);
     }
 
     public bool IsValid() => m_zdo != null;

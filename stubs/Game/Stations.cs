@@ -293,6 +293,8 @@ public class Fermenter : MonoBehaviour
 
     public string m_name = "Fermenter";
     public float m_fermentationDuration = 2400f;
+    private bool m_hasRoof = true;
+    private bool m_exposed;
     public List<ItemConversion> m_conversion = new List<ItemConversion>();
     private ZNetView m_nview;
 
@@ -305,11 +307,18 @@ public class Fermenter : MonoBehaviour
         return GetFermentationTime() >= m_fermentationDuration ? Status.Ready : Status.Fermenting;
     }
 
-    /// <summary>Seconds of game time since the content went in.</summary>
-    public double GetFermentationTime()
+    /// <summary>Seconds of game time since the content went in, -1 when empty.</summary>
+    private double GetFermentationTime()
     {
         long start = m_nview.GetZDO().GetLong("StartTime", 0L);
-        return start == 0 ? -1 : (ZNet.instance != null ? ZNet.instance.GetTimeSeconds() : 0) - start / 10000000.0;
+        return start == 0 ? -1 : (ZNet.instance.GetTime() - new DateTime(start)).TotalSeconds;
+    }
+
+    /// <summary>Which conversion is inside, counted from 1; 0 when empty.</summary>
+    private int GetContent()
+    {
+        string content = m_nview.GetZDO().GetString("Content", "");
+        return content == "" ? 0 : m_conversion.FindIndex(c => c.m_from.gameObject.name == content) + 1;
     }
 
     public bool Interact(Humanoid user, bool hold, bool alt)
@@ -339,7 +348,7 @@ public class Fermenter : MonoBehaviour
                 }
                 user.GetInventory().RemoveItem(item, 1);
                 zdo.Set("Content", StationItems.PrefabOf(item));
-                zdo.Set("StartTime", (long)((ZNet.instance != null ? ZNet.instance.GetTimeSeconds() : 0) * 10000000.0));
+                zdo.Set("StartTime", ZNet.instance.GetTime().Ticks);
                 return true;
             default:
                 return false;

@@ -41,7 +41,12 @@ namespace UnityEngine
         }
         public static void Destroy(Object obj, float delay) => Destroy(obj);
         public static void DestroyImmediate(Object obj) => Destroy(obj);
-        public static void DontDestroyOnLoad(Object obj) { }
+        /// <summary>Keeps an object when a new scene is loaded.</summary>
+        public static void DontDestroyOnLoad(Object obj)
+        {
+            GameObject go = obj as GameObject ?? (obj as Component)?.gameObject;
+            if (go != null) go.transform.root.gameObject.KeepOnLoad = true;
+        }
 
         /// <summary>Copies a GameObject with its children and a copy of each component's fields.</summary>
         public static T Instantiate<T>(T original) where T : Object => (T)CloneObject(original, null);
@@ -83,6 +88,7 @@ namespace UnityEngine
     {
         internal static readonly List<GameObject> All = new List<GameObject>();
         internal readonly List<Component> Components = new List<Component>();
+        internal bool KeepOnLoad;
         private bool _active = true;
 
         public GameObject() : this("New Game Object") { }
@@ -175,7 +181,12 @@ namespace UnityEngine
                 if (pair.Key is Transform) continue;
                 for (Type t = pair.Key.GetType(); t != null && t != typeof(Component); t = t.BaseType)
                 {
-                    foreach (FieldInfo f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+                    if (t == typeof(MonoBehaviour)) continue;
+                    // Like the engine, only public (serialized) fields of a script are copied, and
+                    // the engine's own components copy all their state.
+                    BindingFlags which = BindingFlags.Instance | BindingFlags.Public | BindingFlags.DeclaredOnly;
+                    if (t.Assembly == typeof(Object).Assembly) which |= BindingFlags.NonPublic;
+                    foreach (FieldInfo f in t.GetFields(which))
                     {
                         object v = f.GetValue(pair.Key);
                         if (v is Component vc && map.TryGetValue(vc, out Component mapped)) v = mapped;
@@ -253,6 +264,13 @@ namespace UnityEngine
             if (_parent == null) return;
             _parent.Children.Remove(this);
             _parent.Children.Insert(0, this);
+        }
+        public Vector3 TransformPoint(Vector3 p) => position + rotation * Vector3.Scale(localScale, p);
+        public Vector3 InverseTransformPoint(Vector3 p)
+        {
+            Quaternion r = rotation;
+            Vector3 local = new Quaternion(-r.x, -r.y, -r.z, r.w) * (p - position);
+            return new Vector3(local.x / localScale.x, local.y / localScale.y, local.z / localScale.z);
         }
         public int GetSiblingIndex() => _parent == null ? 0 : _parent.Children.IndexOf(this);
         public bool IsChildOf(Transform other)
@@ -347,5 +365,17 @@ namespace UnityEngine
     public class ScriptableObject : Object
     {
         public static T CreateInstance<T>() where T : ScriptableObject, new() => new T();
+    }
+}
+
+namespace UnityEngine.SceneManagement
+{
+    public static class SceneManager
+    {
+        /// <summary>Loads a scene: every object not kept with DontDestroyOnLoad is destroyed.</summary>
+        public static void LoadScene(string sceneName)
+        {
+            foreach (GameObject go in GameObject.All.Where(g => g.transform.parent == null && !g.KeepOnLoad).ToList()) Object.Destroy(go);
+        }
     }
 }

@@ -8,12 +8,11 @@ namespace IxraRio.Tests
 {
     /// <summary>
     /// A small game world for one test: the game's managers, a local player at the origin, item
-    /// prefabs and chests. Everything it made is destroyed when the test ends; the patches stay.
+    /// prefabs and chests. The scene is unloaded when the test ends; the patches stay.
     /// </summary>
     public sealed class World : IDisposable
     {
         private static bool s_patched;
-        private readonly List<GameObject> _made = new List<GameObject>();
         public readonly Player Player;
 
         public World()
@@ -33,6 +32,8 @@ namespace IxraRio.Tests
             main.AddComponent<ObjectDB>();
             main.AddComponent<ZNetScene>();
             main.AddComponent<InventoryGui>();
+            main.AddComponent<ZoneSystem>();
+            main.AddComponent<Hud>();
             var player = Make("Player");
             player.AddComponent<ZNetView>();
             Player = player.AddComponent<Player>();
@@ -45,7 +46,6 @@ namespace IxraRio.Tests
         {
             var go = new GameObject(name);
             go.transform.position = position;
-            _made.Add(go);
             return go;
         }
 
@@ -83,10 +83,35 @@ namespace IxraRio.Tests
         public Piece.Requirement Needs(string prefab, int amount) =>
             new Piece.Requirement { m_resItem = Item(prefab), m_amount = amount, m_amountPerLevel = amount };
 
-        /// <summary>Runs frames for the given game seconds.</summary>
+        private static readonly string[] s_ticks =
+            { "IxraRio.Integration.Runtime", "IxraRio.Addons.FarmGrid", "IxraRio.Addons.PlantPickablesHook" };
+
+        /// <summary>Runs frames for the given game seconds, with the plug-in's ticks after each.</summary>
         public void Step(float seconds = 0.02f)
         {
-            for (float t = 0; t < seconds; t += 0.02f) MonoBehaviour.StepFrame(0.02f);
+            for (float t = 0; t < seconds; t += 0.02f)
+            {
+                MonoBehaviour.StepFrame(0.02f);
+                foreach (string type in s_ticks)
+                    typeof(IxraRio.Integration.Runtime).Assembly.GetType(type).GetMethod("Tick").Invoke(null, null);
+            }
+        }
+
+        private readonly List<KeyCode> _held = new List<KeyCode>();
+        private readonly List<string> _buttons = new List<string>();
+
+        /// <summary>Holds a key down until the test ends.</summary>
+        public void Hold(KeyCode key)
+        {
+            _held.Add(key);
+            Input.Press(key);
+        }
+
+        /// <summary>Holds one of the game's buttons until the test ends.</summary>
+        public void Hold(string button)
+        {
+            _buttons.Add(button);
+            ZInput.Press(button);
         }
 
         public static object Call(object target, string method, params object[] args) =>
@@ -94,7 +119,9 @@ namespace IxraRio.Tests
 
         public void Dispose()
         {
-            foreach (GameObject go in _made) UnityEngine.Object.Destroy(go);
+            foreach (KeyCode key in _held) Input.Release(key);
+            foreach (string button in _buttons) ZInput.Release(button);
+            UnityEngine.SceneManagement.SceneManager.LoadScene("main");
             Player.m_localPlayer = null;
             IxraRio.Integration.Runtime.Index.Invalidate();
         }
