@@ -24,13 +24,28 @@ public class MessageHud : MonoBehaviour
 
 public class Character : MonoBehaviour
 {
+    public static readonly List<Character> s_characters = new List<Character>();
     public string m_name = "";
+    public float m_health = 100f;
+    public bool m_boss;
     protected ZNetView m_nview;
+    protected ZSyncAnimation m_zanim;
 
     protected virtual void Awake()
     {
         m_nview = GetComponent<ZNetView>();
+        m_zanim = GetComponent<ZSyncAnimation>();
+        s_characters.Add(this);
     }
+
+    protected virtual void OnDestroy() => s_characters.Remove(this);
+
+    public float GetMaxHealth() => m_health;
+    public float GetHealth() => m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().GetFloat("health", m_health) : m_health;
+    public void SetHealth(float health) => m_nview.GetZDO().Set("health", Mathf.Clamp(health, 0f, m_health));
+    public bool IsBoss() => m_boss;
+    public bool IsPlayer() => this is Player;
+    public ZDOID GetZDOID() => m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().m_uid : ZDOID.None;
 
     public virtual void Message(MessageHud.MessageType type, string msg, int amount = 0, Sprite icon = null, bool fromServer = false) => MessageHud.Show(type, msg);
 }
@@ -151,6 +166,9 @@ public class Player : Humanoid
         {
             m_placementGhost = Instantiate(piece.gameObject);
             m_placementGhost.name = piece.gameObject.name;
+            // A ghost only shows the piece: what it would do in the world is taken off.
+            foreach (MonoBehaviour mb in m_placementGhost.GetComponentsInChildren<MonoBehaviour>(true))
+                if (!(mb is Piece || mb is Plant)) DestroyImmediate(mb);
             m_placementGhost.layer = LayerMask.NameToLayer("ghost");
             m_placementGhost.SetActive(true);
         }
@@ -162,6 +180,34 @@ public class Player : Humanoid
     }
 
     public bool InPlaceMode() => m_selectedPiece != null;
+
+    /// <summary>What the crosshair is on; whoever hosts the game aims with it.</summary>
+    public GameObject m_hovering;
+    public GameObject GetHoverObject() => m_hovering;
+    public Character GetHoverCreature() => m_hovering != null ? m_hovering.GetComponentInParent<Character>() : null;
+    public Piece GetHoveringPiece() => InPlaceMode() && m_hovering != null ? m_hovering.GetComponentInParent<Piece>() : null;
+    public void FaceLookDirection() { }
+
+    /// <summary>Repairs the piece under the crosshair with the tool, paying stamina, eitr and durability.</summary>
+    private void Repair(ItemDrop.ItemData toolItem, Piece repairPiece)
+    {
+        Piece piece = GetHoveringPiece();
+        WearNTear wear = piece != null ? piece.GetComponent<WearNTear>() : null;
+        if (wear == null || !PrivateArea.CheckAccess(piece.transform.position, 0f, true)) return;
+        if (!wear.Repair())
+        {
+            Message(MessageHud.MessageType.TopLeft, Localization.instance.Localize(piece.m_name) + " $msg_doesnotneedrepair");
+            return;
+        }
+        UseStamina(GetBuildStamina());
+        UseEitr(toolItem.m_shared.m_attack.m_attackEitr);
+        if (toolItem.m_shared.m_useDurability) toolItem.m_durability -= toolItem.m_shared.m_useDurabilityDrain * Game.m_durabilityRate;
+        m_zanim?.SetTrigger(toolItem.m_shared.m_attack.m_attackAnimation);
+        Message(MessageHud.MessageType.TopLeft, Localization.instance.Localize(piece.m_name) + " $msg_repaired");
+    }
+
+    /// <summary>Uses the tool in hand on what the crosshair is on: the hammer repairs.</summary>
+    public void RepairHovered() => Repair(m_rightItem, GetHoveringPiece());
 
     private void Update()
     {
@@ -233,8 +279,9 @@ public class Player : Humanoid
     }
     public readonly List<Piece> m_availablePieces = new List<Piece>();
 
-    private void OnDestroy()
+    protected override void OnDestroy()
     {
+        base.OnDestroy();
         s_players.Remove(this);
         if (m_localPlayer == this) m_localPlayer = null;
     }
@@ -251,6 +298,8 @@ public class Game : MonoBehaviour
 {
     public static Game instance;
     public static int m_worldLevel;
+    public static float m_durabilityRate = 1f;
+    public float m_worldLevelMineHPMultiplier = 1f;
     private PlayerProfile m_playerProfile = new PlayerProfile(1);
 
     private void Awake() { instance = this; }

@@ -229,8 +229,25 @@ public class Hud : MonoBehaviour
 {
     public static Hud instance;
     public int m_staminaFlashes;
+    /// <summary>The text under the crosshair.</summary>
+    public TMPro.TextMeshProUGUI m_hoverName;
 
-    private void Awake() { instance = this; }
+    private void Awake()
+    {
+        instance = this;
+        m_hoverName = new GameObject("HoverName").AddComponent<TMPro.TextMeshProUGUI>();
+        m_hoverName.transform.SetParent(transform);
+    }
+
+    private void Update() => UpdateCrosshair(Player.m_localPlayer, 0f);
+
+    /// <summary>Shows the hover text of what the player's crosshair is on.</summary>
+    private void UpdateCrosshair(Player player, float bowDrawPercentage)
+    {
+        GameObject hover = player != null ? player.GetHoverObject() : null;
+        HoverText text = hover != null ? hover.GetComponentInParent<HoverText>() : null;
+        m_hoverName.text = text != null ? text.GetHoverText() : "";
+    }
 
     public void StaminaBarEmptyFlash() => m_staminaFlashes++;
 }

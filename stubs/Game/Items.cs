@@ -232,7 +232,16 @@ public class Recipe : ScriptableObject
 
 public class CraftingStation : MonoBehaviour
 {
+    public static readonly List<CraftingStation> m_allStations = new List<CraftingStation>();
     public string m_name = "";
+    public float m_rangeBuild = 20f;
+
+    private void Awake() => m_allStations.Add(this);
+    private void OnDestroy() => m_allStations.Remove(this);
+
+    /// <summary>A station of that name whose build range reaches the point.</summary>
+    public static CraftingStation HaveBuildStationInRange(string name, Vector3 point) =>
+        m_allStations.FirstOrDefault(s => s && s.m_name == name && Vector3.Distance(s.transform.position, point) <= s.m_rangeBuild);
 }
 
 public class Piece : MonoBehaviour

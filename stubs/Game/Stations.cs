@@ -45,6 +45,8 @@ public class Smelter : MonoBehaviour
     public ItemDrop m_fuelItem;
     public int m_maxOre = 10;
     public int m_maxFuel = 20;
+    public int m_fuelPerProduct = 1;
+    public float m_secPerProduct = 10f;
     public List<ItemConversion> m_conversion = new List<ItemConversion>();
     public Switch m_addOreSwitch;
     public Switch m_addWoodSwitch;
@@ -53,6 +55,7 @@ public class Smelter : MonoBehaviour
     private void Awake()
     {
         m_nview = GetComponent<ZNetView>();
+        if (m_nview != null && m_nview.IsValid()) m_nview.Register("RPC_AddFuel", sender => { if (m_nview.IsOwner()) m_nview.GetZDO().Set("fuel", GetFuel() + 1f); });
         if (m_addOreSwitch != null)
         {
             m_addOreSwitch.m_onUse = OnAddOre;
@@ -67,6 +70,30 @@ public class Smelter : MonoBehaviour
 
     private bool IsItemAllowed(ItemDrop.ItemData item) =>
         m_conversion.Any(c => c.m_from.m_itemData.m_shared.m_name == item.m_shared.m_name);
+
+    private void Update() => UpdateSmelter();
+
+    /// <summary>Burns m_fuelPerProduct fuel every m_secPerProduct seconds of world time while it has
+    /// ore to smelt, or all the time when it takes no ore (a hot tub); each burn smelts one ore.</summary>
+    private void UpdateSmelter()
+    {
+        if (m_nview == null || !m_nview.IsValid() || !m_nview.IsOwner()) return;
+        ZDO zdo = m_nview.GetZDO();
+        long now = ZNet.instance.GetTime().Ticks;
+        float progress = zdo.GetFloat("accTime") + (float)TimeSpan.FromTicks(now - zdo.GetLong("lastTime", now)).TotalSeconds;
+        zdo.Set("lastTime", now);
+        while (progress >= m_secPerProduct && GetFuel() >= m_fuelPerProduct && (m_maxOre == 0 || GetQueueSize() > 0))
+        {
+            progress -= m_secPerProduct;
+            zdo.Set("fuel", GetFuel() - m_fuelPerProduct);
+            if (m_maxOre == 0) continue;
+            int queued = GetQueueSize();
+            for (int i = 1; i < queued; i++) zdo.Set("item" + (i - 1), GetQueuedOre(i));
+            zdo.Set("queued", queued - 1);
+            zdo.Set("processed", zdo.GetInt("processed") + 1);
+        }
+        zdo.Set("accTime", GetFuel() >= m_fuelPerProduct ? progress : 0f);
+    }
 
     private int GetQueueSize() => m_nview.GetZDO().GetInt("queued");
     private float GetFuel() => m_nview.GetZDO().GetFloat("fuel");

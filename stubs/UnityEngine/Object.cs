@@ -51,6 +51,7 @@ namespace UnityEngine
         /// <summary>Copies a GameObject with its children and a copy of each component's fields.</summary>
         public static T Instantiate<T>(T original) where T : Object => (T)CloneObject(original, null);
         public static T Instantiate<T>(T original, Transform parent) where T : Object => (T)CloneObject(original, parent);
+        public static T Instantiate<T>(T original, Transform parent, bool instantiateInWorldSpace) where T : Object => (T)CloneObject(original, parent);
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object
         {
             T copy = (T)CloneObject(original, null);
@@ -96,7 +97,7 @@ namespace UnityEngine
         {
             this.name = name;
             All.Add(this);
-            AddComponent<Transform>();
+            new Transform().Attach(this);
             foreach (Type t in components) AddComponent(t);
         }
 
@@ -120,6 +121,20 @@ namespace UnityEngine
         public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
         public Component AddComponent(Type type)
         {
+            // A UI component needs a RectTransform, which takes the place of the plain Transform.
+            if ((type == typeof(RectTransform) || typeof(UI.Graphic).IsAssignableFrom(type)) && !(transform is RectTransform))
+            {
+                Transform old = transform;
+                var rect = new RectTransform();
+                Components[0] = rect;
+                rect.Attach(this);
+                Components.RemoveAt(Components.Count - 1);
+                rect.SetParent(old.parent, false);
+                rect.localPosition = old.localPosition;
+                foreach (Transform child in old.Children.ToList()) child.SetParent(rect, false);
+                old.SetParent(null);
+                if (type == typeof(RectTransform)) return rect;
+            }
             var c = (Component)Activator.CreateInstance(type, true);
             c.Attach(this);
             if (c is MonoBehaviour mb && activeInHierarchy) mb.WakeIfNeeded();
@@ -160,6 +175,7 @@ namespace UnityEngine
         internal GameObject Clone(Transform parent)
         {
             var copy = new GameObject(name) { layer = layer, tag = tag, _active = false };
+            if (transform is RectTransform rect) ((RectTransform)copy.AddComponent(typeof(RectTransform))).sizeDelta = rect.sizeDelta;
             copy.transform.SetParent(parent ?? transform.parent);
             copy.transform.position = transform.position;
             copy.transform.rotation = transform.rotation;

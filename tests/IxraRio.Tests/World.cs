@@ -34,8 +34,10 @@ namespace IxraRio.Tests
             main.AddComponent<InventoryGui>();
             main.AddComponent<ZoneSystem>();
             main.AddComponent<Hud>();
+            main.AddComponent<EnemyHud>();
             var player = Make("Player");
             player.AddComponent<ZNetView>();
+            player.AddComponent<ZSyncAnimation>();
             Player = player.AddComponent<Player>();
             Player.m_localPlayer = Player;
             MessageHud.Shown.Clear();

@@ -94,7 +94,7 @@ namespace IxraRio.Tests.Addons
             Assert.Equal(5, GameObject.FindObjectsOfType<Transform>().Count(t => t.name == "IxraRio_GridPreview"));
 
             Assert.True(w.Player.TryPlacePiece(sapling));
-            Assert.Equal(7, GameObject.FindObjectsOfType<Plant>().Count(p => p.name == "sapling_carrot" && p.GetComponent<ZNetView>().IsValid()));
+            Assert.Equal(7, GameObject.FindObjectsOfType<Plant>().Count(p => p.name == "sapling_carrot" && p.GetComponent<ZNetView>() != null));
             Assert.Equal(0, w.Player.GetInventory().CountItems("$item_carrotseeds"));
             Assert.Equal("Planted 5 Carrot sapling, out of seeds", MessageHud.Shown.Last());
             Assert.Equal(70f, w.Player.GetStamina());
