@@ -63,7 +63,7 @@ internal sealed class ShipHud : MonoBehaviour
             _revision = settings.Revision;
             _screenW = Screen.width;
             _screenH = Screen.height;
-            _hud.SetStyle(Mathf.Clamp(settings.ShipFontSize, 8, 64), Parchment, bold: true);
+            _hud.SetStyle(Mathf.Clamp(settings.ShipFontSize, 8, 64), Parchment, shadow: true);
             WorldClock.Position(settings.ShipPosition, _screenW, _screenH,
                 out float x, out float y);
             _hud.Place(x, y, _screenW, settings.ShipFontSize * 6f);

@@ -38,6 +38,26 @@ namespace BepInEx
         public static string ConfigPath { get; set; } = Path.Combine(Directory.GetCurrentDirectory(), "config");
     }
 
+    /// <summary>The loader's access to the engine's keyboard.</summary>
+    public static class UnityInput
+    {
+        public static IInputSystem Current { get; } = new EngineInput();
+
+        private sealed class EngineInput : IInputSystem
+        {
+            public bool GetKey(KeyCode key) => Input.GetKey(key);
+            public bool GetKeyDown(KeyCode key) => Input.GetKeyDown(key);
+            public bool GetKeyUp(KeyCode key) => Input.GetKeyUp(key);
+        }
+    }
+
+    public interface IInputSystem
+    {
+        bool GetKey(KeyCode key);
+        bool GetKeyDown(KeyCode key);
+        bool GetKeyUp(KeyCode key);
+    }
+
     public class PluginInfo
     {
         public BepInPlugin Metadata { get; set; }

@@ -58,6 +58,18 @@ public class Humanoid : Character
 
     public Inventory GetInventory() => m_inventory;
     public ItemDrop.ItemData GetRightItem() => m_rightItem;
+
+    protected readonly List<ItemDrop.ItemData> m_equipQueue = new List<ItemDrop.ItemData>();
+    /// <summary>An equip that waits for its animation.</summary>
+    public bool IsEquipActionQueued(ItemDrop.ItemData item) => m_equipQueue.Contains(item);
+    public void RemoveEquipAction(ItemDrop.ItemData item) => m_equipQueue.Remove(item);
+
+    public void UnequipItem(ItemDrop.ItemData item, bool triggerEquipEffects = true)
+    {
+        if (item == null) return;
+        if (m_rightItem == item) m_rightItem = null;
+        item.m_equipped = false;
+    }
 }
 
 public class Player : Humanoid
@@ -85,6 +97,39 @@ public class Player : Humanoid
     {
         base.Awake();
         s_players.Add(this);
+    }
+
+    public static List<Player> GetAllPlayers() => s_players;
+
+    private bool m_teleporting;
+    private Vector3 m_teleportTargetPos;
+    private Quaternion m_teleportTargetRot;
+    private float m_teleportTimer;
+
+    public bool IsTeleporting() => m_teleporting;
+
+    /// <summary>Whether every carried item may pass a portal.</summary>
+    public bool IsTeleportable() =>
+        (ZoneSystem.instance != null && ZoneSystem.instance.GetGlobalKey(GlobalKeys.TeleportAll)) || m_inventory.GetAllItems().All(i => i.m_shared.m_teleportable);
+    public bool IsTeleportable(bool ignoreItems) => ignoreItems || IsTeleportable();
+
+    /// <summary>Starts a teleport; the player arrives after a moment (longer for a distant one).</summary>
+    public bool TeleportTo(Vector3 pos, Quaternion rot, bool distantTeleport)
+    {
+        if (m_teleporting) return false;
+        m_teleporting = true;
+        m_teleportTargetPos = pos;
+        m_teleportTargetRot = rot;
+        m_teleportTimer = distantTeleport ? 2f : 0.5f;
+        return true;
+    }
+
+    private void UpdateTeleport(float dt)
+    {
+        if (!m_teleporting || (m_teleportTimer -= dt) > 0f) return;
+        transform.position = m_teleportTargetPos;
+        transform.rotation = m_teleportTargetRot;
+        m_teleporting = false;
     }
 
     public long GetPlayerID() => m_playerID;
@@ -211,6 +256,7 @@ public class Player : Humanoid
 
     private void Update()
     {
+        UpdateTeleport(Time.deltaTime);
         if (this == m_localPlayer && m_placementGhost != null) UpdatePlacementGhost(false);
     }
 
@@ -303,6 +349,7 @@ public class Game : MonoBehaviour
     private PlayerProfile m_playerProfile = new PlayerProfile(1);
 
     private void Awake() { instance = this; }
+    private void Start() { }
 
     public PlayerProfile GetPlayerProfile() => m_playerProfile;
 }

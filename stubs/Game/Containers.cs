@@ -6,6 +6,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using UnityEngine;
+using UnityEngine.UI;
 
 public class Container : MonoBehaviour
 {
@@ -16,6 +17,8 @@ public class Container : MonoBehaviour
     public int m_height = 2;
     public PrivacySetting m_privacy = PrivacySetting.Public;
     public bool m_checkGuardStone;
+    /// <summary>The network object of the cart or ship this storage belongs to.</summary>
+    public ZNetView m_rootObjectOverride;
     private bool m_inUse;
     private ZNetView m_nview;
     private Inventory m_inventory;
@@ -24,7 +27,7 @@ public class Container : MonoBehaviour
 
     private void Awake()
     {
-        m_nview = GetComponentInParent<ZNetView>();
+        m_nview = m_rootObjectOverride != null ? m_rootObjectOverride : GetComponentInParent<ZNetView>();
         m_inventory = new Inventory(m_name, null, m_width, m_height);
         m_inventory.m_onChanged = OnContainerChanged;
         if (m_nview == null || !m_nview.IsValid()) return;
@@ -193,6 +196,15 @@ public class InventoryGui : MonoBehaviour
     public InventoryGrid m_playerGrid;
     public InventoryGrid m_containerGrid;
     public Recipe m_craftRecipe;
+    /// <summary>The player's panel, with its armour box.</summary>
+    public RectTransform m_player;
+    /// <summary>The rows of the recipe list, inside its column.</summary>
+    public RectTransform m_recipeListRoot;
+    public Component m_recipeListScroll;
+    public float m_recipeListSpace = 32f;
+    private float m_recipeListBaseSize = 300f;
+    /// <summary>The recipes listed, in order.</summary>
+    public readonly List<Recipe> m_availableRecipes = new List<Recipe>();
     private Container m_currentContainer;
     private GameObject m_dragGo;
     private ItemDrop.ItemData m_dragItem;
@@ -207,6 +219,22 @@ public class InventoryGui : MonoBehaviour
         m_playerGrid.transform.SetParent(transform);
         m_containerGrid = new GameObject("ContainerGrid").AddComponent<InventoryGrid>();
         m_containerGrid.transform.SetParent(transform);
+        m_player = UiChild(transform, "Player");
+        RectTransform armor = UiChild(m_player, "Armor");
+        armor.gameObject.AddComponent<Image>();
+        UiChild(armor, "armor_icon").gameObject.AddComponent<Image>();
+        UiChild(armor, "ac_text").gameObject.AddComponent<TMPro.TextMeshProUGUI>().text = "0";
+        RectTransform column = UiChild(transform, "Crafting");
+        m_recipeListRoot = UiChild(UiChild(column, "RecipeList"), "Recipes");
+        ((RectTransform)m_recipeListRoot.parent).sizeDelta = new Vector2(300f, 400f);
+        m_recipeListScroll = UiChild(column, "RecipeScroll").gameObject.AddComponent<Image>();
+    }
+
+    private static RectTransform UiChild(Transform parent, string name)
+    {
+        var go = new GameObject(name, typeof(RectTransform));
+        go.transform.SetParent(parent, false);
+        return (RectTransform)go.transform;
     }
 
     public static bool IsVisible() => instance != null && instance.m_visible;
@@ -215,6 +243,7 @@ public class InventoryGui : MonoBehaviour
     public void Show(Container container, int activeGroup = 1)
     {
         m_visible = true;
+        UpdateCraftingPanel(false);
         m_playerGrid.SetInventory(Player.m_localPlayer?.GetInventory());
         m_currentContainer = container;
         if (container != null)
@@ -234,8 +263,29 @@ public class InventoryGui : MonoBehaviour
 
     private void Update()
     {
-        if (m_visible && Player.m_localPlayer != null) UpdateContainer(Player.m_localPlayer);
+        if (!m_visible || Player.m_localPlayer == null) return;
+        UpdateContainer(Player.m_localPlayer);
+        UpdateItemDrag();
     }
+
+    /// <summary>Moves the dragged item's icon with the mouse.</summary>
+    private void UpdateItemDrag()
+    {
+        if (m_dragGo) m_dragGo.transform.position = Input.mousePosition;
+    }
+
+    /// <summary>Lists the recipes the player knows that a station at hand can make.</summary>
+    private void UpdateCraftingPanel(bool focusView)
+    {
+        m_availableRecipes.Clear();
+        Player player = Player.m_localPlayer;
+        if (player == null || ObjectDB.instance == null) return;
+        foreach (Recipe recipe in ObjectDB.instance.m_recipes)
+            if (recipe.m_enabled && recipe.m_item != null && player.m_knownRecipes.Contains(recipe.m_item.m_itemData.m_shared.m_name))
+                AddRecipeToList(player, recipe, null, player.HaveRequirements(recipe, false, 1));
+    }
+
+    private void AddRecipeToList(Player player, Recipe recipe, ItemDrop.ItemData item, bool canCraft) => m_availableRecipes.Add(recipe);
 
     /// <summary>Closes the chest when this peer no longer owns it.</summary>
     private void UpdateContainer(Player player)

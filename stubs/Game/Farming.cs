@@ -229,14 +229,21 @@ public class Hud : MonoBehaviour
 {
     public static Hud instance;
     public int m_staminaFlashes;
+    /// <summary>The whole HUD hidden by the player.</summary>
+    public bool m_userHidden;
     /// <summary>The text under the crosshair.</summary>
     public TMPro.TextMeshProUGUI m_hoverName;
+    /// <summary>The name of the god power, in the HUD's font.</summary>
+    public TMPro.TextMeshProUGUI m_gpName;
 
     private void Awake()
     {
         instance = this;
         m_hoverName = new GameObject("HoverName").AddComponent<TMPro.TextMeshProUGUI>();
         m_hoverName.transform.SetParent(transform);
+        m_gpName = new GameObject("GpName").AddComponent<TMPro.TextMeshProUGUI>();
+        m_gpName.transform.SetParent(transform);
+        m_gpName.font = new TMPro.TMP_FontAsset { name = "Norse" };
     }
 
     private void Update() => UpdateCrosshair(Player.m_localPlayer, 0f);

@@ -17,6 +17,18 @@ public class ItemDrop : MonoBehaviour
 {
     public ItemData m_itemData = new ItemData();
 
+    /// <summary>Drops a stack of the item into the world.</summary>
+    public static ItemDrop DropItem(ItemData item, int amount, Vector3 position, Quaternion rotation)
+    {
+        GameObject go = item.m_dropPrefab != null ? Instantiate(item.m_dropPrefab, position, rotation) : new GameObject(item.m_shared.m_name);
+        go.transform.position = position;
+        go.SetActive(true);
+        ItemDrop drop = go.GetComponent<ItemDrop>() ?? go.AddComponent<ItemDrop>();
+        drop.m_itemData = item.Clone();
+        drop.m_itemData.m_stack = amount;
+        return drop;
+    }
+
     public class ItemData
     {
         public enum ItemType
@@ -34,6 +46,8 @@ public class ItemDrop : MonoBehaviour
             public float m_useDurabilityDrain = 1f;
             public ItemType m_itemType = ItemType.Material;
             public int m_maxStackSize = 1;
+            public bool m_questItem;
+            public bool m_teleportable = true;
             public int m_maxQuality = 1;
             public float m_weight = 1f;
             public int m_value;
@@ -113,6 +127,30 @@ public class Inventory
 
     public int GetEmptySlots() => m_width * m_height - m_inventory.Count;
     public bool HaveEmptySlot() => GetEmptySlots() > 0;
+
+    public bool CanAddItem(GameObject prefab, int stack = -1)
+    {
+        ItemDrop.ItemData item = prefab.GetComponent<ItemDrop>().m_itemData.Clone();
+        item.m_dropPrefab = prefab;
+        item.m_worldLevel = Game.m_worldLevel;
+        return CanAddItem(item, stack < 0 ? item.m_stack : stack);
+    }
+
+    /// <summary>Adds a new stack of the item whose prefab has that name.</summary>
+    public ItemDrop.ItemData AddItem(string name, int stack, int quality, int variant, long crafterID, string crafterName)
+    {
+        GameObject prefab = ObjectDB.instance.GetItemPrefab(name);
+        if (prefab == null) return null;
+        ItemDrop.ItemData item = prefab.GetComponent<ItemDrop>().m_itemData.Clone();
+        item.m_dropPrefab = prefab;
+        item.m_stack = stack;
+        item.m_quality = quality;
+        item.m_variant = variant;
+        item.m_crafterID = crafterID;
+        item.m_crafterName = crafterName;
+        item.m_worldLevel = Game.m_worldLevel;
+        return AddItem(item) ? item : null;
+    }
 
     /// <summary>Room for the whole stack: free space on stacks of the same kind plus empty cells.</summary>
     public bool CanAddItem(ItemDrop.ItemData item, int stack = -1)

@@ -24,9 +24,48 @@ public partial class ZNet : MonoBehaviour
     /// <summary>Calls sent to other peers, oldest first.</summary>
     public static readonly List<SentCall> Sent = new List<SentCall>();
 
+    public struct PlayerInfo
+    {
+        public string m_name;
+        public string m_host;
+        public ZDOID m_characterID;
+        public bool m_publicPosition;
+        public Vector3 m_position;
+    }
+
+    /// <summary>The other peers in the session.</summary>
+    public readonly List<PlayerInfo> m_peers = new List<PlayerInfo>();
+    /// <summary>Whether this game hosts the world; when not, m_serverPeerID is the host.</summary>
+    public bool m_isServer = true;
+    public long m_serverPeerID;
+    public bool m_isAdmin;
+    public long m_worldUID = 4242;
+    public string m_worldName = "Midgard";
     private double m_netTime;
 
-    private void Awake() { instance = this; }
+    private void Awake()
+    {
+        instance = this;
+        ZRoutedRpc.instance = new ZRoutedRpc();
+    }
+
+    public bool IsServer() => m_isServer;
+    public bool LocalPlayerIsAdminOrHost() => m_isServer || m_isAdmin;
+    public long GetServerPeerID() => m_isServer ? ZDOMan.GetSessionID() : m_serverPeerID;
+    public int GetPeerConnections() => m_peers.Count;
+    public long GetWorldUID() => m_worldUID;
+    public string GetWorldName() => m_worldName;
+
+    /// <summary>Everyone in the session, this player first.</summary>
+    public List<PlayerInfo> GetPlayerList()
+    {
+        var list = new List<PlayerInfo>();
+        Player me = Player.m_localPlayer;
+        if (me != null)
+            list.Add(new PlayerInfo { m_name = me.GetPlayerName(), m_characterID = me.GetZDOID(), m_publicPosition = true, m_position = me.transform.position });
+        list.AddRange(m_peers);
+        return list;
+    }
     private void Update() { m_netTime += Time.deltaTime; }
 
     /// <summary>The world's clock in seconds; it runs with the game clock.</summary>

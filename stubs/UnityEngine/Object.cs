@@ -122,7 +122,7 @@ namespace UnityEngine
         public Component AddComponent(Type type)
         {
             // A UI component needs a RectTransform, which takes the place of the plain Transform.
-            if ((type == typeof(RectTransform) || typeof(UI.Graphic).IsAssignableFrom(type)) && !(transform is RectTransform))
+            if ((type == typeof(RectTransform) || typeof(UI.Graphic).IsAssignableFrom(type) || typeof(UI.Selectable).IsAssignableFrom(type)) && !(transform is RectTransform))
             {
                 Transform old = transform;
                 var rect = new RectTransform();

@@ -6,6 +6,12 @@ namespace UnityEngine
     public class RectTransform : Transform
     {
         public Vector2 sizeDelta { get; set; } = new Vector2(100, 100);
+        public Vector2 anchorMin { get; set; } = new Vector2(0.5f, 0.5f);
+        public Vector2 anchorMax { get; set; } = new Vector2(0.5f, 0.5f);
+        public Vector2 pivot { get; set; } = new Vector2(0.5f, 0.5f);
+        public Vector2 offsetMin { get; set; }
+        public Vector2 offsetMax { get; set; }
+        public Rect rect => new Rect(-sizeDelta.x * pivot.x, -sizeDelta.y * pivot.y, sizeDelta.x, sizeDelta.y);
         public Vector2 anchoredPosition
         {
             get => new Vector2(localPosition.x, localPosition.y);
@@ -28,6 +34,54 @@ namespace UnityEngine
     {
         public float alpha { get; set; } = 1f;
     }
+
+    public enum RenderMode { ScreenSpaceOverlay, ScreenSpaceCamera, WorldSpace }
+
+    public class Canvas : Behaviour
+    {
+        public RenderMode renderMode { get; set; }
+        public int sortingOrder { get; set; }
+    }
+
+    /// <summary>The screen's size in pixels, set by whoever hosts the game.</summary>
+    public static class Screen
+    {
+        public static int width { get; set; } = 1920;
+        public static int height { get; set; } = 1080;
+    }
+
+    public static class Shader
+    {
+        private static readonly System.Collections.Generic.List<string> Names = new System.Collections.Generic.List<string>();
+        public static int PropertyToID(string name)
+        {
+            int i = Names.IndexOf(name);
+            if (i < 0) { Names.Add(name); i = Names.Count - 1; }
+            return i;
+        }
+    }
+}
+
+namespace UnityEngine.Events
+{
+    public delegate void UnityAction();
+    public delegate void UnityAction<T0>(T0 arg0);
+
+    public class UnityEvent
+    {
+        private readonly System.Collections.Generic.List<UnityAction> _listeners = new System.Collections.Generic.List<UnityAction>();
+        public void AddListener(UnityAction call) => _listeners.Add(call);
+        public void RemoveAllListeners() => _listeners.Clear();
+        public void Invoke() { foreach (UnityAction a in _listeners.ToArray()) a(); }
+    }
+
+    public class UnityEvent<T0>
+    {
+        private readonly System.Collections.Generic.List<UnityAction<T0>> _listeners = new System.Collections.Generic.List<UnityAction<T0>>();
+        public void AddListener(UnityAction<T0> call) => _listeners.Add(call);
+        public void RemoveAllListeners() => _listeners.Clear();
+        public void Invoke(T0 arg0) { foreach (UnityAction<T0> a in _listeners.ToArray()) a(arg0); }
+    }
 }
 
 namespace UnityEngine.UI
@@ -35,13 +89,87 @@ namespace UnityEngine.UI
     public class Graphic : MonoBehaviour
     {
         public Color color { get; set; } = Color.white;
+        public bool raycastTarget { get; set; } = true;
         public RectTransform rectTransform => transform as RectTransform;
+    }
+
+    public class Image : Graphic
+    {
+        public Sprite sprite { get; set; }
+        public Sprite overrideSprite { get; set; }
+        public bool preserveAspect { get; set; }
+    }
+
+    public class Selectable : MonoBehaviour
+    {
+        public enum Transition { None, ColorTint, SpriteSwap, Animation }
+        public Transition transition { get; set; } = Transition.ColorTint;
+    }
+
+    public class Button : Selectable
+    {
+        public class ButtonClickedEvent : Events.UnityEvent { }
+        public ButtonClickedEvent onClick { get; set; } = new ButtonClickedEvent();
+    }
+
+    public class CanvasScaler : MonoBehaviour
+    {
+        public enum ScaleMode { ConstantPixelSize, ScaleWithScreenSize, ConstantPhysicalSize }
+        public ScaleMode uiScaleMode { get; set; }
+        public float scaleFactor { get; set; } = 1f;
     }
 }
 
 namespace TMPro
 {
     public enum TextAlignmentOptions { TopLeft, Top, TopRight, Left, Center, Right, BottomLeft, Bottom, BottomRight }
+    public enum TextWrappingModes { NoWrap, Normal }
+    public enum TextOverflowModes { Overflow, Ellipsis, Truncate }
+
+    public class TMP_FontAsset : UnityEngine.Object { }
+
+    /// <summary>A one-line text field: setting text (as typing does) raises onValueChanged.</summary>
+    public class TMP_InputField : UnityEngine.UI.Selectable
+    {
+        public enum LineType { SingleLine, MultiLineSubmit, MultiLineNewline }
+        public class TextEvent : UnityEngine.Events.UnityEvent<string> { }
+
+        private string _text = "";
+        public string text
+        {
+            get => _text;
+            set
+            {
+                value = characterLimit > 0 && value.Length > characterLimit ? value.Substring(0, characterLimit) : value ?? "";
+                if (_text == value) return;
+                _text = value;
+                onValueChanged.Invoke(value);
+            }
+        }
+        public bool isFocused { get; private set; }
+        public int characterLimit { get; set; }
+        public LineType lineType { get; set; }
+        public UnityEngine.UI.Graphic placeholder { get; set; }
+        public TextEvent onValueChanged { get; set; } = new TextEvent();
+        public TextEvent onSubmit { get; set; } = new TextEvent();
+        public TextEvent onEndEdit { get; set; } = new TextEvent();
+        public TextEvent onSelect { get; set; } = new TextEvent();
+        public TextEvent onDeselect { get; set; } = new TextEvent();
+
+        public void ActivateInputField()
+        {
+            isFocused = true;
+            onSelect.Invoke(_text);
+        }
+        public void DeactivateInputField()
+        {
+            if (!isFocused) return;
+            isFocused = false;
+            onEndEdit.Invoke(_text);
+            onDeselect.Invoke(_text);
+        }
+        public void SetTextWithoutNotify(string value) => _text = value ?? "";
+    }
 
     public class TMP_TextInfo
     {
@@ -55,6 +183,9 @@ namespace TMPro
         public bool enableAutoSizing { get; set; }
         public bool richText { get; set; } = true;
         public TextAlignmentOptions alignment { get; set; }
+        public TMP_FontAsset font { get; set; }
+        public TextWrappingModes textWrappingMode { get; set; } = TextWrappingModes.Normal;
+        public TextOverflowModes overflowMode { get; set; }
         public float alpha { get => color.a; set => color = new UnityEngine.Color(color.r, color.g, color.b, value); }
         public TMP_TextInfo textInfo { get; } = new TMP_TextInfo();
         /// <summary>The laid-out text's box: half a font size wide per visible character, one font size high.</summary>

@@ -20,6 +20,8 @@ namespace IxraRio.Tests
             if (!s_patched)
             {
                 s_patched = true;
+                BepInEx.Paths.ConfigPath = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "IxraRio.Tests." + Environment.ProcessId);
+                System.IO.Directory.CreateDirectory(BepInEx.Paths.ConfigPath);
                 var harmony = new Harmony("tests");
                 foreach (Type t in typeof(IxraRio.Integration.Runtime).Assembly.GetTypes().Where(t => t.IsDefined(typeof(HarmonyPatch), false)))
                     harmony.CreateClassProcessor(t).Patch();
@@ -35,12 +37,16 @@ namespace IxraRio.Tests
             main.AddComponent<ZoneSystem>();
             main.AddComponent<Hud>();
             main.AddComponent<EnemyHud>();
+            main.AddComponent<EnvMan>();
+            main.AddComponent<Chat>();
             var player = Make("Player");
             player.AddComponent<ZNetView>();
             player.AddComponent<ZSyncAnimation>();
             Player = player.AddComponent<Player>();
+            Player.SetPlayerID(1, "Tester");
             Player.m_localPlayer = Player;
             MessageHud.Shown.Clear();
+            Localization.instance.m_translations.Clear();
             Step();
         }
 
@@ -86,7 +92,7 @@ namespace IxraRio.Tests
             new Piece.Requirement { m_resItem = Item(prefab), m_amount = amount, m_amountPerLevel = amount };
 
         private static readonly string[] s_ticks =
-            { "IxraRio.Integration.Runtime", "IxraRio.Addons.FarmGrid", "IxraRio.Addons.PlantPickablesHook" };
+            { "IxraRio.Integration.Runtime", "IxraRio.Addons.FarmGrid", "IxraRio.Addons.TeleportCommands", "IxraRio.Addons.PlantPickablesHook", "IxraRio.Addons.FindCommand" };
 
         /// <summary>Runs frames for the given game seconds, with the plug-in's ticks after each.</summary>
         public void Step(float seconds = 0.02f)
@@ -118,6 +124,19 @@ namespace IxraRio.Tests
 
         public static object Call(object target, string method, params object[] args) =>
             AccessTools.Method(target.GetType(), method).Invoke(target, args);
+
+        /// <summary>Adds one of the plug-in's own components, as the plug-in does at load.</summary>
+        public Component AddPart(string type) =>
+            Make(type).AddComponent(typeof(IxraRio.Integration.Runtime).Assembly.GetType("IxraRio.Addons." + type));
+
+        /// <summary>Runs a line typed in the chat and returns what the chat printed for it.</summary>
+        public string Type(string line)
+        {
+            int before = Chat.instance.m_chatBuffer.Count;
+            Chat.instance.m_input.text = line;
+            Chat.instance.InputText();
+            return string.Join("\n", Chat.instance.m_chatBuffer.Skip(before));
+        }
 
         public void Dispose()
         {
