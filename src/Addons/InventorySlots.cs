@@ -557,9 +557,19 @@ namespace IxraRio.Addons
                 return;
             }
 
-            // s_wanted is cleared here and not filled again in this method, so the sync treats no
-            // utility effect as wanted.
+            // The effects wanted are those of the items in the shown extra utility cells.
             s_wanted.Clear();
+            if (Active)
+            {
+                Inventory inv = player.GetInventory();
+                foreach (int index in s_extraUtility)
+                {
+                    if (!SlotLayout.IsShown(index, Runtime.Settings.Slots)) continue;
+                    Vector2i pos = SlotPos(index);
+                    StatusEffect effect = inv.GetItemAt(pos.x, pos.y)?.m_shared.m_equipStatusEffect;
+                    if (effect != null) s_wanted.Add(effect);
+                }
+            }
             SEMan se = player.GetSEMan();
 
             // Nothing to do while the character already has every wanted effect

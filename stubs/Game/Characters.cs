@@ -9,6 +9,15 @@ using UnityEngine;
 public class MessageHud : MonoBehaviour
 {
     public enum MessageType { TopLeft = 1, Center }
+    public static MessageHud instance;
+
+    private void Awake() { instance = this; }
+
+    /// <summary>Shows a message to every player.</summary>
+    public void MessageAll(MessageType type, string text) =>
+        ZRoutedRpc.instance.InvokeRoutedRPC(ZRoutedRpc.Everybody, "ShowMessage", (int)type, text);
+
+    private void Start() => ZRoutedRpc.instance?.Register<int, string>("ShowMessage", (sender, type, text) => Show((MessageType)type, text));
 
     /// <summary>Every message shown to the player, oldest first.</summary>
     public static readonly List<string> Shown = new List<string>();
@@ -40,9 +49,19 @@ public class Character : MonoBehaviour
 
     protected virtual void OnDestroy() => s_characters.Remove(this);
 
+    protected readonly SEMan m_seman = new SEMan();
+    public SEMan GetSEMan() => m_seman;
+
     public float GetMaxHealth() => m_health;
     public float GetHealth() => m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().GetFloat("health", m_health) : m_health;
-    public void SetHealth(float health) => m_nview.GetZDO().Set("health", Mathf.Clamp(health, 0f, m_health));
+    /// <summary>Sets the health; at zero the character dies.</summary>
+    public void SetHealth(float health)
+    {
+        m_nview.GetZDO().Set("health", Mathf.Clamp(health, 0f, m_health));
+        if (health <= 0f) OnDeath();
+    }
+    public bool IsDead() => GetHealth() <= 0f;
+    protected virtual void OnDeath() => Destroy(gameObject);
     public bool IsBoss() => m_boss;
     public bool IsPlayer() => this is Player;
     public ZDOID GetZDOID() => m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().m_uid : ZDOID.None;
@@ -55,6 +74,8 @@ public class Humanoid : Character
     protected Inventory m_inventory = new Inventory("Inventory", null, 8, 4);
     /// <summary>The item in the right hand: a weapon or a tool.</summary>
     public ItemDrop.ItemData m_rightItem;
+    protected ItemDrop.ItemData m_leftItem, m_chestItem, m_legItem, m_helmetItem, m_shoulderItem, m_utilityItem, m_trinketItem, m_ammoItem;
+    protected HashSet<StatusEffect> m_equipmentStatusEffects = new HashSet<StatusEffect>();
 
     public Inventory GetInventory() => m_inventory;
     public ItemDrop.ItemData GetRightItem() => m_rightItem;
@@ -64,11 +85,98 @@ public class Humanoid : Character
     public bool IsEquipActionQueued(ItemDrop.ItemData item) => m_equipQueue.Contains(item);
     public void RemoveEquipAction(ItemDrop.ItemData item) => m_equipQueue.Remove(item);
 
+    private ref ItemDrop.ItemData SlotFor(ItemDrop.ItemData.ItemType type, out bool found)
+    {
+        found = true;
+        switch (type)
+        {
+            case ItemDrop.ItemData.ItemType.OneHandedWeapon:
+            case ItemDrop.ItemData.ItemType.TwoHandedWeapon:
+            case ItemDrop.ItemData.ItemType.TwoHandedWeaponLeft:
+            case ItemDrop.ItemData.ItemType.Bow:
+            case ItemDrop.ItemData.ItemType.Tool:
+            case ItemDrop.ItemData.ItemType.Torch: return ref m_rightItem;
+            case ItemDrop.ItemData.ItemType.Shield: return ref m_leftItem;
+            case ItemDrop.ItemData.ItemType.Chest: return ref m_chestItem;
+            case ItemDrop.ItemData.ItemType.Legs: return ref m_legItem;
+            case ItemDrop.ItemData.ItemType.Helmet: return ref m_helmetItem;
+            case ItemDrop.ItemData.ItemType.Shoulder: return ref m_shoulderItem;
+            case ItemDrop.ItemData.ItemType.Utility: return ref m_utilityItem;
+            case ItemDrop.ItemData.ItemType.Trinket: return ref m_trinketItem;
+            case ItemDrop.ItemData.ItemType.Ammo: return ref m_ammoItem;
+            default:
+                found = false;
+                return ref m_equipQueue.Count < 0 ? ref m_rightItem : ref m_leftItem;
+        }
+    }
+
+    /// <summary>Wears or wields an item of the inventory in its place, taking off what was there.</summary>
+    public bool EquipItem(ItemDrop.ItemData item, bool triggerEquipEffects = true)
+    {
+        if (item == null || !m_inventory.ContainsItem(item)) return false;
+        ref ItemDrop.ItemData slot = ref SlotFor(item.m_shared.m_itemType, out bool found);
+        if (!found) return false;
+        if (slot != null && slot != item) UnequipItem(slot, false);
+        SlotFor(item.m_shared.m_itemType, out _) = item;
+        item.m_equipped = true;
+        UpdateEquipmentStatusEffects();
+        return true;
+    }
+
     public void UnequipItem(ItemDrop.ItemData item, bool triggerEquipEffects = true)
     {
         if (item == null) return;
-        if (m_rightItem == item) m_rightItem = null;
+        ref ItemDrop.ItemData slot = ref SlotFor(item.m_shared.m_itemType, out bool found);
+        if (found && slot == item) slot = null;
         item.m_equipped = false;
+        UpdateEquipmentStatusEffects();
+    }
+
+    public void UnequipAllItems()
+    {
+        foreach (ItemDrop.ItemData item in m_inventory.GetAllItems().Where(i => i.m_equipped).ToList()) UnequipItem(item, false);
+    }
+
+    /// <summary>Gives the effects of the worn gear and takes off those of gear no longer worn.</summary>
+    private void UpdateEquipmentStatusEffects()
+    {
+        var now = new HashSet<StatusEffect>(m_inventory.GetAllItems()
+            .Where(i => i.m_equipped && i.m_shared.m_equipStatusEffect != null).Select(i => i.m_shared.m_equipStatusEffect));
+        foreach (StatusEffect gone in m_equipmentStatusEffects.Where(e => !now.Contains(e))) m_seman.RemoveStatusEffect(gone.NameHash());
+        foreach (StatusEffect added in now) m_seman.AddStatusEffect(added);
+        m_equipmentStatusEffects = now;
+    }
+
+    /// <summary>Uses an item: eats or drinks a consumable (one of the stack), equips gear or takes it off.</summary>
+    public bool UseItem(Inventory inventory, ItemDrop.ItemData item, bool fromInventoryGui)
+    {
+        inventory = inventory ?? m_inventory;
+        if (item == null || !inventory.ContainsItem(item)) return false;
+        ItemDrop.ItemData.SharedData shared = item.m_shared;
+        if (shared.m_itemType == ItemDrop.ItemData.ItemType.Consumable)
+        {
+            if (shared.m_consumeStatusEffect != null) m_seman.AddStatusEffect(shared.m_consumeStatusEffect, true);
+            inventory.RemoveItem(item, 1);
+            Message(MessageHud.MessageType.TopLeft, (shared.m_isDrink ? "Drank " : "Ate ") + Localization.instance.Localize(shared.m_name));
+            return true;
+        }
+        if (item.m_equipped)
+        {
+            UnequipItem(item);
+            return true;
+        }
+        return EquipItem(item);
+    }
+
+    /// <summary>Drops the items that lie outside the inventory's grid, as after loading a character.</summary>
+    protected void DropItemsOutsideInventory()
+    {
+        foreach (ItemDrop.ItemData item in m_inventory.GetAllItems().ToList())
+        {
+            if (item.m_gridPos.x < m_inventory.GetWidth() && item.m_gridPos.y < m_inventory.GetHeight()) continue;
+            m_inventory.RemoveItem(item);
+            ItemDrop.DropItem(item, item.m_stack, transform.position, Quaternion.identity);
+        }
     }
 }
 
@@ -130,6 +238,56 @@ public class Player : Humanoid
         transform.position = m_teleportTargetPos;
         transform.rotation = m_teleportTargetRot;
         m_teleporting = false;
+    }
+
+    /// <summary>The character's own data, saved with it.</summary>
+    public Dictionary<string, string> m_customData = new Dictionary<string, string>();
+    public float m_maxCarryWeight = 300f;
+    public float GetMaxCarryWeight() => m_maxCarryWeight;
+
+    /// <summary>Whether the keys act on the player (not while typing or in a menu).</summary>
+    private bool TakeInput() =>
+        !(Chat.instance != null && Chat.instance.HasFocus()) && !Console.IsVisible() && !Menu.IsVisible() && !TextInput.IsVisible() && !Minimap.InTextInput();
+
+    /// <summary>Changes how many rows the inventory has.</summary>
+    public void SetInventoryRows(int rows)
+    {
+        m_inventory.SetHeight(rows);
+        m_inventory.Changed(true, true);
+    }
+
+    /// <summary>Dies: takes everything off and leaves the inventory in a grave.</summary>
+    protected override void OnDeath()
+    {
+        UnequipAllItems();
+        if (m_inventory.NrOfItems() == 0) return;
+        var grave = new GameObject(m_name + "_tombstone");
+        grave.transform.position = transform.position;
+        grave.AddComponent<ZNetView>().GetZDO().Set("creator", m_playerID);
+        var container = grave.AddComponent<Container>();
+        container.m_name = "Grave";
+        grave.AddComponent<TombStone>();
+        container.GetInventory().MoveInventoryToGrave(m_inventory);
+    }
+
+    public void Save(ZPackage pkg)
+    {
+        pkg.Write(m_customData.Count);
+        foreach (var pair in m_customData)
+        {
+            pkg.Write(pair.Key);
+            pkg.Write(pair.Value);
+        }
+        m_inventory.Save(pkg);
+    }
+
+    /// <summary>Reads the character's data and inventory back, then drops what lies outside the grid.</summary>
+    public void Load(ZPackage pkg)
+    {
+        m_customData.Clear();
+        for (int n = pkg.ReadInt(); n > 0; n--) m_customData[pkg.ReadString()] = pkg.ReadString();
+        m_inventory.Load(pkg);
+        DropItemsOutsideInventory();
     }
 
     public long GetPlayerID() => m_playerID;

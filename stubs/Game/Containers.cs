@@ -143,17 +143,13 @@ public class Container : MonoBehaviour
                 item.m_durability = float.Parse(f[6], CultureInfo.InvariantCulture);
                 m_inventory.GetAllItems().Add(item);
             }
-            m_inventory.Changed();
+            m_inventory.Changed(true, true);
         }
         finally
         {
             m_loading = false;
         }
     }
-}
-
-public class TombStone : MonoBehaviour
-{
 }
 
 /// <summary>A ward: inside its radius only its creator and the players it permits have access.</summary>
@@ -178,15 +174,6 @@ public class PrivateArea : MonoBehaviour
         }
         return true;
     }
-}
-
-public class InventoryGrid : MonoBehaviour
-{
-    public enum Modifier { Select, Split, Move, Drop }
-    private Inventory m_inventory;
-
-    public Inventory GetInventory() => m_inventory;
-    public void SetInventory(Inventory inventory) => m_inventory = inventory;
 }
 
 /// <summary>The inventory window: the player's grid, an open chest, the dragged item and crafting.</summary>
@@ -220,6 +207,7 @@ public class InventoryGui : MonoBehaviour
         m_containerGrid = new GameObject("ContainerGrid").AddComponent<InventoryGrid>();
         m_containerGrid.transform.SetParent(transform);
         m_player = UiChild(transform, "Player");
+        UiChild(m_player, "Bkg").gameObject.AddComponent<Image>();
         RectTransform armor = UiChild(m_player, "Armor");
         armor.gameObject.AddComponent<Image>();
         UiChild(armor, "armor_icon").gameObject.AddComponent<Image>();
@@ -245,6 +233,7 @@ public class InventoryGui : MonoBehaviour
         m_visible = true;
         UpdateCraftingPanel(false);
         m_playerGrid.SetInventory(Player.m_localPlayer?.GetInventory());
+        m_player.gameObject.SetActive(true);
         m_currentContainer = container;
         if (container != null)
         {
@@ -266,6 +255,8 @@ public class InventoryGui : MonoBehaviour
         if (!m_visible || Player.m_localPlayer == null) return;
         UpdateContainer(Player.m_localPlayer);
         UpdateItemDrag();
+        m_playerGrid.UpdateInventory(Player.m_localPlayer.GetInventory(), Player.m_localPlayer, m_dragItem);
+        if (m_currentContainer != null) m_containerGrid.UpdateInventory(m_currentContainer.GetInventory(), null, m_dragItem);
     }
 
     /// <summary>Moves the dragged item's icon with the mouse.</summary>
@@ -339,7 +330,7 @@ public class InventoryGui : MonoBehaviour
         if (item != null) m_dragGo = new GameObject("DragItem");
     }
 
-    /// <summary>Picks up an item, or drops the dragged one into the grid: a move takes it across at once.</summary>
+    /// <summary>Picks up an item, or drops the dragged one on the cell; a move takes it across at once.</summary>
     private void OnSelectedItem(InventoryGrid grid, ItemDrop.ItemData item, Vector2i pos, InventoryGrid.Modifier mod)
     {
         Inventory inventory = grid.GetInventory();
@@ -356,11 +347,7 @@ public class InventoryGui : MonoBehaviour
         }
         if (m_dragGo)
         {
-            if (m_dragInventory != inventory && inventory.CanAddItem(m_dragItem))
-            {
-                m_dragInventory.RemoveItem(m_dragItem);
-                inventory.AddItem(m_dragItem);
-            }
+            grid.DropItem(m_dragInventory, m_dragItem, m_dragAmount, pos);
             SetupDragItem(null, null, 1);
         }
         else if (item != null) SetupDragItem(item, inventory, item.m_stack);
@@ -376,18 +363,14 @@ public class InventoryGui : MonoBehaviour
     private void OnTakeAll()
     {
         Inventory from = m_currentContainer?.GetInventory(), to = Player.m_localPlayer?.GetInventory();
-        if (from == null || to == null) return;
-        foreach (ItemDrop.ItemData item in from.GetAllItems().ToList())
-            if (to.AddItem(item.Clone())) from.RemoveItem(item);
+        if (from != null && to != null) to.MoveAll(from);
     }
 
     /// <summary>Moves the player's items that the open chest already holds into it.</summary>
     private void OnStackAll()
     {
         Inventory to = m_currentContainer?.GetInventory(), from = Player.m_localPlayer?.GetInventory();
-        if (from == null || to == null) return;
-        foreach (ItemDrop.ItemData item in from.GetAllItems().ToList())
-            if (to.HaveItem(item.m_shared.m_name, false) && to.AddItem(item.Clone())) from.RemoveItem(item);
+        if (from != null && to != null) to.StackAll(from);
     }
 
     private void OnDropOutside()

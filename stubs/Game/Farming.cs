@@ -233,20 +233,63 @@ public class Hud : MonoBehaviour
     public bool m_userHidden;
     /// <summary>The text under the crosshair.</summary>
     public TMPro.TextMeshProUGUI m_hoverName;
-    /// <summary>The name of the god power, in the HUD's font.</summary>
+    /// <summary>The god power box: its root, icon, name (in the HUD's font) and cooldown.</summary>
+    public RectTransform m_gpRoot;
+    public UnityEngine.UI.Image m_gpIcon;
     public TMPro.TextMeshProUGUI m_gpName;
+    public TMPro.TextMeshProUGUI m_gpCooldown;
+    /// <summary>The HUD's root, which the hotkey bar lives under.</summary>
+    public GameObject m_rootObject;
 
     private void Awake()
     {
         instance = this;
         m_hoverName = new GameObject("HoverName").AddComponent<TMPro.TextMeshProUGUI>();
         m_hoverName.transform.SetParent(transform);
-        m_gpName = new GameObject("GpName").AddComponent<TMPro.TextMeshProUGUI>();
-        m_gpName.transform.SetParent(transform);
+        m_rootObject = new GameObject("root", typeof(RectTransform));
+        m_rootObject.transform.SetParent(transform);
+        m_gpRoot = (RectTransform)new GameObject("GuardianPower", typeof(RectTransform)).transform;
+        m_gpRoot.SetParent(m_rootObject.transform, false);
+        m_gpRoot.anchoredPosition = new Vector2(60, 60);
+        m_gpIcon = new GameObject("Icon").AddComponent<UnityEngine.UI.Image>();
+        m_gpIcon.transform.SetParent(m_gpRoot, false);
+        m_gpIcon.rectTransform.sizeDelta = new Vector2(64, 64);
+        m_gpName = new GameObject("Name").AddComponent<TMPro.TextMeshProUGUI>();
+        m_gpName.transform.SetParent(m_gpRoot, false);
+        m_gpName.rectTransform.anchoredPosition = new Vector2(0, -44);
         m_gpName.font = new TMPro.TMP_FontAsset { name = "Norse" };
+        m_gpCooldown = new GameObject("TimeText").AddComponent<TMPro.TextMeshProUGUI>();
+        m_gpCooldown.transform.SetParent(m_gpRoot, false);
+        var bar = new GameObject("HotKeyBar", typeof(RectTransform)).AddComponent<HotkeyBar>();
+        bar.transform.SetParent(m_rootObject.transform, false);
+        bar.m_elementPrefab = HotkeyElement();
+        bar.m_elementPrefab.transform.SetParent(bar.transform, false);
     }
 
     private void Update() => UpdateCrosshair(Player.m_localPlayer, 0f);
+
+    /// <summary>The hotkey bar's cell: icon, durability bar, amount, key binding and the worn mark.</summary>
+    private static GameObject HotkeyElement()
+    {
+        var cell = new GameObject("HotkeyElement", typeof(RectTransform));
+        cell.SetActive(false);
+        ((RectTransform)cell.transform).sizeDelta = new Vector2(64, 64);
+        cell.AddComponent<UnityEngine.UI.Image>();
+        void Child(string name, Type component)
+        {
+            var go = new GameObject(name, typeof(RectTransform));
+            go.transform.SetParent(cell.transform, false);
+            if (component != null) go.AddComponent(component);
+        }
+        Child("icon", typeof(UnityEngine.UI.Image));
+        Child("durability", typeof(GuiBar));
+        Child("amount", typeof(TMPro.TextMeshProUGUI));
+        Child("binding", typeof(TMPro.TextMeshProUGUI));
+        Child("equiped", null);
+        Child("queued", null);
+        Child("selected", null);
+        return cell;
+    }
 
     /// <summary>Shows the hover text of what the player's crosshair is on.</summary>
     private void UpdateCrosshair(Player player, float bowDrawPercentage)

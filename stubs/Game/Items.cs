@@ -10,6 +10,10 @@ public struct Vector2i
 {
     public int x, y;
     public Vector2i(int x, int y) { this.x = x; this.y = y; }
+    public static bool operator ==(Vector2i a, Vector2i b) => a.x == b.x && a.y == b.y;
+    public static bool operator !=(Vector2i a, Vector2i b) => !(a == b);
+    public override bool Equals(object o) => o is Vector2i v && v == this;
+    public override int GetHashCode() => (x, y).GetHashCode();
     public override string ToString() => "(" + x + ", " + y + ")";
 }
 
@@ -48,6 +52,11 @@ public class ItemDrop : MonoBehaviour
             public int m_maxStackSize = 1;
             public bool m_questItem;
             public bool m_teleportable = true;
+            public bool m_isDrink;
+            /// <summary>Given while the item is worn.</summary>
+            public StatusEffect m_equipStatusEffect;
+            /// <summary>Given when the item is eaten or drunk.</summary>
+            public StatusEffect m_consumeStatusEffect;
             public int m_maxQuality = 1;
             public float m_weight = 1f;
             public int m_value;
@@ -81,6 +90,9 @@ public class ItemDrop : MonoBehaviour
             copy.m_customData = new Dictionary<string, string>(m_customData);
             return copy;
         }
+
+        public float GetMaxDurability() => m_shared.m_maxDurability;
+        public float GetDurabilityPercentage() => m_shared.m_maxDurability <= 0f ? 1f : m_durability / m_shared.m_maxDurability;
 
         public Sprite GetIcon() => m_shared.m_icons.Length > 0 ? m_shared.m_icons[Math.Min(m_variant, m_shared.m_icons.Length - 1)] : null;
         public float GetWeight() => m_shared.m_weight * m_stack;
@@ -185,14 +197,14 @@ public class Inventory
             m_inventory.Add(stack);
             left -= stack.m_stack;
         }
-        Changed();
+        Changed(false, false);
         return true;
     }
 
     public bool RemoveItem(ItemDrop.ItemData item)
     {
         if (!m_inventory.Remove(item)) return false;
-        Changed();
+        Changed(false, false);
         return true;
     }
 
@@ -201,7 +213,7 @@ public class Inventory
         if (!m_inventory.Contains(item) || amount > item.m_stack) return false;
         item.m_stack -= amount;
         if (item.m_stack <= 0) m_inventory.Remove(item);
-        Changed();
+        Changed(false, false);
         return true;
     }
 
@@ -217,7 +229,7 @@ public class Inventory
             amount -= n;
             if (it.m_stack <= 0) m_inventory.Remove(it);
         }
-        Changed();
+        Changed(false, false);
     }
 
     private static bool Matches(ItemDrop.ItemData it, string name, int quality, bool worldLevelBased) =>
@@ -231,10 +243,145 @@ public class Inventory
     public void RemoveAll()
     {
         m_inventory.Clear();
-        Changed();
+        Changed(false, false);
     }
 
-    public void Changed() => m_onChanged?.Invoke();
+    /// <summary>Tells whoever shows or saves the inventory that it changed.</summary>
+    public void Changed(bool updateIcons, bool updateWeight) => m_onChanged?.Invoke();
+
+    public void SetHeight(int height) => m_height = height;
+    public float SlotsUsedPercentage() => (float)m_inventory.Count / (m_width * m_height) * 100f;
+    public float GetTotalWeight() => m_inventory.Sum(i => i.GetWeight());
+    public ItemDrop.ItemData GetOtherItemAt(int x, int y, ItemDrop.ItemData ignore) =>
+        m_inventory.FirstOrDefault(i => i != ignore && i.m_gridPos.x == x && i.m_gridPos.y == y);
+
+    /// <summary>Room left on the stacks of that item.</summary>
+    public int FindFreeStackSpace(string name, int worldLevel) =>
+        m_inventory.Where(i => i.m_shared.m_name == name && i.m_worldLevel == worldLevel).Sum(i => Math.Max(0, i.m_shared.m_maxStackSize - i.m_stack));
+
+    /// <summary>Puts amount of the item at a cell: into the cell when empty, onto a stack of the same kind there.
+    /// The cell must be inside the grid unless skipValidPositionCheck.</summary>
+    public bool AddItem(ItemDrop.ItemData item, int amount, int x, int y, bool skipValidPositionCheck = false)
+    {
+        if (!skipValidPositionCheck && (x < 0 || y < 0 || x >= m_width || y >= m_height)) return false;
+        ItemDrop.ItemData at = GetItemAt(x, y);
+        if (at == null && m_inventory.Contains(item) && amount == item.m_stack)
+        {
+            // The whole stack moves to another cell of this inventory.
+            item.m_gridPos = new Vector2i(x, y);
+            Changed(true, true);
+            return true;
+        }
+        if (at != null)
+        {
+            if (!SameKind(at, item) || at.m_stack + amount > at.m_shared.m_maxStackSize) return false;
+            at.m_stack += amount;
+        }
+        else
+        {
+            ItemDrop.ItemData copy = item.Clone();
+            copy.m_stack = amount;
+            copy.m_gridPos = new Vector2i(x, y);
+            m_inventory.Add(copy);
+        }
+        Changed(true, true);
+        return true;
+    }
+
+    /// <summary>Moves every item of the other inventory that fits into this one.</summary>
+    public void MoveAll(Inventory fromInventory)
+    {
+        foreach (ItemDrop.ItemData item in fromInventory.GetAllItems().ToList())
+            if (AddItem(item.Clone())) fromInventory.RemoveItem(item);
+    }
+
+    /// <summary>Moves the other inventory's items of kinds this one already holds into this one.</summary>
+    public void StackAll(Inventory fromInventory, bool message = false)
+    {
+        foreach (ItemDrop.ItemData item in fromInventory.GetAllItems().ToList())
+            if (HaveItem(item.m_shared.m_name, false) && AddItem(item.Clone())) fromInventory.RemoveItem(item);
+    }
+
+    /// <summary>Takes over a dead player's inventory, each item in its cell.</summary>
+    public void MoveInventoryToGrave(Inventory original)
+    {
+        m_inventory.Clear();
+        m_width = original.m_width;
+        m_height = original.m_height;
+        foreach (ItemDrop.ItemData item in original.m_inventory)
+        {
+            ItemDrop.ItemData copy = item.Clone();
+            copy.m_equipped = false;
+            m_inventory.Add(copy);
+        }
+        original.m_inventory.Clear();
+        original.Changed(true, true);
+        Changed(true, true);
+    }
+
+    public void Save(ZPackage pkg)
+    {
+        pkg.Write(1);
+        pkg.Write(m_inventory.Count);
+        foreach (ItemDrop.ItemData item in m_inventory)
+        {
+            pkg.Write(item.m_dropPrefab != null ? item.m_dropPrefab.name : "");
+            pkg.Write(item.m_stack);
+            pkg.Write(item.m_durability);
+            pkg.Write(item.m_gridPos.x);
+            pkg.Write(item.m_gridPos.y);
+            pkg.Write(item.m_equipped);
+            pkg.Write(item.m_quality);
+            pkg.Write(item.m_variant);
+            pkg.Write(item.m_crafterID);
+            pkg.Write(item.m_crafterName);
+            pkg.Write(item.m_worldLevel);
+            pkg.Write(item.m_customData.Count);
+            foreach (var pair in item.m_customData)
+            {
+                pkg.Write(pair.Key);
+                pkg.Write(pair.Value);
+            }
+        }
+    }
+
+    /// <summary>Reads back what Save wrote; items whose prefab is unknown are left out.</summary>
+    public void Load(ZPackage pkg)
+    {
+        pkg.ReadInt();
+        int count = pkg.ReadInt();
+        m_inventory.Clear();
+        for (int i = 0; i < count; i++)
+        {
+            string prefab = pkg.ReadString();
+            int stack = pkg.ReadInt();
+            float durability = pkg.ReadSingle();
+            var pos = new Vector2i(pkg.ReadInt(), pkg.ReadInt());
+            bool equipped = pkg.ReadBool();
+            int quality = pkg.ReadInt(), variant = pkg.ReadInt();
+            long crafterID = pkg.ReadLong();
+            string crafterName = pkg.ReadString();
+            int worldLevel = pkg.ReadInt();
+            var custom = new Dictionary<string, string>();
+            for (int n = pkg.ReadInt(); n > 0; n--) custom[pkg.ReadString()] = pkg.ReadString();
+            GameObject go = ObjectDB.instance != null ? ObjectDB.instance.GetItemPrefab(prefab) : null;
+            if (go == null) continue;
+            ItemDrop.ItemData item = go.GetComponent<ItemDrop>().m_itemData.Clone();
+            item.m_dropPrefab = go;
+            item.m_stack = stack;
+            item.m_durability = durability;
+            item.m_gridPos = pos;
+            item.m_equipped = equipped;
+            item.m_quality = quality;
+            item.m_variant = variant;
+            item.m_crafterID = crafterID;
+            item.m_crafterName = crafterName;
+            item.m_worldLevel = worldLevel;
+            item.m_customData = custom;
+            m_inventory.Add(item);
+        }
+        Changed(true, true);
+    }
 }
 
 public class ObjectDB : MonoBehaviour

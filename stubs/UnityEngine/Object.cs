@@ -254,6 +254,7 @@ namespace UnityEngine
         public Quaternion rotation { get; set; } = Quaternion.identity;
         public Quaternion localRotation { get => rotation; set => rotation = value; }
         public Vector3 localScale { get; set; } = Vector3.one;
+        public Vector3 lossyScale => _parent == null ? localScale : Vector3.Scale(_parent.lossyScale, localScale);
         public Vector3 forward => rotation * Vector3.forward;
         public Vector3 right => rotation * Vector3.right;
         public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value); }
@@ -289,6 +290,12 @@ namespace UnityEngine
             return new Vector3(local.x / localScale.x, local.y / localScale.y, local.z / localScale.z);
         }
         public int GetSiblingIndex() => _parent == null ? 0 : _parent.Children.IndexOf(this);
+        public void SetSiblingIndex(int index)
+        {
+            if (_parent == null) return;
+            _parent.Children.Remove(this);
+            _parent.Children.Insert(Math.Max(0, Math.Min(index, _parent.Children.Count)), this);
+        }
         public bool IsChildOf(Transform other)
         {
             for (Transform t = this; t != null; t = t._parent) if (t == other) return true;

@@ -12,6 +12,10 @@ namespace UnityEngine
         public Vector2 offsetMin { get; set; }
         public Vector2 offsetMax { get; set; }
         public Rect rect => new Rect(-sizeDelta.x * pivot.x, -sizeDelta.y * pivot.y, sizeDelta.x, sizeDelta.y);
+
+        public enum Axis { Horizontal, Vertical }
+        public void SetSizeWithCurrentAnchors(Axis axis, float size) =>
+            sizeDelta = axis == Axis.Horizontal ? new Vector2(size, sizeDelta.y) : new Vector2(sizeDelta.x, size);
         public Vector2 anchoredPosition
         {
             get => new Vector2(localPosition.x, localPosition.y);
@@ -21,12 +25,11 @@ namespace UnityEngine
         /// <summary>Bottom left, top left, top right and bottom right, in world space.</summary>
         public void GetWorldCorners(Vector3[] fourCorners)
         {
-            Vector3 c = position;
-            float w = sizeDelta.x / 2, h = sizeDelta.y / 2;
-            fourCorners[0] = c + new Vector3(-w, -h, 0);
-            fourCorners[1] = c + new Vector3(-w, h, 0);
-            fourCorners[2] = c + new Vector3(w, h, 0);
-            fourCorners[3] = c + new Vector3(w, -h, 0);
+            Rect r = rect;
+            fourCorners[0] = TransformPoint(new Vector3(r.xMin, r.yMin, 0));
+            fourCorners[1] = TransformPoint(new Vector3(r.xMin, r.yMax, 0));
+            fourCorners[2] = TransformPoint(new Vector3(r.xMax, r.yMax, 0));
+            fourCorners[3] = TransformPoint(new Vector3(r.xMax, r.yMin, 0));
         }
     }
 
@@ -36,6 +39,14 @@ namespace UnityEngine
     }
 
     public enum RenderMode { ScreenSpaceOverlay, ScreenSpaceCamera, WorldSpace }
+
+    /// <summary>The drawn state of a UI element: its tint.</summary>
+    public class CanvasRenderer : Component
+    {
+        private Color _color = Color.white;
+        public void SetColor(Color color) => _color = color;
+        public Color GetColor() => _color;
+    }
 
     public class Canvas : Behaviour
     {
@@ -90,14 +101,19 @@ namespace UnityEngine.UI
     {
         public Color color { get; set; } = Color.white;
         public bool raycastTarget { get; set; } = true;
+        public Material material { get; set; }
         public RectTransform rectTransform => transform as RectTransform;
+        public CanvasRenderer canvasRenderer => GetComponent<CanvasRenderer>() ?? gameObject.AddComponent<CanvasRenderer>();
     }
 
     public class Image : Graphic
     {
+        public enum Type { Simple, Sliced, Tiled, Filled }
         public Sprite sprite { get; set; }
         public Sprite overrideSprite { get; set; }
         public bool preserveAspect { get; set; }
+        public Type type { get; set; }
+        public float pixelsPerUnitMultiplier { get; set; } = 1f;
     }
 
     public class Selectable : MonoBehaviour
@@ -108,6 +124,8 @@ namespace UnityEngine.UI
 
     public class Button : Selectable
     {
+        public bool interactable { get; set; } = true;
+        public Graphic targetGraphic { get; set; }
         public class ButtonClickedEvent : Events.UnityEvent { }
         public ButtonClickedEvent onClick { get; set; } = new ButtonClickedEvent();
     }
@@ -190,6 +208,10 @@ namespace TMPro
         public TMP_TextInfo textInfo { get; } = new TMP_TextInfo();
         /// <summary>The laid-out text's box: half a font size wide per visible character, one font size high.</summary>
         public UnityEngine.Bounds textBounds => new UnityEngine.Bounds(UnityEngine.Vector3.zero, new UnityEngine.Vector3(textInfo.characterCount * fontSize / 2, fontSize, 0));
+
+        /// <summary>The size the text needs: half a font size wide per character, one font size high.</summary>
+        public UnityEngine.Vector2 GetPreferredValues(string value) =>
+            new UnityEngine.Vector2((value ?? "").Length * fontSize / 2, fontSize);
 
         /// <summary>Lays out the text: counts the characters shown, rich-text tags left out.</summary>
         public void ForceMeshUpdate() =>

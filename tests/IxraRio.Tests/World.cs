@@ -39,6 +39,7 @@ namespace IxraRio.Tests
             main.AddComponent<EnemyHud>();
             main.AddComponent<EnvMan>();
             main.AddComponent<Chat>();
+            main.AddComponent<MessageHud>();
             var player = Make("Player");
             player.AddComponent<ZNetView>();
             player.AddComponent<ZSyncAnimation>();
