@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Reflection;
 using HarmonyLib;
+using IxraRio.Core;
 using IxraRio.Integration;
 
 namespace IxraRio.Addons;

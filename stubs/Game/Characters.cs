@@ -494,7 +494,14 @@ public class Player : Humanoid
 public class PlayerProfile
 {
     private readonly long m_playerID;
-    public PlayerProfile(long playerID) { m_playerID = playerID; }
+    private readonly string m_filename;
+    public PlayerProfile(long playerID, string filename = "tester")
+    {
+        m_playerID = playerID;
+        m_filename = filename;
+    }
+    public string GetFilename() => m_filename;
+    public string GetName() => Player.m_localPlayer != null ? Player.m_localPlayer.GetPlayerName() : m_filename;
     public long GetPlayerID() => m_playerID;
 }
 
@@ -506,8 +513,33 @@ public class Game : MonoBehaviour
     public float m_worldLevelMineHPMultiplier = 1f;
     private PlayerProfile m_playerProfile = new PlayerProfile(1);
 
+    private static bool m_pause;
+
     private void Awake() { instance = this; }
     private void Start() { }
 
+    /// <summary>The game clock stops while the game is paused.</summary>
+    private void Update() => Time.timeScale = IsPaused() ? 0f : 1f;
+
     public PlayerProfile GetPlayerProfile() => m_playerProfile;
+    public static bool IsPaused() => m_pause;
+    public static void Pause(bool pause) => m_pause = pause;
+
+    /// <summary>Writes the local character to its save file.</summary>
+    public void SavePlayerProfile(bool setLogoutPoint, bool logout)
+    {
+        if (Player.m_localPlayer == null) return;
+        var pkg = new ZPackage();
+        Player.m_localPlayer.Save(pkg);
+        SaveSystem.WriteSave(SaveDataType.Character, m_playerProfile.GetFilename(), pkg.GetArray());
+    }
+
+    /// <summary>Leaves the world for the main menu.</summary>
+    public void Logout(bool save = true, bool changeToStartScene = true)
+    {
+        if (save) ZNet.instance?.SaveWorldAndPlayerProfiles();
+        m_loggedOut = true;
+        if (changeToStartScene) UnityEngine.SceneManagement.SceneManager.LoadScene("start");
+    }
+    public static bool m_loggedOut;
 }

@@ -34,7 +34,11 @@ public partial class ZNet : MonoBehaviour
     }
 
     /// <summary>The other peers in the session.</summary>
-    public readonly List<PlayerInfo> m_peers = new List<PlayerInfo>();
+    public readonly List<ZNetPeer> m_peers = new List<ZNetPeer>();
+    /// <summary>Raised when the world has been written to its save file.</summary>
+    public static event Action WorldSaveFinished;
+    private bool m_saving;
+    public int m_periodicSends;
     /// <summary>Whether this game hosts the world; when not, m_serverPeerID is the host.</summary>
     public bool m_isServer = true;
     public long m_serverPeerID;
@@ -53,6 +57,25 @@ public partial class ZNet : MonoBehaviour
     public bool LocalPlayerIsAdminOrHost() => m_isServer || m_isAdmin;
     public long GetServerPeerID() => m_isServer ? ZDOMan.GetSessionID() : m_serverPeerID;
     public int GetPeerConnections() => m_peers.Count;
+    public int GetNrOfPlayers() => 1 + m_peers.Count;
+    public static long GetUID() => ZDOMan.GetSessionID();
+    public ZNetPeer GetPeer(long uid) => m_peers.FirstOrDefault(p => p.m_uid == uid);
+    public List<ZNetPeer> GetPeers() => m_peers;
+    public bool IsSaving() => m_saving;
+
+    /// <summary>Saves the character, and the world when this game hosts it.</summary>
+    public void SaveWorldAndPlayerProfiles()
+    {
+        Game.instance?.SavePlayerProfile(false, false);
+        if (!m_isServer) return;
+        m_saving = true;
+        try { SaveSystem.WriteSave(SaveDataType.World, m_worldName, BitConverter.GetBytes(GetTimeSeconds())); }
+        finally { m_saving = false; }
+        WorldSaveFinished?.Invoke();
+    }
+
+    /// <summary>Sends the periodic state to the peers.</summary>
+    private void SendPeriodicData(float dt) => m_periodicSends++;
     public long GetWorldUID() => m_worldUID;
     public string GetWorldName() => m_worldName;
 
@@ -63,7 +86,8 @@ public partial class ZNet : MonoBehaviour
         Player me = Player.m_localPlayer;
         if (me != null)
             list.Add(new PlayerInfo { m_name = me.GetPlayerName(), m_characterID = me.GetZDOID(), m_publicPosition = true, m_position = me.transform.position });
-        list.AddRange(m_peers);
+        list.AddRange(m_peers.Select(p => new PlayerInfo
+            { m_name = p.m_playerName, m_characterID = p.m_characterID, m_publicPosition = p.m_publicRefPos, m_position = p.m_refPos }));
         return list;
     }
     private void Update() { m_netTime += Time.deltaTime; }
@@ -72,6 +96,32 @@ public partial class ZNet : MonoBehaviour
     public double GetTimeSeconds() => m_netTime;
     public DateTime GetTime() => new DateTime((long)(m_netTime * TimeSpan.TicksPerSecond));
     public void SetNetTime(double seconds) => m_netTime = seconds;
+}
+
+/// <summary>Another game in the session: its id, player, and where it shares its position.</summary>
+public class ZNetPeer
+{
+    public class Socket
+    {
+        public string m_endPoint = "127.0.0.1:2456";
+        public string GetEndPointString() => m_endPoint;
+    }
+
+    public long m_uid;
+    public string m_playerName;
+    public ZDOID m_characterID;
+    public bool m_publicRefPos;
+    public Vector3 m_refPos;
+    /// <summary>The peer's connection; null once it dropped.</summary>
+    public object m_rpc = new object();
+    public Socket m_socket = new Socket();
+
+    public ZNetPeer(long uid, string playerName)
+    {
+        m_uid = uid;
+        m_playerName = playerName;
+        m_characterID = new ZDOID(uid, 1);
+    }
 }
 
 public struct ZDOID : IEquatable<ZDOID>
@@ -159,6 +209,10 @@ public class ZDOMan
         return zdo;
     }
     public ZDO GetZDO(ZDOID id) => _objects.TryGetValue(id, out ZDO zdo) ? zdo : null;
+    public int m_sends;
+
+    /// <summary>Sends the changed objects to the peers.</summary>
+    private void SendZDOToPeers2(float dt) => m_sends++;
 
     /// <summary>Sends an object's data to a peer at once; recorded like any other call to another peer.</summary>
     public void ForceSendZDO(long peerID, ZDOID id)

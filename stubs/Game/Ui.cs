@@ -65,13 +65,27 @@ public class UIGamePad : MonoBehaviour
     public GameObject m_hint;
 }
 
-/// <summary>The start screen.</summary>
+/// <summary>The start screen: it plays the intro cinematic unless the player skips it.</summary>
 public class FejdStartup : MonoBehaviour
 {
     public static FejdStartup instance;
+    public bool m_introPlayed;
 
     private void Awake() { instance = this; }
-    private void Start() { }
+    private void Start() => m_introPlayed = !PlatformPrefs.GetBool("SkipIntroCinematic");
+}
+
+/// <summary>The player's preferences, kept by key.</summary>
+public static class PlatformPrefs
+{
+    private static readonly Dictionary<string, int> s_values = new Dictionary<string, int>();
+
+    public static bool HasKey(string key) => s_values.ContainsKey(key);
+    public static int GetInt(string key, int defaultValue = 0) => s_values.TryGetValue(key, out int v) ? v : defaultValue;
+    public static void SetInt(string key, int value) => s_values[key] = value;
+    public static bool GetBool(string key, bool defaultValue = false) => s_values.TryGetValue(key, out int v) ? v != 0 : defaultValue;
+    public static void SetBool(string key, bool value) => s_values[key] = value ? 1 : 0;
+    public static void DeleteKey(string key) => s_values.Remove(key);
 }
 
 /// <summary>The sky clock: days of m_dayLengthSec seconds of world time, and the wind.</summary>

@@ -380,6 +380,7 @@ namespace UnityEngine
                 mb.Call("Update");
             }
             foreach (MonoBehaviour mb in live) if (mb && mb.isActiveAndEnabled) mb.Call("LateUpdate");
+            GUI.Drawn.Clear();
             foreach (MonoBehaviour mb in live) if (mb && mb.isActiveAndEnabled) mb.Call("OnGUI");
             Input.EndFrame();
         }

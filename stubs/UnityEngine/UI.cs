@@ -222,3 +222,45 @@ namespace TMPro
     {
     }
 }
+
+namespace UnityEngine
+{
+    public enum FontStyle { Normal, Bold, Italic, BoldAndItalic }
+    public enum TextAnchor { UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter, MiddleRight, LowerLeft, LowerCenter, LowerRight }
+
+    public class GUIStyleState
+    {
+        public Color textColor = Color.white;
+    }
+
+    public class GUIStyle
+    {
+        public GUIStyle() { }
+        public GUIStyle(GUIStyle other)
+        {
+            fontSize = other.fontSize;
+            fontStyle = other.fontStyle;
+            alignment = other.alignment;
+            normal = new GUIStyleState { textColor = other.normal.textColor };
+        }
+        public int fontSize { get; set; }
+        public FontStyle fontStyle { get; set; }
+        public TextAnchor alignment { get; set; }
+        public GUIStyleState normal { get; set; } = new GUIStyleState();
+    }
+
+    public class GUISkin
+    {
+        public GUIStyle label { get; } = new GUIStyle { fontSize = 14 };
+    }
+
+    /// <summary>Immediate-mode drawing: what OnGUI draws in a frame is kept until the next frame's OnGUI.</summary>
+    public static class GUI
+    {
+        public static GUISkin skin { get; } = new GUISkin();
+        /// <summary>The labels drawn by the last OnGUI pass.</summary>
+        public static readonly System.Collections.Generic.List<string> Drawn = new System.Collections.Generic.List<string>();
+        public static void Label(Rect position, string text, GUIStyle style) => Drawn.Add(text);
+        public static void Label(Rect position, string text) => Drawn.Add(text);
+    }
+}

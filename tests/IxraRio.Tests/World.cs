@@ -20,7 +20,9 @@ namespace IxraRio.Tests
             if (!s_patched)
             {
                 s_patched = true;
-                BepInEx.Paths.ConfigPath = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "IxraRio.Tests." + Environment.ProcessId);
+                string root = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "IxraRio.Tests." + Environment.ProcessId);
+                BepInEx.Paths.ConfigPath = System.IO.Path.Combine(root, "config");
+                SaveSystem.SavesPath = System.IO.Path.Combine(root, "saves");
                 System.IO.Directory.CreateDirectory(BepInEx.Paths.ConfigPath);
                 var harmony = new Harmony("tests");
                 foreach (Type t in typeof(IxraRio.Integration.Runtime).Assembly.GetTypes().Where(t => t.IsDefined(typeof(HarmonyPatch), false)))
@@ -40,6 +42,7 @@ namespace IxraRio.Tests
             main.AddComponent<EnvMan>();
             main.AddComponent<Chat>();
             main.AddComponent<MessageHud>();
+            main.AddComponent<Console>();
             var player = Make("Player");
             player.AddComponent<ZNetView>();
             player.AddComponent<ZSyncAnimation>();

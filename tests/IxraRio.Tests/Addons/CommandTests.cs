@@ -46,7 +46,7 @@ namespace IxraRio.Tests.Addons
             Assert.Equal(new Vector3(18.5f, 0, 0), w.Player.transform.position);
 
             w.Step(3f);
-            ZNet.instance.m_peers.Add(new ZNet.PlayerInfo { m_name = "Eve", m_characterID = new ZDOID(7, 1) });
+            ZNet.instance.m_peers.Add(new ZNetPeer(7, "Eve"));
             ZNet.Sent.Clear();
             Assert.EndsWith("asking <b>Eve</b> where they are...", w.Type("/tp Eve"));
             ZNet.SentCall ask = ZNet.Sent.Single();
