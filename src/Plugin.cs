@@ -211,7 +211,7 @@ namespace IxraRio
             gameObject.AddComponent<SaveAndPause>();
             IxraRio.Core.Pictograms.PrepareInBackground(96);
 
-            // The Harmony id is the plugin Guid, so UnpatchSelf in OnDestroy removes only this
+            // The Harmony id is the plugin Guid, so UnpatchAll(Guid) in OnDestroy removes only this
             // mod's patches.
             _harmony = new Harmony(Guid);
             // Apply returns how many patch groups were applied, so the log line shows how many
@@ -636,10 +636,10 @@ namespace IxraRio
             settings.GrowthTimers = _growthTimers.Value;
             // A format string with a stray brace is swapped for the built-in default here, once
             // per apply, and not on every frame it is drawn.
-            settings.GrowthReadyFormat = SafeFormat(_growReady.Value, "Ready in <color=#AAFFAAFF>{0}</color>");
-            settings.GrowthBackFormat = SafeFormat(_growBack.Value, "Grows back in <color=#AAFFAAFF>{0}</color>");
+            settings.GrowthReadyFormat = SafeFormat(_growReady.Value, "Ready in <color=#AAFFAAFF>{0}</color>", "1h 00m");
+            settings.GrowthBackFormat = SafeFormat(_growBack.Value, "Grows back in <color=#AAFFAAFF>{0}</color>", "1h 00m");
             settings.TamingFormat = SafeFormat(_taming.Value,
-                "Tameness <color=#AAFFAAFF>{0}%</color>, tame in <color=#AAFFAAFF>{1}</color>");
+                "Tameness <color=#AAFFAAFF>{0}%</color>, tame in <color=#AAFFAAFF>{1}</color>", 50, "1h 00m");
             settings.SkipIntroVideo = _skipIntro.Value;
             settings.SaveAndPause = _saveAndPause.Value;
             settings.CraftSearch = _craftSearch.Value;
@@ -793,7 +793,7 @@ namespace IxraRio
 
         // A format string from the config must be tolerated: one stray brace would throw a
         // FormatException every frame for as long as the bad line sits in the file.
-        private static string SafeFormat(string value, string fallback)
+        private static string SafeFormat(string value, string fallback, params object[] sample)
         {
             // A blank value also falls back, so a line deleted from the file does not show empty
             // text.
@@ -803,7 +803,7 @@ namespace IxraRio
             }
             try
             {
-                string.Format(value, "1h 00m");
+                string.Format(value, sample);
                 return value;
             }
             catch (FormatException)
@@ -1075,7 +1075,7 @@ namespace IxraRio
         {
             _watcher?.Dispose();
             _configWatcher?.Dispose();
-            _harmony?.UnpatchSelf();
+            _harmony?.UnpatchAll(Guid);
             // Scope is reset after the patches are removed, so no patched method runs against
             // state that has already been cleared.
             Scope.Reset();

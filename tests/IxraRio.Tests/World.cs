@@ -12,21 +12,51 @@ namespace IxraRio.Tests
     /// </summary>
     public sealed class World : IDisposable
     {
-        private static bool s_patched;
+        private static IxraRio.Plugin s_plugin;
+        /// <summary>Every line the plug-in logged.</summary>
+        public static readonly List<string> Logged = new List<string>();
+        public static IxraRio.Plugin Plugin => s_plugin;
+        /// <summary>The settings file as the plug-in left it at load.</summary>
+        public static string[] ImportedConfig;
+
+        private static object PluginField(string name) => AccessTools.Field(typeof(IxraRio.Plugin), name).GetValue(s_plugin);
+
+        /// <summary>Lets the plug-in finish reloading the files it was told changed, so no reload
+        /// reaches into the next test.</summary>
+        public static void Settle()
+        {
+            for (int i = 0; i < 50; i++)
+            {
+                System.Threading.Thread.Sleep(40);
+                if (!(bool)PluginField("_configDirty") && (float)PluginField("_configReloadAt") < 0f && !(bool)PluginField("_rulesDirty")) return;
+                for (int f = 0; f < 10; f++) MonoBehaviour.StepFrame(0.05f);
+            }
+        }
         public readonly Player Player;
 
         public World()
         {
-            if (!s_patched)
+            if (s_plugin == null)
             {
-                s_patched = true;
                 string root = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "IxraRio.Tests." + Environment.ProcessId);
                 BepInEx.Paths.ConfigPath = System.IO.Path.Combine(root, "config");
                 SaveSystem.SavesPath = System.IO.Path.Combine(root, "saves");
+                if (System.IO.Directory.Exists(root)) System.IO.Directory.Delete(root, true);
                 System.IO.Directory.CreateDirectory(BepInEx.Paths.ConfigPath);
-                var harmony = new Harmony("tests");
-                foreach (Type t in typeof(IxraRio.Integration.Runtime).Assembly.GetTypes().Where(t => t.IsDefined(typeof(HarmonyPatch), false)))
-                    harmony.CreateClassProcessor(t).Patch();
+                // A player coming from the mod's old name: its settings file is still under that name.
+                System.IO.File.WriteAllText(System.IO.Path.Combine(BepInEx.Paths.ConfigPath, "bravario.craftystorage.cfg"),
+                    "[1 - General]\nRange = 60\n[2 - Containers]\nUseForStations = false\n[4 - UI]\nShowAvailableAmount = false\n[A - World Clock]\nFontSize = 22\n");
+                BepInEx.Logging.ManualLogSource.Logged += line => { lock (Logged) Logged.Add(line); };
+                // The plug-in is loaded as the loader does: a component on a kept GameObject.
+                var manager = new GameObject("BepInEx_Manager");
+                UnityEngine.Object.DontDestroyOnLoad(manager);
+                s_plugin = manager.AddComponent<IxraRio.Plugin>();
+                // The imported values are kept for the import's test; the other tests run on the defaults.
+                ImportedConfig = System.IO.File.ReadAllLines(s_plugin.Config.ConfigFilePath);
+                s_plugin.Config[new BepInEx.Configuration.ConfigDefinition("1 - General", "Range")].BoxedValue = 100f;
+                s_plugin.Config[new BepInEx.Configuration.ConfigDefinition("0 - Features", "FeedStations")].BoxedValue = true;
+                s_plugin.Config[new BepInEx.Configuration.ConfigDefinition("0 - Features", "AvailableAmountText")].BoxedValue = true;
+                Settle();
             }
             IxraRio.Integration.Runtime.Settings = new IxraRio.Core.ModSettings();
             IxraRio.Integration.Runtime.SetRules(null);
@@ -95,18 +125,10 @@ namespace IxraRio.Tests
         public Piece.Requirement Needs(string prefab, int amount) =>
             new Piece.Requirement { m_resItem = Item(prefab), m_amount = amount, m_amountPerLevel = amount };
 
-        private static readonly string[] s_ticks =
-            { "IxraRio.Integration.Runtime", "IxraRio.Addons.FarmGrid", "IxraRio.Addons.TeleportCommands", "IxraRio.Addons.PlantPickablesHook", "IxraRio.Addons.FindCommand" };
-
-        /// <summary>Runs frames for the given game seconds, with the plug-in's ticks after each.</summary>
+        /// <summary>Runs frames for the given game seconds.</summary>
         public void Step(float seconds = 0.02f)
         {
-            for (float t = 0; t < seconds; t += 0.02f)
-            {
-                MonoBehaviour.StepFrame(0.02f);
-                foreach (string type in s_ticks)
-                    typeof(IxraRio.Integration.Runtime).Assembly.GetType(type).GetMethod("Tick").Invoke(null, null);
-            }
+            for (float t = 0; t < seconds; t += 0.02f) MonoBehaviour.StepFrame(0.02f);
         }
 
         private readonly List<KeyCode> _held = new List<KeyCode>();
@@ -128,10 +150,6 @@ namespace IxraRio.Tests
 
         public static object Call(object target, string method, params object[] args) =>
             AccessTools.Method(target.GetType(), method).Invoke(target, args);
-
-        /// <summary>Adds one of the plug-in's own components, as the plug-in does at load.</summary>
-        public Component AddPart(string type) =>
-            Make(type).AddComponent(typeof(IxraRio.Integration.Runtime).Assembly.GetType("IxraRio.Addons." + type));
 
         /// <summary>Runs a line typed in the chat and returns what the chat printed for it.</summary>
         public string Type(string line)

@@ -106,7 +106,6 @@ namespace IxraRio.Tests.Addons
         public void TheWorldClockShowsDayAndTime()
         {
             using var w = new World();
-            w.AddPart("ClockHud");
             ZNet.instance.SetNetTime(3 * 1200 + 615);
             w.Step();
             Assert.Equal("<size=18>Day 3</size>\n<b>12:18</b>", Shown("NCH_WorldClock"));
@@ -117,20 +116,20 @@ namespace IxraRio.Tests.Addons
             w.Step();
             Assert.Equal("Midday", Shown("NCH_WorldClock"));
 
+            System.Func<bool> before = Runtime.OtherModShowsClock;
             Runtime.OtherModShowsClock = () => true;
             try
             {
                 w.Step();
                 Assert.Null(Shown("NCH_WorldClock"));
             }
-            finally { Runtime.OtherModShowsClock = () => false; }
+            finally { Runtime.OtherModShowsClock = before; }
         }
 
         [Fact]
         public void ShipStatusShowsWhileOnABoat()
         {
             using var w = new World();
-            w.AddPart("ShipHud");
             GameObject boat = w.Make("Karve", new Vector3(100, 30, -50));
             var ship = boat.AddComponent<Ship>();
             ship.m_speed = Ship.Speed.Half;

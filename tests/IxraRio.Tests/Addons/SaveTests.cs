@@ -19,7 +19,6 @@ namespace IxraRio.Tests.Addons
         public void AloneTheKeyOrPausePausesAtOnceAndResumeCountsDown()
         {
             using var w = new World();
-            w.AddPart("SaveAndPause");
             Assert.Equal("Game paused. /resume or P resumes.", w.Type("/pause"));
             w.Step();
             Assert.True(Game.IsPaused());
@@ -42,7 +41,6 @@ namespace IxraRio.Tests.Addons
         public void WithOthersPauseIsVotedOn()
         {
             using var w = new World();
-            w.AddPart("SaveAndPause");
             ZNet.instance.m_peers.Add(new ZNetPeer(7, "Eve"));
             ZNet.instance.m_peers.Add(new ZNetPeer(8, "Bob"));
             w.Type("/pause");
@@ -64,7 +62,6 @@ namespace IxraRio.Tests.Addons
         public void AGuestAsksTheHostToPause()
         {
             using var w = new World();
-            w.AddPart("SaveAndPause");
             w.Step();
             ZNet.instance.m_isServer = false;
             ZNet.instance.m_serverPeerID = 9;
@@ -84,7 +81,6 @@ namespace IxraRio.Tests.Addons
         public void SaveAllMakesSnapshotsAndLoadAllBringsThemBack()
         {
             using var w = new World();
-            w.AddPart("SaveAndPause");
             ZNet.instance.SetNetTime(5 * 1200 + 10);
             w.Player.m_customData["note"] = "before";
             string said = w.Type("/saveall");
@@ -112,7 +108,6 @@ namespace IxraRio.Tests.Addons
         public void AGuestKeepsASnapshotOfItsCharacterWhenTheHostSavesAll()
         {
             using var w = new World();
-            w.AddPart("SaveAndPause");
             w.Step();
             ZNet.instance.m_isServer = false;
             ZRoutedRpc.instance.Deliver(9, "IxraRio_Snapshot", "20260102-030405");

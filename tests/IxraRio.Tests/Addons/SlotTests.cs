@@ -50,13 +50,14 @@ namespace IxraRio.Tests.Addons
             Assert.True(head.transform.Find("NCH_SlotHint").GetComponent<UnityEngine.UI.Image>().enabled);
             Assert.Equal(4, InventoryGui.instance.m_playerGrid.GetInventory().GetHeight());
 
+            System.Func<bool> before = Runtime.OtherModOwnsSlots;
             Runtime.OtherModOwnsSlots = () => true;
             try
             {
                 w.Step(0.6f);
                 Assert.False(panel.gameObject.activeSelf);
             }
-            finally { Runtime.OtherModOwnsSlots = () => false; }
+            finally { Runtime.OtherModOwnsSlots = before; }
             InventoryGui.instance.Hide();
         }
 
@@ -87,7 +88,6 @@ namespace IxraRio.Tests.Addons
         public void GearIsWornWhileInItsCellAndExtraUtilityCellsGiveTheirEffects()
         {
             using var w = new World();
-            w.AddPart("SlotBars");
             ItemDrop.ItemData helmet = Give(w, "HelmetBronze", ItemDrop.ItemData.ItemType.Helmet);
             w.Player.EquipItem(helmet);
             Assert.Equal(new Vector2i(0, 6), helmet.m_gridPos);
@@ -165,7 +165,6 @@ namespace IxraRio.Tests.Addons
         public void SlotHotkeysUseTheirCellAndBarsShowBesideThePower()
         {
             using var w = new World();
-            w.AddPart("SlotBars");
             var keys = (KeyboardShortcut[])typeof(Runtime).Assembly.GetType("IxraRio.Addons.SlotBars").GetField("Keys").GetValue(null);
             keys[0] = new KeyboardShortcut(KeyCode.Z, KeyCode.LeftAlt);
             ItemDrop.ItemData potion = Give(w, "MeadHealthMinor", ItemDrop.ItemData.ItemType.Consumable, 0, 4);
