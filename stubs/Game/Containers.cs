@@ -134,8 +134,7 @@ public class Container : MonoBehaviour
                 string[] f = line.Split('\t');
                 GameObject prefab = ObjectDB.instance?.GetItemPrefab(f[0]);
                 if (prefab == null) continue;
-                ItemDrop.ItemData item = prefab.GetComponent<ItemDrop>().m_itemData.Clone();
-                item.m_dropPrefab = prefab;
+                ItemDrop.ItemData item = Inventory.NewItem(prefab);
                 item.m_stack = int.Parse(f[1]);
                 item.m_quality = int.Parse(f[2]);
                 item.m_worldLevel = int.Parse(f[3]);
@@ -300,10 +299,8 @@ public class InventoryGui : MonoBehaviour
             return;
         }
         if (!player.NoCostCheat()) player.ConsumeResources(recipe.m_resources, 1);
-        ItemDrop.ItemData made = recipe.m_item.m_itemData.Clone();
-        made.m_dropPrefab = recipe.m_item.gameObject;
+        ItemDrop.ItemData made = Inventory.NewItem(recipe.m_item.gameObject);
         made.m_stack = recipe.m_amount;
-        made.m_worldLevel = Game.m_worldLevel;
         player.GetInventory().AddItem(made);
     }
 

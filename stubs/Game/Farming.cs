@@ -182,8 +182,7 @@ public class Pickable : MonoBehaviour
         ItemDrop drop = m_itemPrefab != null ? m_itemPrefab.GetComponent<ItemDrop>() : null;
         if (drop != null)
         {
-            ItemDrop.ItemData item = drop.m_itemData.Clone();
-            item.m_dropPrefab = m_itemPrefab;
+            ItemDrop.ItemData item = Inventory.NewItem(m_itemPrefab);
             item.m_stack = m_amount;
             character.GetInventory().AddItem(item);
         }

@@ -140,11 +140,18 @@ public class Inventory
     public int GetEmptySlots() => m_width * m_height - m_inventory.Count;
     public bool HaveEmptySlot() => GetEmptySlots() > 0;
 
-    public bool CanAddItem(GameObject prefab, int stack = -1)
+    /// <summary>A new item made from its prefab, at the world's level.</summary>
+    public static ItemDrop.ItemData NewItem(GameObject prefab)
     {
         ItemDrop.ItemData item = prefab.GetComponent<ItemDrop>().m_itemData.Clone();
         item.m_dropPrefab = prefab;
         item.m_worldLevel = Game.m_worldLevel;
+        return item;
+    }
+
+    public bool CanAddItem(GameObject prefab, int stack = -1)
+    {
+        ItemDrop.ItemData item = NewItem(prefab);
         return CanAddItem(item, stack < 0 ? item.m_stack : stack);
     }
 
@@ -153,14 +160,12 @@ public class Inventory
     {
         GameObject prefab = ObjectDB.instance.GetItemPrefab(name);
         if (prefab == null) return null;
-        ItemDrop.ItemData item = prefab.GetComponent<ItemDrop>().m_itemData.Clone();
-        item.m_dropPrefab = prefab;
+        ItemDrop.ItemData item = NewItem(prefab);
         item.m_stack = stack;
         item.m_quality = quality;
         item.m_variant = variant;
         item.m_crafterID = crafterID;
         item.m_crafterName = crafterName;
-        item.m_worldLevel = Game.m_worldLevel;
         return AddItem(item) ? item : null;
     }
 
@@ -366,8 +371,7 @@ public class Inventory
             for (int n = pkg.ReadInt(); n > 0; n--) custom[pkg.ReadString()] = pkg.ReadString();
             GameObject go = ObjectDB.instance != null ? ObjectDB.instance.GetItemPrefab(prefab) : null;
             if (go == null) continue;
-            ItemDrop.ItemData item = go.GetComponent<ItemDrop>().m_itemData.Clone();
-            item.m_dropPrefab = go;
+            ItemDrop.ItemData item = NewItem(go);
             item.m_stack = stack;
             item.m_durability = durability;
             item.m_gridPos = pos;

@@ -30,6 +30,27 @@ internal static class StationItems
 
     public static string PrefabOf(ItemDrop.ItemData item) =>
         item.m_dropPrefab != null ? item.m_dropPrefab.name : item.m_shared.m_name;
+
+    /// <summary>Puts one fuel item of the user's (or the one given) into a station's ZDO, unless it is full.</summary>
+    public static bool AddFuel(ZNetView view, ItemDrop fuelItem, int maxFuel, Humanoid user, ItemDrop.ItemData item)
+    {
+        float fuel = view.GetZDO().GetFloat("fuel");
+        if (fuel > maxFuel - 1)
+        {
+            user.Message(MessageHud.MessageType.Center, "$msg_itsfull");
+            return false;
+        }
+        string name = fuelItem.m_itemData.m_shared.m_name;
+        item = item ?? Find(user, i => i.m_shared.m_name == name);
+        if (item == null || item.m_shared.m_name != name)
+        {
+            user.Message(MessageHud.MessageType.Center, "$msg_donthaveany " + name);
+            return false;
+        }
+        user.GetInventory().RemoveItem(item, 1);
+        view.GetZDO().Set("fuel", fuel + 1f);
+        return true;
+    }
 }
 
 public class Smelter : MonoBehaviour
@@ -121,24 +142,7 @@ public class Smelter : MonoBehaviour
         return true;
     }
 
-    private bool OnAddFuel(Switch sw, Humanoid user, ItemDrop.ItemData item)
-    {
-        if (GetFuel() > m_maxFuel - 1)
-        {
-            user.Message(MessageHud.MessageType.Center, "$msg_itsfull");
-            return false;
-        }
-        string fuel = m_fuelItem.m_itemData.m_shared.m_name;
-        item = item ?? StationItems.Find(user, i => i.m_shared.m_name == fuel);
-        if (item == null || item.m_shared.m_name != fuel)
-        {
-            user.Message(MessageHud.MessageType.Center, "$msg_donthaveany " + fuel);
-            return false;
-        }
-        user.GetInventory().RemoveItem(item, 1);
-        m_nview.GetZDO().Set("fuel", GetFuel() + 1f);
-        return true;
-    }
+    private bool OnAddFuel(Switch sw, Humanoid user, ItemDrop.ItemData item) => StationItems.AddFuel(m_nview, m_fuelItem, m_maxFuel, user, item);
 
     private string OnHoverAddOre() => m_name + " ( " + GetQueueSize() + "/" + m_maxOre + " )";
     private string OnHoverAddFuel() => m_name + " ( " + m_fuelItem?.m_itemData.m_shared.m_name + " " + Mathf.CeilToInt(GetFuel()) + "/" + m_maxFuel + " )";
@@ -256,9 +260,7 @@ public class CookingStation : MonoBehaviour
             ItemDrop result = status == Status.Burnt || conversion == null ? m_overCookedItem : conversion.m_to;
             if (result != null)
             {
-                ItemDrop.ItemData food = result.m_itemData.Clone();
-                food.m_dropPrefab = result.gameObject;
-                user.GetInventory().AddItem(food);
+                user.GetInventory().AddItem(Inventory.NewItem(result.gameObject));
             }
             SetSlot(i, "", 0f, Status.NotDone);
             return true;
@@ -282,24 +284,7 @@ public class CookingStation : MonoBehaviour
 
     private bool OnAddFoodSwitch(Switch caller, Humanoid user, ItemDrop.ItemData item) => OnInteract(user);
 
-    private bool OnAddFuelSwitch(Switch sw, Humanoid user, ItemDrop.ItemData item)
-    {
-        string fuel = m_fuelItem.m_itemData.m_shared.m_name;
-        item = item ?? StationItems.Find(user, i => i.m_shared.m_name == fuel);
-        if (item == null)
-        {
-            user.Message(MessageHud.MessageType.Center, "$msg_donthaveany " + fuel);
-            return false;
-        }
-        if (GetFuel() > m_maxFuel - 1)
-        {
-            user.Message(MessageHud.MessageType.Center, "$msg_itsfull");
-            return false;
-        }
-        user.GetInventory().RemoveItem(item, 1);
-        m_nview.GetZDO().Set("fuel", GetFuel() + 1f);
-        return true;
-    }
+    private bool OnAddFuelSwitch(Switch sw, Humanoid user, ItemDrop.ItemData item) => StationItems.AddFuel(m_nview, m_fuelItem, m_maxFuel, user, item);
 
     public string GetHoverText() => HoverText();
     private string HoverText() => m_name;
@@ -358,11 +343,7 @@ public class Fermenter : MonoBehaviour
                 ItemConversion done = m_conversion.FirstOrDefault(c => c.m_from.gameObject.name == zdo.GetString("Content"));
                 if (done != null)
                     for (int i = 0; i < done.m_producedItems; i++)
-                    {
-                        ItemDrop.ItemData mead = done.m_to.m_itemData.Clone();
-                        mead.m_dropPrefab = done.m_to.gameObject;
-                        user.GetInventory().AddItem(mead);
-                    }
+                        user.GetInventory().AddItem(Inventory.NewItem(done.m_to.gameObject));
                 zdo.Set("Content", "");
                 zdo.Set("StartTime", 0L);
                 return true;
