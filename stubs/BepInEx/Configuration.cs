@@ -108,8 +108,6 @@ namespace BepInEx.Configuration
             _value = (T)ClampValue(defaultValue);
         }
 
-        public event EventHandler SettingChanged;
-
         public T Value
         {
             get => _value;
@@ -118,7 +116,6 @@ namespace BepInEx.Configuration
                 value = (T)ClampValue(value);
                 if (Equals(_value, value)) return;
                 _value = value;
-                SettingChanged?.Invoke(this, EventArgs.Empty);
                 ConfigFile.OnSettingChanged(this);
             }
         }
@@ -143,7 +140,6 @@ namespace BepInEx.Configuration
         private Dictionary<ConfigDefinition, string> OrphanedEntries { get; } = new Dictionary<ConfigDefinition, string>();
 
         public event EventHandler<SettingChangedEventArgs> SettingChanged;
-        public event EventHandler ConfigReloaded;
 
         public ICollection<ConfigDefinition> Keys => _entries.Keys.ToList();
         public ConfigEntryBase this[ConfigDefinition key] => _entries[key];
@@ -188,7 +184,6 @@ namespace BepInEx.Configuration
                 if (_entries.TryGetValue(definition, out ConfigEntryBase entry)) entry.SetSerializedValue(value);
                 else OrphanedEntries[definition] = value;
             }
-            ConfigReloaded?.Invoke(this, EventArgs.Empty);
         }
 
         public void Save()
@@ -296,8 +291,6 @@ namespace BepInEx.Configuration
             foreach (KeyCode m in ModifierKeys) if (Input.GetKey(m) && m != MainKey && !Modifiers.Contains(m)) return false;
             return true;
         }
-
-        public bool IsPressed() => MainKey != KeyCode.None && Input.GetKey(MainKey) && Modifiers.All(Input.GetKey);
 
         public override string ToString() =>
             MainKey == KeyCode.None ? "" : string.Join(" + ", new[] { MainKey }.Concat(Modifiers));

@@ -78,7 +78,6 @@ public class Humanoid : Character
     protected HashSet<StatusEffect> m_equipmentStatusEffects = new HashSet<StatusEffect>();
 
     public Inventory GetInventory() => m_inventory;
-    public ItemDrop.ItemData GetRightItem() => m_rightItem;
 
     protected readonly List<ItemDrop.ItemData> m_equipQueue = new List<ItemDrop.ItemData>();
     /// <summary>An equip that waits for its animation.</summary>
@@ -354,7 +353,6 @@ public class Player : Humanoid
     public float GetStamina() => m_stamina;
     public bool HaveStamina(float amount = 0f) => m_stamina >= amount;
     public void UseStamina(float v) => m_stamina = Math.Max(0f, m_stamina - v);
-    public bool HaveEitr(float amount = 0f) => m_eitr >= amount;
     public void UseEitr(float v) => m_eitr = Math.Max(0f, m_eitr - v);
 
     /// <summary>Takes a piece in hand to build: its ghost follows the placement point.</summary>

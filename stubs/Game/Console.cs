@@ -140,7 +140,6 @@ public class ZRoutedRpc
     public static ZRoutedRpc instance;
     private readonly Dictionary<string, Delegate> m_functions = new Dictionary<string, Delegate>();
 
-    public void Register(string name, Action<long> f) => m_functions[name] = f;
     public void Register<T>(string name, Action<long, T> f) => m_functions[name] = f;
     public void Register<T, U>(string name, Action<long, T, U> f) => m_functions[name] = f;
 
@@ -209,7 +208,6 @@ public class ZPackage
         m_writer.Write(v.Length);
         m_writer.Write(v);
     }
-    public void Write(ZPackage pkg) => Write(pkg.GetArray());
 
     public int ReadInt() => m_reader.ReadInt32();
     public long ReadLong() => m_reader.ReadInt64();
@@ -218,7 +216,6 @@ public class ZPackage
     public string ReadString() => m_reader.ReadString();
     public Vector3 ReadVector3() => new Vector3(m_reader.ReadSingle(), m_reader.ReadSingle(), m_reader.ReadSingle());
     public byte[] ReadByteArray() => m_reader.ReadBytes(m_reader.ReadInt32());
-    public ZPackage ReadPackage() => new ZPackage(ReadByteArray());
 
     public byte[] GetArray() => m_stream.ToArray();
     public string GetBase64() => Convert.ToBase64String(GetArray());

@@ -26,7 +26,6 @@ public class ZoneSystem : MonoBehaviour
     public bool GetGlobalKey(GlobalKeys key) => m_globalKeys.Contains(key.ToString());
     public bool GetGlobalKey(string name) => m_globalKeys.Contains(name);
     public void SetGlobalKey(GlobalKeys key) => m_globalKeys.Add(key.ToString());
-    public void RemoveGlobalKey(GlobalKeys key) => m_globalKeys.Remove(key.ToString());
 }
 
 /// <summary>A square of flat ground with its centre at the object's position; cultivated spots are remembered per metre.</summary>

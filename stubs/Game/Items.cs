@@ -457,7 +457,6 @@ public class Piece : MonoBehaviour
     }
     public long GetCreator() => m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().GetLong("creator", 0L) : 0L;
     public bool IsPlacedByPlayer() => GetCreator() != 0L;
-    public bool IsCreator() => Player.m_localPlayer != null && GetCreator() == Player.m_localPlayer.GetPlayerID();
     /// <summary>The world key that makes this piece cost nothing.</summary>
     public GlobalKeys FreeBuildKey() => GlobalKeys.NoBuildCost;
 

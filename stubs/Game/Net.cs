@@ -151,7 +151,6 @@ public class ZDO
 
     public ZDOID m_uid;
     public uint DataRevision { get; private set; }
-    public uint OwnerRevision { get; private set; }
 
     public long GetOwner() => _owner;
     public bool HasOwner() => _owner != 0;
@@ -160,7 +159,6 @@ public class ZDO
     {
         if (_owner == uid) return;
         _owner = uid;
-        OwnerRevision++;
     }
 
     private T Get<T>(string name, T defaultValue) => _values.TryGetValue(Key<T>(name), out object v) ? (T)v : defaultValue;
@@ -178,15 +176,11 @@ public class ZDO
     public void Set(string name, long value) => Put(name, value);
     public void Set(string name, float value) => Put(name, value);
     public void Set(string name, bool value) => Put(name, value);
-    public void Set(string name, Vector3 value) => Put(name, value);
-    public void Set(string name, byte[] value) => Put(name, value);
     public string GetString(string name, string defaultValue = "") => Get(name, defaultValue);
     public int GetInt(string name, int defaultValue = 0) => Get(name, defaultValue);
     public long GetLong(string name, long defaultValue = 0L) => Get(name, defaultValue);
     public float GetFloat(string name, float defaultValue = 0f) => Get(name, defaultValue);
     public bool GetBool(string name, bool defaultValue = false) => Get(name, defaultValue);
-    public Vector3 GetVec3(string name, Vector3 defaultValue) => Get(name, defaultValue);
-    public byte[] GetByteArray(string name, byte[] defaultValue = null) => Get(name, defaultValue);
 }
 
 public class ZDOMan
@@ -204,7 +198,6 @@ public class ZDOMan
     {
         var zdo = new ZDO { m_uid = new ZDOID(s_sessionID, ++_nextID) };
         zdo.SetOwner(s_sessionID);
-        zdo.Set("position", position);
         _objects[zdo.m_uid] = zdo;
         return zdo;
     }
@@ -246,7 +239,6 @@ public class ZNetView : MonoBehaviour
     public void Register(string name, Action<long> f) => m_functions[name] = f;
     public void Register<T>(string name, Action<long, T> f) => m_functions[name] = f;
     public void Register<T, U>(string name, Action<long, T, U> f) => m_functions[name] = f;
-    public void Register<T, U, V>(string name, Action<long, T, U, V> f) => m_functions[name] = f;
 
     /// <summary>Calls a method on the object's owner.</summary>
     public void InvokeRPC(string method, params object[] parameters) => InvokeRPC(m_zdo.GetOwner(), method, parameters);

@@ -50,7 +50,6 @@ public static class UnifiedPopup
         if (s_stack.Count > 0) s_stack.RemoveAt(s_stack.Count - 1);
     }
     public static PopupBase Current => s_stack.LastOrDefault();
-    public static bool IsVisible() => s_stack.Count > 0;
 }
 
 /// <summary>The main menu's server list, with its search field.</summary>
@@ -101,7 +100,6 @@ public class EnvMan : MonoBehaviour
     private double Now() => ZNet.instance != null ? ZNet.instance.GetTimeSeconds() : 0;
     public float GetDayFraction() => (float)(Now() % m_dayLengthSec / m_dayLengthSec);
     public int GetDay() => (int)(Now() / m_dayLengthSec);
-    public Vector3 GetWindDir() => m_windDir;
 }
 
 /// <summary>A boat: its sail setting, its speed over the water and how well it takes the wind.</summary>
@@ -125,5 +123,5 @@ public class Ship : MonoBehaviour
 
     /// <summary>1 with the wind straight behind, 0 straight against it.</summary>
     public float GetWindAngleFactor() =>
-        EnvMan.instance == null ? 0f : Mathf.Clamp01(Vector3.Dot(transform.forward, EnvMan.instance.GetWindDir().normalized) * 0.5f + 0.5f);
+        EnvMan.instance == null ? 0f : Mathf.Clamp01(Vector3.Dot(transform.forward, EnvMan.instance.m_windDir.normalized) * 0.5f + 0.5f);
 }

@@ -37,10 +37,7 @@ namespace UnityEngine
         }
         public int width { get; }
         public int height { get; }
-        public void SetPixel(int x, int y, Color color) => _pixels[y * width + x] = color;
-        public Color GetPixel(int x, int y) => _pixels[y * width + x];
         public void SetPixels(Color[] colors) => colors.CopyTo(_pixels, 0);
-        public Color[] GetPixels() => (Color[])_pixels.Clone();
         public void Apply() { }
     }
 

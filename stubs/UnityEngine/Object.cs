@@ -80,7 +80,6 @@ namespace UnityEngine
             return clone;
         }
 
-        public static T FindObjectOfType<T>() where T : Object => FindObjectsOfType<T>().FirstOrDefault();
         public static T[] FindObjectsOfType<T>() where T : Object =>
             GameObject.All.Where(g => g.activeInHierarchy).SelectMany(g => g.Components.OfType<T>()).ToArray();
     }
@@ -252,13 +251,11 @@ namespace UnityEngine
         }
         public Vector3 localPosition { get => _localPosition; set => _localPosition = value; }
         public Quaternion rotation { get; set; } = Quaternion.identity;
-        public Quaternion localRotation { get => rotation; set => rotation = value; }
         public Vector3 localScale { get; set; } = Vector3.one;
         public Vector3 lossyScale => _parent == null ? localScale : Vector3.Scale(_parent.lossyScale, localScale);
         public Vector3 forward => rotation * Vector3.forward;
         public Vector3 right => rotation * Vector3.right;
-        public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value); }
-        public int childCount => Children.Count;
+        public Vector3 eulerAngles => rotation.eulerAngles;
 
         public void SetParent(Transform parent) => SetParent(parent, true);
         public void SetParent(Transform parent, bool worldPositionStays)
@@ -268,19 +265,6 @@ namespace UnityEngine
             _parent = parent;
             parent?.Children.Add(this);
             if (worldPositionStays) position = world;
-        }
-        public Transform GetChild(int index) => Children[index];
-        public void SetAsLastSibling()
-        {
-            if (_parent == null) return;
-            _parent.Children.Remove(this);
-            _parent.Children.Add(this);
-        }
-        public void SetAsFirstSibling()
-        {
-            if (_parent == null) return;
-            _parent.Children.Remove(this);
-            _parent.Children.Insert(0, this);
         }
         public Vector3 TransformPoint(Vector3 p) => position + rotation * Vector3.Scale(localScale, p);
         public Vector3 InverseTransformPoint(Vector3 p)
@@ -359,8 +343,6 @@ namespace UnityEngine
             }
         }
 
-        public void Invoke(string methodName, float time) => Call(methodName);
-        public void CancelInvoke() { }
 
         /// <summary>Advances the clock by one frame of deltaTime seconds and runs every behaviour.</summary>
         public static void StepFrame(float deltaTime = 1f / 60f)

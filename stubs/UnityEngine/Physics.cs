@@ -86,7 +86,6 @@ namespace UnityEngine
     {
         public bool enabled { get; set; } = true;
         public Material material { get; set; }
-        public Material sharedMaterial { get => material; set => material = value; }
         public Rendering.ShadowCastingMode shadowCastingMode { get; set; }
         public bool receiveShadows { get; set; } = true;
     }
@@ -105,7 +104,6 @@ namespace UnityEngine
         public Color startColor { get; set; }
         public Color endColor { get; set; }
         public void SetPositions(Vector3[] positions) => System.Array.Copy(positions, _positions, System.Math.Min(positions.Length, _positions.Length));
-        public Vector3 GetPosition(int index) => _positions[index];
     }
 
     /// <summary>Every object of a type that the engine has loaded; here the materials and meshes made so far.</summary>
@@ -118,32 +116,17 @@ namespace UnityEngine
 
     public static class ColorUtility
     {
-        /// <summary>Reads "#RRGGBB", "#RRGGBBAA" or a plain colour name.</summary>
+        /// <summary>Reads "#RRGGBB" or "#RRGGBBAA".</summary>
         public static bool TryParseHtmlString(string htmlString, out Color color)
         {
             color = Color.white;
             if (string.IsNullOrEmpty(htmlString)) return false;
             string s = htmlString.Trim();
-            switch (s.ToLowerInvariant())
-            {
-                case "red": color = Color.red; return true;
-                case "green": color = Color.green; return true;
-                case "blue": color = Color.blue; return true;
-                case "white": color = Color.white; return true;
-                case "black": color = Color.black; return true;
-                case "yellow": color = Color.yellow; return true;
-            }
             if (!s.StartsWith("#") || (s.Length != 7 && s.Length != 9)) return false;
             if (!uint.TryParse(s.Substring(1), System.Globalization.NumberStyles.HexNumber, null, out uint v)) return false;
             if (s.Length == 7) v = v << 8 | 0xFF;
             color = new Color((v >> 24 & 0xFF) / 255f, (v >> 16 & 0xFF) / 255f, (v >> 8 & 0xFF) / 255f, (v & 0xFF) / 255f);
             return true;
-        }
-
-        public static string ToHtmlStringRGBA(Color c)
-        {
-            Color32 c32 = c;
-            return $"{c32.r:X2}{c32.g:X2}{c32.b:X2}{c32.a:X2}";
         }
     }
 }

@@ -47,7 +47,6 @@ namespace UnityEngine
         public static bool GetKey(KeyCode key) => Held.Contains(key);
         public static bool GetKeyDown(KeyCode key) => Down.Contains(key);
         public static bool GetKeyUp(KeyCode key) => Up.Contains(key);
-        public static bool anyKeyDown => Down.Count > 0;
 
         internal static void EndFrame()
         {

@@ -45,7 +45,6 @@ namespace UnityEngine
     {
         private Color _color = Color.white;
         public void SetColor(Color color) => _color = color;
-        public Color GetColor() => _color;
     }
 
     public class Canvas : Behaviour
