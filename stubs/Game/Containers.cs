@@ -350,10 +350,10 @@ public class InventoryGui : MonoBehaviour
         else if (item != null) SetupDragItem(item, inventory, item.m_stack);
     }
 
+    /// <summary>Uses the item: eats or drinks it, or puts it on or off.</summary>
     private void OnRightClickItem(InventoryGrid grid, ItemDrop.ItemData item, Vector2i pos)
     {
-        if (item != null && Player.m_localPlayer != null && grid.GetInventory() == Player.m_localPlayer.GetInventory())
-            Player.m_localPlayer.Message(MessageHud.MessageType.TopLeft, "Used " + item.m_shared.m_name);
+        if (item != null && Player.m_localPlayer != null) Player.m_localPlayer.UseItem(grid.GetInventory(), item, true);
     }
 
     /// <summary>Moves everything from the open chest into the player's inventory.</summary>
