@@ -196,7 +196,8 @@ public class Player : Humanoid
     public float m_stamina = 100f, m_maxStamina = 100f, m_eitr = 100f;
 
     private long m_playerID = 1;
-    private bool m_noPlacementCost;
+    /// <summary>Building costs nothing (the game's no-cost switch).</summary>
+    public bool m_noPlacementCost;
     private readonly HashSet<string> m_knownMaterial = new HashSet<string>();
     public readonly HashSet<string> m_knownRecipes = new HashSet<string>();
 
@@ -297,7 +298,6 @@ public class Player : Humanoid
     }
     public string GetPlayerName() => m_name;
     public bool NoCostCheat() => m_noPlacementCost;
-    public void SetNoPlacementCost(bool value) => m_noPlacementCost = value;
 
     public bool HaveRequirements(Piece piece, RequirementMode mode)
     {
@@ -434,7 +434,6 @@ public class Player : Humanoid
     }
 
     private void SetPlacementGhostValid(bool valid) => m_placementGhostValid = valid;
-    public bool IsPlacementGhostValid() => m_placementGhostValid;
 
     /// <summary>The stamina one use of the building tool in hand costs.</summary>
     private float GetBuildStamina() => m_rightItem != null ? m_rightItem.m_shared.m_attack.m_attackStamina : 0f;

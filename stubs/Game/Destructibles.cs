@@ -112,8 +112,6 @@ public class Fireplace : MonoBehaviour
         float burned = (float)TimeSpan.FromTicks(now - last).TotalSeconds / m_secPerFuel;
         zdo.Set("fuel", Math.Max(0f, zdo.GetFloat("fuel") - burned));
     }
-
-    public bool IsBurning() => m_infiniteFuel || m_nview.GetZDO().GetFloat("fuel") > 0f;
 }
 
 public class ZSyncAnimation : MonoBehaviour

@@ -12,7 +12,8 @@ public class ZoneSystem : MonoBehaviour
 {
     public static ZoneSystem instance;
     public float m_waterLevel = 30f;
-    private readonly HashSet<string> m_globalKeys = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+    /// <summary>The world's keys (boss defeated, no build cost...), set by whoever hosts the world.</summary>
+    public readonly HashSet<string> m_globalKeys = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
 
     private void Awake() { instance = this; }
 
@@ -25,7 +26,6 @@ public class ZoneSystem : MonoBehaviour
 
     public bool GetGlobalKey(GlobalKeys key) => m_globalKeys.Contains(key.ToString());
     public bool GetGlobalKey(string name) => m_globalKeys.Contains(name);
-    public void SetGlobalKey(GlobalKeys key) => m_globalKeys.Add(key.ToString());
 }
 
 /// <summary>A square of flat ground with its centre at the object's position; cultivated spots are remembered per metre.</summary>

@@ -27,7 +27,6 @@ public partial class ZNet : MonoBehaviour
     public struct PlayerInfo
     {
         public string m_name;
-        public string m_host;
         public ZDOID m_characterID;
         public bool m_publicPosition;
         public Vector3 m_position;
@@ -186,13 +185,12 @@ public class ZDO
 public class ZDOMan
 {
     public static ZDOMan instance = new ZDOMan();
-    private static long s_sessionID = 1;
+    private static readonly long s_sessionID = 1;
     private uint _nextID;
     private readonly Dictionary<ZDOID, ZDO> _objects = new Dictionary<ZDOID, ZDO>();
 
     /// <summary>The local peer's session id.</summary>
     public static long GetSessionID() => s_sessionID;
-    public static void SetSessionID(long id) => s_sessionID = id;
 
     public ZDO CreateNewZDO(Vector3 position)
     {
