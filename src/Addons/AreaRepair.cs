@@ -73,7 +73,7 @@ namespace IxraRio.Addons
             // Just under full health counts as damaged, which lets small float errors pass as
             // undamaged.
             var pressedDamaged = wear != null && wear.GetHealthPercentage() < 0.999f;
-            repaired = RepairAround(player, piece, tool);
+            repaired = RepairAround(player, piece, tool, pressedDamaged);
             // When nothing was repaired, or the pressed piece is damaged, the game still repairs
             // the pressed piece itself.
             if (repaired == 0 || pressedDamaged) return true;
@@ -97,7 +97,7 @@ namespace IxraRio.Addons
                     s_stoppedForStamina ? " (out of stamina)" : ""));
         }
 
-        private static int RepairAround(Player player, Piece center, ItemDrop.ItemData tool)
+        private static int RepairAround(Player player, Piece center, ItemDrop.ItemData tool, bool gameCharges)
         {
             // This flag is reset on every press, so the message reports only the current press
             // running out of stamina.
@@ -174,9 +174,9 @@ namespace IxraRio.Addons
                 {
                     player.UseStamina(stamina);
                     player.UseEitr(tool.m_shared.m_attack.m_attackEitr);
-                    // With charge-per-piece off, durability drains only once, on the first
-                    // repaired piece.
-                    if (tool.m_shared.m_useDurability && (chargePerPiece || repaired == 1))
+                    // With charge-per-piece off, durability drains only once a press: on the first
+                    // repaired piece, unless the game's repair of the pressed piece charges it.
+                    if (tool.m_shared.m_useDurability && (chargePerPiece || (repaired == 1 && !gameCharges)))
                         tool.m_durability -= tool.m_shared.m_useDurabilityDrain * Game.m_durabilityRate;
                 }
                 PlayRepairEffect(target);

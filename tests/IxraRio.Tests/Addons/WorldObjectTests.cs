@@ -44,13 +44,18 @@ namespace IxraRio.Tests.Addons
             Assert.Equal(99f, hammer.m_durability);
             Assert.Equal("swing_hammer", w.Player.GetComponent<ZSyncAnimation>().m_triggers.Single());
 
-            Runtime.Settings.AreaRepairChargePerPiece = true;
             w.Player.m_stamina = 100f;
             pressed.Damage(5);
             w.Player.RepairHovered();
             Assert.Equal("+ 1 piece around it", MessageHud.Shown.Last());
+            Assert.Equal(98f, hammer.m_durability);
+
+            Runtime.Settings.AreaRepairChargePerPiece = true;
+            pressed.Damage(5);
+            around[2].Damage(10);
+            w.Player.RepairHovered();
             Assert.Equal(0.9f, around[4].GetHealthPercentage());
-            Assert.Equal(97f, hammer.m_durability);
+            Assert.Equal(96f, hammer.m_durability);
             w.Player.SetSelectedPiece(null);
         }
 
@@ -116,7 +121,7 @@ namespace IxraRio.Tests.Addons
         public void CreatureBarsShowHealthNumbersAndOnlyTheFocusedOneStays()
         {
             using var w = new World();
-            Character boar = Creature(w, "Boar", 5), neck = Creature(w, "Neck", 6), boss = Creature(w, "Eikthyr", 8);
+            Character boar = Creature(w, "Boar", 5), lizard = Creature(w, "Lizard", 6), boss = Creature(w, "Boss", 8);
             boss.m_boss = true;
             boar.SetHealth(57.4f);
             w.Player.m_hovering = boar.gameObject;
@@ -133,7 +138,7 @@ namespace IxraRio.Tests.Addons
             w.Step(1f);
             Assert.True(BarOf(boar).activeSelf);
             Assert.True(BarOf(boss).activeSelf);
-            Assert.False(BarOf(neck).activeSelf);
+            Assert.False(BarOf(lizard).activeSelf);
 
             Runtime.Settings.CreatureBarsOnlyFocused = false;
             Runtime.Settings.Revision++;
