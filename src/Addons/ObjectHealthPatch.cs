@@ -46,13 +46,10 @@ namespace IxraRio.Addons
             MineRock5 rock = hover.GetComponentInParent<MineRock5>();
             if (rock != null)
             {
-                if (!s.ObjectHealthRocks) return false;
-                float area = ObjectHealth.MaxHealth(rock.m_health, Game.m_worldLevel, multiplier);
-                max = area * rock.m_areas;
-                // Pieces never hit are not in the saved list yet; they count at full health.
-                current = ObjectHealth.TryParseAreaHealth(zdo.GetString("health", ""), out float[] areas)
-                    ? ObjectHealth.SumPositive(areas) + area * Math.Max(0, rock.m_areas - areas.Length)
-                    : max;
+                // The saved area health holds every piece of the rock; a rock never hit has none.
+                if (!s.ObjectHealthRocks || !ObjectHealth.TryParseAreaHealth(zdo.GetString("health", ""), out float[] areas)) return false;
+                max = ObjectHealth.MaxHealth(rock.m_health, Game.m_worldLevel, multiplier) * areas.Length;
+                current = ObjectHealth.SumPositive(areas);
                 name = ObjectHealth.PrettyName(prefab);
                 return current > 0f;
             }

@@ -56,7 +56,7 @@ public class Destructible : Breakable { }
 public class MineRock5 : MonoBehaviour
 {
     public float m_health = 50f;
-    public int m_areas = 4;
+    private readonly int m_areas = 4;
     private ZNetView m_nview;
 
     private void Awake() { m_nview = GetComponent<ZNetView>(); }
