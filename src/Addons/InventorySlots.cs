@@ -564,10 +564,16 @@ namespace IxraRio.Addons
                 Inventory inv = player.GetInventory();
                 foreach (int index in s_extraUtility)
                 {
-                    if (!SlotLayout.IsShown(index, Runtime.Settings.Slots)) continue;
+                    if (!SlotLayout.IsShown(index, Runtime.Settings.Slots))
+                    {
+                        continue;
+                    }
                     Vector2i pos = SlotPos(index);
                     StatusEffect effect = inv.GetItemAt(pos.x, pos.y)?.m_shared.m_equipStatusEffect;
-                    if (effect != null) s_wanted.Add(effect);
+                    if (effect != null)
+                    {
+                        s_wanted.Add(effect);
+                    }
                 }
             }
             SEMan se = player.GetSEMan();
