@@ -194,7 +194,7 @@ namespace IxraRio.Tests.Addons
             var tame = wolf.AddComponent<Tameable>();
             tame.m_tamingTime = 600f;
             tame.Tame(150f);
-            Assert.Equal("Wolf ( $hud_wild )\nTameness <color=#AAFFAAFF>25%</color>, tame in <color=#AAFFAAFF>7m 30s</color>", tame.GetHoverText());
+            Assert.Equal("Wolf ( wild )\nTameness <color=#AAFFAAFF>25%</color>, tame in <color=#AAFFAAFF>7m 30s</color>", tame.GetHoverText());
 
             GameObject barrel = w.Make("fermenter");
             barrel.AddComponent<ZNetView>();

@@ -130,7 +130,7 @@ namespace IxraRio.Tests.Addons
         public void ShipStatusShowsWhileOnABoat()
         {
             using var w = new World();
-            GameObject boat = w.Make("Karve", new Vector3(100, 30, -50));
+            GameObject boat = w.Make("Boat", new Vector3(100, 30, -50));
             var ship = boat.AddComponent<Ship>();
             ship.m_speed = Ship.Speed.Half;
             ship.m_velocity = new Vector3(0, 0, 4.24f);

@@ -75,7 +75,7 @@ namespace IxraRio.Tests.Addons
             ZRoutedRpc.instance.Deliver(9, "IxraRio_Pause", false);
         }
 
-        private static string WorldFile => Path.Combine(SaveSystem.SavesPath, "worlds_local", "Midgard.db");
+        private static string WorldFile => Path.Combine(SaveSystem.SavesPath, "worlds_local", "World.db");
 
         [Fact]
         public void SaveAllMakesSnapshotsAndLoadAllBringsThemBack()
@@ -84,9 +84,9 @@ namespace IxraRio.Tests.Addons
             ZNet.instance.SetNetTime(5 * 1200 + 10);
             w.Player.m_customData["note"] = "before";
             string said = w.Type("/saveall");
-            Assert.Contains("snapshot saved: Midgard + Tester, day 5", said);
+            Assert.Contains("snapshot saved: World + Tester, day 5", said);
             string stamp = File.ReadAllLines(Path.Combine(BepInEx.Paths.ConfigPath, "IxraRio", "snapshots.txt"))[1].Split('\t')[0];
-            Assert.True(File.Exists(Path.Combine(SaveSystem.SavesPath, "worlds_local", "Midgard_backup_" + stamp + ".db")));
+            Assert.True(File.Exists(Path.Combine(SaveSystem.SavesPath, "worlds_local", "World_backup_" + stamp + ".db")));
             Assert.True(File.Exists(Path.Combine(SaveSystem.SavesPath, "characters_local", "tester_backup_" + stamp + ".fch")));
             byte[] saved = File.ReadAllBytes(WorldFile);
 
@@ -100,7 +100,7 @@ namespace IxraRio.Tests.Addons
             new GameObject("_Menu").AddComponent<FejdStartup>();
             MonoBehaviour.StepFrame();
             Assert.Equal(saved, File.ReadAllBytes(WorldFile));
-            Assert.True(File.Exists(Path.Combine(SaveSystem.SavesPath, "worlds_local", "Midgard_backup_restore.db")));
+            Assert.True(File.Exists(Path.Combine(SaveSystem.SavesPath, "worlds_local", "World_backup_restore.db")));
             Game.m_loggedOut = false;
         }
 

@@ -95,7 +95,7 @@ namespace IxraRio.Tests.Addons
             Assert.True(helmet.m_gridPos.y < 4);
 
             ItemDrop.ItemData belt = Give(w, "BeltStrength", ItemDrop.ItemData.ItemType.Utility, 6, 5);
-            belt.m_shared.m_equipStatusEffect = Effect("SE_Megingjord");
+            belt.m_shared.m_equipStatusEffect = Effect("SE_Strength");
             w.Step(0.2f);
             Assert.True(w.Player.GetSEMan().HaveStatusEffect(belt.m_shared.m_equipStatusEffect.NameHash()));
             belt.m_gridPos = new Vector2i(1, 0);

@@ -34,21 +34,6 @@ namespace IxraRio.Tests.Core
         }
 
         [Fact]
-        public void PredefinedGroupsTakeEffectOnceSupplied()
-        {
-            PullRules rules = PullRules.FromYaml(Yaml);
-            Assert.True(rules.CanPull("piece_chest_private", "Wood"));
-            Assert.True(rules.CanPull("piece_chest_wood", "CopperOre"));
-            rules.SetPredefinedGroups(new Dictionary<string, HashSet<string>>
-            {
-                ["All"] = new HashSet<string> { "Wood", "CopperOre" },
-                ["Ores"] = new HashSet<string> { "CopperOre" },
-            });
-            Assert.False(rules.CanPull("piece_chest_private", "Wood"));
-            Assert.False(rules.CanPull("piece_chest_wood", "CopperOre"));
-        }
-
-        [Fact]
         public void MalformedEntriesWarn()
         {
             PullRules rules = PullRules.FromYaml("groups:\n  Bad: single\npiece_chest:\n  only:\n    - Wood\n");

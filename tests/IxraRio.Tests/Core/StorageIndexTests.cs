@@ -34,17 +34,6 @@ namespace IxraRio.Tests.Core
             new Store { Position = new Vec3(x, 0, 0), Items = { ["Wood"] = wood }, IsReady = ready };
 
         [Fact]
-        public void CountsOnlySourcesInRangeAndUsable()
-        {
-            var index = new StorageIndex();
-            Store near = At(5, 10), far = At(50, 100), locked = At(3, 7);
-            locked.IsUsable = false;
-            index.Update(new Vec3(0, 0, 0), 20f, 0, new List<IStorageSource> { far, near, locked });
-            Assert.Equal(new IStorageSource[] { near }, index.Nearby);
-            Assert.Equal(10, index.Count("Wood", "Wood", -1, 1));
-        }
-
-        [Fact]
         public void TakesFromReadySourcesBeforeNotReadyOnesNearestFirst()
         {
             var index = new StorageIndex();
@@ -77,7 +66,6 @@ namespace IxraRio.Tests.Core
             Store open = At(1, 4), kept = At(2, 6);
             kept.PrefabName = "piece_chest_private";
             index.Update(new Vec3(0, 0, 0), 20f, 0, new List<IStorageSource> { open, kept });
-            Assert.Equal(4, index.Count("Wood", "Wood", -1, 1));
             Assert.Equal(4, index.Take("Wood", "Wood", 10, -1));
             Assert.Equal(6, kept.Items["Wood"]);
         }

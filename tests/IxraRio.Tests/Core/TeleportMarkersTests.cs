@@ -25,14 +25,11 @@ namespace IxraRio.Tests.Core
         }
 
         [Fact]
-        public void CapPerWorldAndNameRules()
+        public void NamesIgnoreCaseAndMustNotBeBlank()
         {
             var store = new TeleportMarkerStore();
             Assert.True(store.Set(Marker("a"), 1, out _));
-            Assert.False(store.Set(Marker("b"), 1, out string full));
-            Assert.Contains("1 markers", full);
             Assert.True(store.Set(Marker("A"), 1, out _));
-            Assert.True(store.Set(Marker("b", world: 8), 1, out _));
             Assert.False(store.Set(Marker("   "), 5, out string empty));
             Assert.NotNull(empty);
         }

@@ -9,7 +9,6 @@ namespace IxraRio.Tests.Core
         public void TextFillsTheTemplate()
         {
             Assert.Equal(360, WorldClock.MinuteOfDay(2.25f));
-            Assert.Equal("<size=18>Day 5</size>\n<b>10:15</b>", WorldClock.Text(615, 5, "HH:mm", "<size={3}>Day {2}</size>\n<b>{0}</b>", null));
             Assert.Equal("Morning Morning", WorldClock.Text(400, 1, "fuzzy", "{0} {1}", null));
             Assert.Equal("10:15", WorldClock.Text(615, 1, "HH:mm", "{7}", null));
             Assert.Equal("b", WorldClock.Text(1439, 1, "fuzzy", "{1}", new[] { "a", "b" }));

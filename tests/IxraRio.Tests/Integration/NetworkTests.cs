@@ -71,7 +71,7 @@ namespace IxraRio.Tests.Integration
             ZNet.Sent.Clear();
 
             chest.Interact(w.Player, false, false);
-            nview.Deliver(Other, "OpenRespons", false);
+            nview.Deliver(Other, "OpenResponse", false);
             Assert.Equal(new[] { "RequestOpen", "NCH_SharedOpen" }, ZNet.Sent.Select(c => c.Method));
             Assert.Empty(MessageHud.Shown);
             nview.Deliver(Other, "NCH_SharedOpenReply", true);
@@ -97,7 +97,7 @@ namespace IxraRio.Tests.Integration
             Container chest = w.Chest(new Vector3(3, 0, 0), ("Wood", 10));
             chest.GetComponent<ZNetView>().GetZDO().SetOwner(Other);
             chest.Interact(w.Player, false, false);
-            chest.GetComponent<ZNetView>().Deliver(Other, "OpenRespons", false);
+            chest.GetComponent<ZNetView>().Deliver(Other, "OpenResponse", false);
             w.Step(2f);
             Runtime.Tick();
             Assert.Equal(new[] { "$msg_inuse" }, MessageHud.Shown);
