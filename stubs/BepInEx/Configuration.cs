@@ -32,24 +32,20 @@ namespace BepInEx.Configuration
         {
             Description = description ?? "";
             AcceptableValues = acceptableValues;
-            Tags = tags ?? new object[0];
         }
         public string Description { get; }
         public AcceptableValueBase AcceptableValues { get; }
-        public object[] Tags { get; }
     }
 
     public abstract class AcceptableValueBase
     {
-        protected AcceptableValueBase(Type valueType) { ValueType = valueType; }
-        public Type ValueType { get; }
         public abstract object Clamp(object value);
         public abstract string ToDescriptionString();
     }
 
     public class AcceptableValueRange<T> : AcceptableValueBase where T : IComparable
     {
-        public AcceptableValueRange(T minValue, T maxValue) : base(typeof(T))
+        public AcceptableValueRange(T minValue, T maxValue)
         {
             if (maxValue.CompareTo(minValue) < 0) throw new ArgumentException("maxValue is smaller than minValue");
             MinValue = minValue;
@@ -68,8 +64,6 @@ namespace BepInEx.Configuration
 
     public sealed class SettingChangedEventArgs : EventArgs
     {
-        public SettingChangedEventArgs(ConfigEntryBase changedSetting) { ChangedSetting = changedSetting; }
-        public ConfigEntryBase ChangedSetting { get; }
     }
 
     public abstract class ConfigEntryBase
@@ -135,7 +129,6 @@ namespace BepInEx.Configuration
         }
 
         public string ConfigFilePath { get; }
-        public bool SaveOnConfigSet { get; set; } = true;
         /// <summary>Rows in the file that no Bind has claimed.</summary>
         private Dictionary<ConfigDefinition, string> OrphanedEntries { get; } = new Dictionary<ConfigDefinition, string>();
 
@@ -160,7 +153,7 @@ namespace BepInEx.Configuration
                 entry.SetSerializedValue(text);
                 OrphanedEntries.Remove(definition);
             }
-            if (SaveOnConfigSet) Save();
+            Save();
             return entry;
         }
 
@@ -215,8 +208,8 @@ namespace BepInEx.Configuration
 
         internal void OnSettingChanged(ConfigEntryBase entry)
         {
-            SettingChanged?.Invoke(this, new SettingChangedEventArgs(entry));
-            if (SaveOnConfigSet) Save();
+            SettingChanged?.Invoke(this, new SettingChangedEventArgs());
+            Save();
         }
     }
 

@@ -104,8 +104,9 @@ public class Humanoid : Character
             case ItemDrop.ItemData.ItemType.Trinket: return ref m_trinketItem;
             case ItemDrop.ItemData.ItemType.Ammo: return ref m_ammoItem;
             default:
+                // No slot: the reference is never written through, only one must be returned.
                 found = false;
-                return ref m_equipQueue.Count < 0 ? ref m_rightItem : ref m_leftItem;
+                return ref m_leftItem;
         }
     }
 
@@ -185,7 +186,7 @@ public class Player : Humanoid
     public static readonly List<Player> s_players = new List<Player>();
 
     public enum RequirementMode { CanBuild, IsKnown, CanAlmostBuild }
-    public enum PlacementStatus { Valid, Invalid, BlockedbyPlayer, NoBuildZone, PrivateZone, MoreSpace, NoTeleportArea, ExtensionMissingStation, WrongBiome, NeedCultivated, NeedDirt, NotInDungeon }
+    public enum PlacementStatus { Valid, Invalid, PrivateZone, MoreSpace, NeedCultivated }
 
     /// <summary>Where the crosshair meets the ground; whoever hosts the game aims with it.</summary>
     public Vector3 m_placementPoint;
@@ -397,14 +398,14 @@ public class Player : Humanoid
         if (wear == null || !PrivateArea.CheckAccess(piece.transform.position, 0f, true)) return;
         if (!wear.Repair())
         {
-            Message(MessageHud.MessageType.TopLeft, Localization.instance.Localize(piece.m_name) + " $msg_doesnotneedrepair");
+            Message(MessageHud.MessageType.TopLeft, Localization.instance.Localize(piece.m_name) + " needs no repair");
             return;
         }
         UseStamina(GetBuildStamina());
         UseEitr(toolItem.m_shared.m_attack.m_attackEitr);
         if (toolItem.m_shared.m_useDurability) toolItem.m_durability -= toolItem.m_shared.m_useDurabilityDrain * Game.m_durabilityRate;
         m_zanim?.SetTrigger(toolItem.m_shared.m_attack.m_attackAnimation);
-        Message(MessageHud.MessageType.TopLeft, Localization.instance.Localize(piece.m_name) + " $msg_repaired");
+        Message(MessageHud.MessageType.TopLeft, Localization.instance.Localize(piece.m_name) + " repaired");
     }
 
     /// <summary>Uses the tool in hand on what the crosshair is on: the hammer repairs.</summary>
@@ -443,12 +444,12 @@ public class Player : Humanoid
     {
         if (m_placementGhost != null && m_placementStatus != PlacementStatus.Valid)
         {
-            Message(MessageHud.MessageType.Center, "$msg_invalidplacement");
+            Message(MessageHud.MessageType.Center, "Invalid placement");
             return false;
         }
         if (!HaveRequirements(piece, RequirementMode.CanBuild))
         {
-            Message(MessageHud.MessageType.Center, "$msg_missingrequirement");
+            Message(MessageHud.MessageType.Center, "Missing requirements");
             return false;
         }
         Vector3 at = m_placementGhost != null ? m_placementGhost.transform.position : transform.position + transform.forward * 2f;

@@ -18,11 +18,9 @@ public class Terminal : MonoBehaviour
     {
         public ConsoleEventArgs(string line, Terminal context)
         {
-            FullLine = line;
             Context = context;
             Args = line.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
         }
-        public string FullLine;
         public string[] Args;
         public Terminal Context;
         public int Length => Args.Length;
@@ -35,7 +33,6 @@ public class Terminal : MonoBehaviour
         public readonly string Description;
         private readonly ConsoleEvent m_action;
         private readonly ConsoleOptionsFetcher m_tabOptionsFetcher;
-        public readonly bool AlwaysRefreshTabOptions;
 
         public ConsoleCommand(string command, string description, ConsoleEvent action, bool isCheat = false, bool isNetwork = false,
             bool onlyServer = false, bool isSecret = false, bool allowInDevBuild = false, bool remoteCommand = false,
@@ -45,7 +42,6 @@ public class Terminal : MonoBehaviour
             Description = description;
             m_action = action;
             m_tabOptionsFetcher = optionsFetcher;
-            AlwaysRefreshTabOptions = alwaysRefreshTabOptions;
             commands[Command] = this;
         }
 

@@ -32,7 +32,7 @@ public class Container : MonoBehaviour
         m_inventory.m_onChanged = OnContainerChanged;
         if (m_nview == null || !m_nview.IsValid()) return;
         m_nview.Register<long>("RequestOpen", RPC_RequestOpen);
-        m_nview.Register<bool>("OpenRespons", RPC_OpenResponse);
+        m_nview.Register<bool>("OpenResponse", RPC_OpenResponse);
         m_nview.Register<long>("RPC_RequestStack", RPC_RequestStack);
         m_nview.Register<bool>("RPC_StackResponse", RPC_StackResponse);
         Load();
@@ -50,7 +50,7 @@ public class Container : MonoBehaviour
     private bool CheckAccess(long playerID) =>
         m_privacy != PrivacySetting.Private || m_nview.GetZDO().GetLong("creator", 0L) == playerID;
 
-    public string GetHoverText() => Localization.instance.Localize(m_name) + (m_inventory.NrOfItems() == 0 ? " ( $piece_container_empty )" : "");
+    public string GetHoverText() => Localization.instance.Localize(m_name) + (m_inventory.NrOfItems() == 0 ? " ( empty )" : "");
 
     /// <summary>Asks the chest's owner to open it for the player.</summary>
     public bool Interact(Humanoid character, bool hold, bool alt)
@@ -59,7 +59,7 @@ public class Container : MonoBehaviour
         if (hold || player == null) return false;
         if (!CheckAccess(player.GetPlayerID()))
         {
-            character.Message(MessageHud.MessageType.Center, "$msg_cantopen");
+            character.Message(MessageHud.MessageType.Center, "You can't open this");
             return true;
         }
         m_nview.InvokeRPC("RequestOpen", player.GetPlayerID());
@@ -75,7 +75,7 @@ public class Container : MonoBehaviour
             ZDOMan.instance.ForceSendZDO(uid, m_nview.GetZDO().m_uid);
             m_nview.GetZDO().SetOwner(uid);
         }
-        m_nview.InvokeRPC(uid, "OpenRespons", granted);
+        m_nview.InvokeRPC(uid, "OpenResponse", granted);
     }
 
     private void RPC_OpenResponse(long uid, bool granted)
@@ -295,7 +295,7 @@ public class InventoryGui : MonoBehaviour
         if (recipe == null || recipe.m_item == null) return;
         if (!player.HaveRequirements(recipe, false, 1) && !player.NoCostCheat())
         {
-            player.Message(MessageHud.MessageType.Center, "$msg_missingrequirement");
+            player.Message(MessageHud.MessageType.Center, "Missing requirements");
             return;
         }
         if (!player.NoCostCheat()) player.ConsumeResources(recipe.m_resources, 1);

@@ -6,7 +6,7 @@ using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
 
-public enum GlobalKeys { NoBuildCost, NoCraftCost, NoWorkbench, TeleportAll, NoPortals, PlayerDamage }
+public enum GlobalKeys { NoBuildCost, NoWorkbench, TeleportAll }
 
 public class ZoneSystem : MonoBehaviour
 {
@@ -32,7 +32,7 @@ public class ZoneSystem : MonoBehaviour
 public class Heightmap : MonoBehaviour
 {
     [Flags]
-    public enum Biome { None = 0, Meadows = 1, Swamp = 2, Mountain = 4, BlackForest = 8, Plains = 16, AshLands = 32, DeepNorth = 64, Ocean = 256, Mistlands = 512 }
+    public enum Biome { None }
 
     public static readonly List<Heightmap> s_heightmaps = new List<Heightmap>();
     public float m_width = 64f;
@@ -79,23 +79,19 @@ public static class ZDOVars
     public static readonly string s_plantTime = "plantTime";
 }
 
-/// <summary>Effects played at a spot; here only counted.</summary>
+/// <summary>Effects played at a spot; here none are made.</summary>
 public class EffectList
 {
     public GameObject[] m_effectPrefabs = new GameObject[0];
-    public static int s_played;
 
-    public GameObject[] Create(Vector3 basePos, Quaternion baseRot, Transform baseParent = null, float scale = 1f, int variant = -1, ZDOID zdoid = default)
-    {
-        s_played++;
-        return new GameObject[0];
-    }
+    public GameObject[] Create(Vector3 basePos, Quaternion baseRot, Transform baseParent = null, float scale = 1f, int variant = -1, ZDOID zdoid = default) =>
+        new GameObject[0];
 }
 
 /// <summary>A sapling or crop: it grows into one of its grown prefabs once its grow time has passed.</summary>
 public class Plant : MonoBehaviour
 {
-    public enum Status { Healthy, NoSun, NotCultivated, WrongBiome, NoSpace, TooHot, TooCold }
+    public enum Status { Healthy, NotCultivated }
 
     public string m_name = "Plant";
     public float m_growTime = 10f;
@@ -194,7 +190,7 @@ public class Pickable : MonoBehaviour
     public string GetHoverName() => !string.IsNullOrEmpty(m_overrideName) ? m_overrideName
         : m_itemPrefab != null ? m_itemPrefab.GetComponent<ItemDrop>().m_itemData.m_shared.m_name : name;
 
-    public string GetHoverText() => m_picked ? "" : Localization.instance.Localize(GetHoverName() + "\n[E] $inventory_pickup");
+    public string GetHoverText() => m_picked ? "" : Localization.instance.Localize(GetHoverName() + "\n[E] Pick up");
 }
 
 /// <summary>A wild creature that becomes tame after being fed for its taming time.</summary>
@@ -219,14 +215,13 @@ public class Tameable : MonoBehaviour
     public string GetHoverText()
     {
         Character c = GetComponent<Character>();
-        return Localization.instance.Localize(c != null ? c.m_name : name) + (IsTamed() ? " ( $hud_tame )" : " ( $hud_wild )");
+        return Localization.instance.Localize(c != null ? c.m_name : name) + (IsTamed() ? " ( tame )" : " ( wild )");
     }
 }
 
 public class Hud : MonoBehaviour
 {
     public static Hud instance;
-    public int m_staminaFlashes;
     /// <summary>The whole HUD hidden by the player.</summary>
     public bool m_userHidden;
     /// <summary>The text under the crosshair.</summary>
@@ -297,7 +292,7 @@ public class Hud : MonoBehaviour
         m_hoverName.text = text != null ? text.GetHoverText() : "";
     }
 
-    public void StaminaBarEmptyFlash() => m_staminaFlashes++;
+    public void StaminaBarEmptyFlash() { }
 }
 
 /// <summary>The game's named buttons, held or pressed by whoever hosts it.</summary>

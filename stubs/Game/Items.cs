@@ -434,7 +434,7 @@ public class CraftingStation : MonoBehaviour
 
 public class Piece : MonoBehaviour
 {
-    public enum PieceCategory { Misc, Crafting, BuildingWorkbench, BuildingStonecutter, Furniture, Feasts, Food, Meads }
+    public enum PieceCategory { Misc }
 
     public string m_name = "";
     public string m_description = "";
@@ -478,11 +478,7 @@ public class PieceTable : MonoBehaviour
 
 public class Skills
 {
-    public enum SkillType
-    {
-        None, Swords, Knives, Clubs, Polearms, Spears, Blocking, Axes, Bows, ElementalMagic, BloodMagic, Unarmed,
-        Pickaxes, WoodCutting, Crossbows, Jump = 100, Sneak, Run, Swim, Fishing, Cooking, Farming, Crafting, Ride = 110
-    }
+    public enum SkillType { None, Swords, Knives, Clubs, Polearms, Spears, Axes, Bows, Pickaxes, Crossbows }
 }
 
 public static class Utils

@@ -37,13 +37,12 @@ public partial class ZNet : MonoBehaviour
     /// <summary>Raised when the world has been written to its save file.</summary>
     public static event Action WorldSaveFinished;
     private bool m_saving;
-    public int m_periodicSends;
     /// <summary>Whether this game hosts the world; when not, m_serverPeerID is the host.</summary>
     public bool m_isServer = true;
     public long m_serverPeerID;
     public bool m_isAdmin;
     public long m_worldUID = 4242;
-    public string m_worldName = "Midgard";
+    public string m_worldName = "World";
     private double m_netTime;
 
     private void Awake()
@@ -74,7 +73,7 @@ public partial class ZNet : MonoBehaviour
     }
 
     /// <summary>Sends the periodic state to the peers.</summary>
-    private void SendPeriodicData(float dt) => m_periodicSends++;
+    private void SendPeriodicData(float dt) { }
     public long GetWorldUID() => m_worldUID;
     public string GetWorldName() => m_worldName;
 
@@ -102,7 +101,7 @@ public class ZNetPeer
 {
     public class Socket
     {
-        public string m_endPoint = "127.0.0.1:2456";
+        public string m_endPoint = "127.0.0.1";
         public string GetEndPointString() => m_endPoint;
     }
 
@@ -200,10 +199,9 @@ public class ZDOMan
         return zdo;
     }
     public ZDO GetZDO(ZDOID id) => _objects.TryGetValue(id, out ZDO zdo) ? zdo : null;
-    public int m_sends;
 
     /// <summary>Sends the changed objects to the peers.</summary>
-    private void SendZDOToPeers2(float dt) => m_sends++;
+    private void SendZDOToPeers2(float dt) { }
 
     /// <summary>Sends an object's data to a peer at once; recorded like any other call to another peer.</summary>
     public void ForceSendZDO(long peerID, ZDOID id)

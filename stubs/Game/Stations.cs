@@ -44,7 +44,7 @@ internal static class StationItems
         item = item ?? Find(user, i => i.m_shared.m_name == name);
         if (item == null || item.m_shared.m_name != name)
         {
-            user.Message(MessageHud.MessageType.Center, "$msg_donthaveany " + name);
+            user.Message(MessageHud.MessageType.Center, "You have no " + name);
             return false;
         }
         user.GetInventory().RemoveItem(item, 1);
@@ -130,7 +130,7 @@ public class Smelter : MonoBehaviour
         item = item ?? StationItems.Find(user, IsItemAllowed);
         if (item == null)
         {
-            user.Message(MessageHud.MessageType.Center, "$msg_noprocessableitems");
+            user.Message(MessageHud.MessageType.Center, "Nothing to process");
             return false;
         }
         if (!IsItemAllowed(item)) return false;
@@ -268,7 +268,7 @@ public class CookingStation : MonoBehaviour
         ItemDrop.ItemData item = StationItems.Find(user, it => GetConversion(StationItems.PrefabOf(it)) != null);
         if (item == null)
         {
-            user.Message(MessageHud.MessageType.Center, "$msg_nocookitems");
+            user.Message(MessageHud.MessageType.Center, "Nothing to cook");
             return false;
         }
         int slot = GetFreeSlot();
@@ -351,7 +351,7 @@ public class Fermenter : MonoBehaviour
                 ItemDrop.ItemData item = StationItems.Find(user, it => m_conversion.Any(c => c.m_from.m_itemData.m_shared.m_name == it.m_shared.m_name));
                 if (item == null)
                 {
-                    user.Message(MessageHud.MessageType.Center, "$msg_noprocessableitems");
+                    user.Message(MessageHud.MessageType.Center, "Nothing to process");
                     return false;
                 }
                 user.GetInventory().RemoveItem(item, 1);
