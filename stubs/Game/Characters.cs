@@ -262,12 +262,16 @@ public class Player : Humanoid
     {
         UnequipAllItems();
         if (m_inventory.NrOfItems() == 0) return;
+        // Built inactive, so the grave is a named grave with its TombStone when its parts wake.
         var grave = new GameObject(m_name + "_tombstone");
+        grave.SetActive(false);
         grave.transform.position = transform.position;
-        grave.AddComponent<ZNetView>().GetZDO().Set("creator", m_playerID);
+        grave.AddComponent<ZNetView>();
+        grave.AddComponent<TombStone>();
         var container = grave.AddComponent<Container>();
         container.m_name = "Grave";
-        grave.AddComponent<TombStone>();
+        grave.SetActive(true);
+        grave.GetComponent<ZNetView>().GetZDO().Set("creator", m_playerID);
         container.GetInventory().MoveInventoryToGrave(m_inventory);
     }
 
@@ -385,6 +389,8 @@ public class Player : Humanoid
 
     /// <summary>What the crosshair is on; whoever hosts the game aims with it.</summary>
     public GameObject m_hovering;
+    /// <summary>The creature the player rides, if any; whoever hosts the game sets it.</summary>
+    public Character m_mount;
     public GameObject GetHoverObject() => m_hovering;
     public Character GetHoverCreature() => m_hovering != null ? m_hovering.GetComponentInParent<Character>() : null;
     public Piece GetHoveringPiece() => InPlaceMode() && m_hovering != null ? m_hovering.GetComponentInParent<Piece>() : null;
@@ -414,6 +420,9 @@ public class Player : Humanoid
     private void Update()
     {
         UpdateTeleport(Time.deltaTime);
+        // The Use button uses what the crosshair is on; with AltPlace held, in its other way.
+        if (this == m_localPlayer && m_hovering != null && ZInput.GetButtonDown("Use"))
+            m_hovering.GetComponentInParent<Interactable>()?.Interact(this, false, ZInput.GetButton("AltPlace"));
         if (this == m_localPlayer && m_placementGhost != null) UpdatePlacementGhost(false);
     }
 

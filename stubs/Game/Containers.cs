@@ -3,12 +3,11 @@
 // asks the chest's owner, and the window crafts and moves items for real.
 using System;
 using System.Collections.Generic;
-using System.Globalization;
 using System.Linq;
 using UnityEngine;
 using UnityEngine.UI;
 
-public class Container : MonoBehaviour
+public class Container : MonoBehaviour, Hoverable, Interactable
 {
     public enum PrivacySetting { Private, Group, Public }
 
@@ -108,41 +107,33 @@ public class Container : MonoBehaviour
         if (!m_loading && m_nview != null && m_nview.IsOwner()) Save();
     }
 
-    /// <summary>Writes the inventory into the chest's ZDO, one item a line.</summary>
+    /// <summary>Writes the inventory, with each item's custom data, into the chest's ZDO.</summary>
     private void Save()
     {
-        string text = string.Join("\n", m_inventory.GetAllItems().Select(i => string.Join("\t",
-            i.m_dropPrefab != null ? i.m_dropPrefab.name : "", i.m_stack, i.m_quality, i.m_worldLevel, i.m_gridPos.x, i.m_gridPos.y,
-            i.m_durability.ToString(CultureInfo.InvariantCulture))));
+        var pkg = new ZPackage();
+        m_inventory.Save(pkg);
         ZDO zdo = m_nview.GetZDO();
-        zdo.Set("items", text);
+        zdo.Set("items", pkg.GetBase64());
         m_lastRevision = zdo.DataRevision;
     }
 
-    /// <summary>Reads the inventory back from the ZDO when it changed since the last read.</summary>
+    /// <summary>Reads the inventory back when the ZDO changed since the last read or write.</summary>
+    private void Update()
+    {
+        if (m_nview != null && m_nview.IsValid()) Load();
+    }
+
     private void Load()
     {
         ZDO zdo = m_nview.GetZDO();
         if (zdo.DataRevision == m_lastRevision) return;
         m_lastRevision = zdo.DataRevision;
+        string saved = zdo.GetString("items");
+        if (saved == "") return;
         m_loading = true;
         try
         {
-            m_inventory.GetAllItems().Clear();
-            foreach (string line in zdo.GetString("items").Split(new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries))
-            {
-                string[] f = line.Split('\t');
-                GameObject prefab = ObjectDB.instance?.GetItemPrefab(f[0]);
-                if (prefab == null) continue;
-                ItemDrop.ItemData item = Inventory.NewItem(prefab);
-                item.m_stack = int.Parse(f[1]);
-                item.m_quality = int.Parse(f[2]);
-                item.m_worldLevel = int.Parse(f[3]);
-                item.m_gridPos = new Vector2i(int.Parse(f[4]), int.Parse(f[5]));
-                item.m_durability = float.Parse(f[6], CultureInfo.InvariantCulture);
-                m_inventory.GetAllItems().Add(item);
-            }
-            m_inventory.Changed(true, true);
+            m_inventory.Load(new ZPackage(saved));
         }
         finally
         {
@@ -182,6 +173,11 @@ public class InventoryGui : MonoBehaviour
     public InventoryGrid m_playerGrid;
     public InventoryGrid m_containerGrid;
     public Recipe m_craftRecipe;
+    public Button m_craftButton;
+    public Button m_takeAllButton;
+    public Button m_stackAllButton;
+    /// <summary>The item the selected recipe upgrades; null when it makes a new one.</summary>
+    public ItemDrop.ItemData m_craftUpgradeItem;
     /// <summary>The player's panel, with its armour box.</summary>
     public RectTransform m_player;
     /// <summary>The rows of the recipe list, inside its column.</summary>
@@ -205,6 +201,17 @@ public class InventoryGui : MonoBehaviour
         m_playerGrid.transform.SetParent(transform);
         m_containerGrid = new GameObject("ContainerGrid").AddComponent<InventoryGrid>();
         m_containerGrid.transform.SetParent(transform);
+        foreach (InventoryGrid grid in new[] { m_playerGrid, m_containerGrid })
+        {
+            grid.m_onSelected = OnSelectedItem;
+            grid.m_onRightClick = OnRightClickItem;
+        }
+        m_craftButton = UiChild(transform, "Craft").gameObject.AddComponent<Button>();
+        m_craftButton.onClick.AddListener(() => DoCrafting(Player.m_localPlayer));
+        m_takeAllButton = UiChild(transform, "TakeAll").gameObject.AddComponent<Button>();
+        m_takeAllButton.onClick.AddListener(OnTakeAll);
+        m_stackAllButton = UiChild(transform, "StackAll").gameObject.AddComponent<Button>();
+        m_stackAllButton.onClick.AddListener(OnStackAll);
         m_player = UiChild(transform, "Player");
         UiChild(m_player, "Bkg").gameObject.AddComponent<Image>();
         RectTransform armor = UiChild(m_player, "Armor");
@@ -288,30 +295,42 @@ public class InventoryGui : MonoBehaviour
         }
     }
 
-    /// <summary>Crafts the selected recipe when the player has what it takes.</summary>
+    /// <summary>Crafts the selected recipe, or upgrades the selected item by one quality, when the player has what it takes.</summary>
     private void DoCrafting(Player player)
     {
         Recipe recipe = m_craftRecipe;
+        ItemDrop.ItemData upgrade = m_craftUpgradeItem;
         if (recipe == null || recipe.m_item == null) return;
-        if (!player.HaveRequirements(recipe, false, 1) && !player.NoCostCheat())
+        int quality = upgrade != null ? upgrade.m_quality + 1 : 1;
+        if (upgrade != null && (!player.GetInventory().ContainsItem(upgrade) || quality > upgrade.m_shared.m_maxQuality)) return;
+        if (!player.HaveRequirements(recipe, false, quality) && !player.NoCostCheat())
         {
             player.Message(MessageHud.MessageType.Center, "Missing requirements");
             return;
         }
-        if (!player.NoCostCheat()) player.ConsumeResources(recipe.m_resources, 1);
+        if (!player.NoCostCheat()) player.ConsumeResources(recipe.m_resources, quality);
+        if (upgrade != null)
+        {
+            upgrade.m_quality = quality;
+            return;
+        }
         ItemDrop.ItemData made = Inventory.NewItem(recipe.m_item.gameObject);
         made.m_stack = recipe.m_amount;
         player.GetInventory().AddItem(made);
     }
 
-    /// <summary>Fills a requirement row: the item's name and the amount needed.</summary>
+    /// <summary>Fills a requirement row: the item's name and the amount needed, red when the inventory holds too few.</summary>
     public static bool SetupRequirement(Transform elementRoot, Piece.Requirement req, Player player, bool craft, int quality)
     {
         if (req?.m_resItem == null) return false;
         int amount = req.GetAmount(quality);
         if (amount <= 0) return false;
         var text = elementRoot.Find("res_amount")?.GetComponent<TMPro.TMP_Text>();
-        if (text != null) text.text = amount.ToString();
+        if (text != null)
+        {
+            text.text = amount.ToString();
+            text.color = player.GetInventory().CountItems(req.m_resItem.m_itemData.m_shared.m_name) < amount ? Color.red : Color.white;
+        }
         var name = elementRoot.Find("res_name")?.GetComponent<TMPro.TMP_Text>();
         if (name != null) name.text = Localization.instance.Localize(req.m_resItem.m_itemData.m_shared.m_name);
         return true;

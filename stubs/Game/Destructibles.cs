@@ -78,7 +78,7 @@ public class MineRock5 : MonoBehaviour
 }
 
 /// <summary>The text an object shows under the crosshair.</summary>
-public class HoverText : MonoBehaviour
+public class HoverText : MonoBehaviour, Hoverable
 {
     public string m_text = "";
     public string GetHoverText() => Localization.instance.Localize(m_text);
@@ -120,8 +120,8 @@ public class ZSyncAnimation : MonoBehaviour
     public void SetTrigger(string name) => m_triggers.Add(name);
 }
 
-/// <summary>The health bars over creatures near the player: a boss's always, another's for
-/// m_hoverShowDuration seconds after it was hovered or hit.</summary>
+/// <summary>The health bars over creatures near the player: a boss's and the mount's always, another's
+/// for m_hoverShowDuration seconds after it was hovered or hit.</summary>
 public class EnemyHud : MonoBehaviour
 {
     public static EnemyHud instance;
@@ -155,6 +155,7 @@ public class EnemyHud : MonoBehaviour
         if (player == null) return;
         Character hovered = player.GetHoverCreature();
         if (hovered != null) ShowHud(hovered);
+        if (player.m_mount != null) ShowHud(player.m_mount);
         foreach (Character c in Character.s_characters)
             if (c.IsBoss() && !m_huds.ContainsKey(c)) ShowHud(c);
         foreach (var pair in m_huds.ToList())
@@ -168,7 +169,8 @@ public class EnemyHud : MonoBehaviour
                 continue;
             }
             if (c != hovered) hud.m_hoverTimer += dt;
-            bool show = c.IsBoss() || c.IsPlayer() || hud.m_hoverTimer < m_hoverShowDuration;
+            hud.m_isMount = c == player.m_mount;
+            bool show = c.IsBoss() || c.IsPlayer() || hud.m_isMount || hud.m_hoverTimer < m_hoverShowDuration;
             if (hud.m_gui.activeSelf != show) hud.m_gui.SetActive(show);
             hud.m_healthFast.sizeDelta = new Vector2(100f * c.GetHealth() / c.GetMaxHealth(), 8f);
         }

@@ -1,5 +1,6 @@
 // Stand-in for the game's terrain and growing things (ZoneSystem, GlobalKeys, Heightmap, Location,
-// Plant, Pickable, Tameable, ZDOVars, EffectList): flat ground with cultivated spots, plants that
+// Plant, Pickable, Tameable, ZDOVars, EffectList), what the crosshair is on (Hoverable,
+// Interactable, Hud) and the named buttons (ZInput): flat ground with cultivated spots, plants that
 // grow with the world clock, and pickables that give their item and grow back.
 using System;
 using System.Collections.Generic;
@@ -89,7 +90,7 @@ public class EffectList
 }
 
 /// <summary>A sapling or crop: it grows into one of its grown prefabs once its grow time has passed.</summary>
-public class Plant : MonoBehaviour
+public class Plant : MonoBehaviour, Hoverable
 {
     public enum Status { Healthy, NotCultivated }
 
@@ -133,7 +134,7 @@ public class Plant : MonoBehaviour
 }
 
 /// <summary>Something to pick: it gives its item, then stays empty until its respawn time has passed (a crop is gone).</summary>
-public class Pickable : MonoBehaviour
+public class Pickable : MonoBehaviour, Hoverable, Interactable
 {
     public GameObject m_itemPrefab;
     public int m_amount = 1;
@@ -194,7 +195,7 @@ public class Pickable : MonoBehaviour
 }
 
 /// <summary>A wild creature that becomes tame after being fed for its taming time.</summary>
-public class Tameable : MonoBehaviour
+public class Tameable : MonoBehaviour, Hoverable
 {
     public float m_tamingTime = 1800f;
     private ZNetView m_nview;
@@ -217,6 +218,18 @@ public class Tameable : MonoBehaviour
         Character c = GetComponent<Character>();
         return Localization.instance.Localize(c != null ? c.m_name : name) + (IsTamed() ? " ( tame )" : " ( wild )");
     }
+}
+
+/// <summary>Something that shows a text when the crosshair is on it.</summary>
+public interface Hoverable
+{
+    string GetHoverText();
+}
+
+/// <summary>Something the player uses with the Use button while the crosshair is on it.</summary>
+public interface Interactable
+{
+    bool Interact(Humanoid user, bool hold, bool alt);
 }
 
 public class Hud : MonoBehaviour
@@ -288,34 +301,31 @@ public class Hud : MonoBehaviour
     private void UpdateCrosshair(Player player, float bowDrawPercentage)
     {
         GameObject hover = player != null ? player.GetHoverObject() : null;
-        HoverText text = hover != null ? hover.GetComponentInParent<HoverText>() : null;
+        Hoverable text = hover != null ? hover.GetComponentInParent<Hoverable>() : null;
         m_hoverName.text = text != null ? text.GetHoverText() : "";
     }
 
     public void StaminaBarEmptyFlash() { }
 }
 
-/// <summary>The game's named buttons, held or pressed by whoever hosts it.</summary>
+/// <summary>The game's named buttons, each bound to a key of the keyboard; a name with no key is never pressed.</summary>
 public static class ZInput
 {
-    private static readonly HashSet<string> s_held = new HashSet<string>();
-    private static readonly HashSet<string> s_down = new HashSet<string>();
-    private static int s_downFrame = -1;
-
-    public static void Press(string name)
+    private static readonly Dictionary<string, KeyCode> s_keys = new Dictionary<string, KeyCode>
     {
-        if (s_held.Add(name))
-        {
-            if (s_downFrame != Time.frameCount) s_down.Clear();
-            s_downFrame = Time.frameCount;
-            s_down.Add(name);
-        }
-    }
-    public static void Release(string name) => s_held.Remove(name);
+        ["Use"] = KeyCode.E,
+        ["AltPlace"] = KeyCode.LeftShift,
+    };
 
-    public static bool GetButton(string name) => s_held.Contains(name);
-    public static bool GetButtonDown(string name) => s_downFrame == Time.frameCount && s_down.Contains(name);
-    public static bool GetButtonUp(string name) => false;
+    private static KeyCode KeyOf(string name) => s_keys.TryGetValue(name, out KeyCode key) ? key : KeyCode.None;
+
+    /// <summary>Presses or releases a button's key, for whoever hosts the game.</summary>
+    public static void Press(string name) => Input.Press(KeyOf(name));
+    public static void Release(string name) => Input.Release(KeyOf(name));
+
+    public static bool GetButton(string name) => Input.GetKey(KeyOf(name));
+    public static bool GetButtonDown(string name) => Input.GetKeyDown(KeyOf(name));
+    public static bool GetButtonUp(string name) => Input.GetKeyUp(KeyOf(name));
     public static bool GetKey(KeyCode key, bool logWarning = true) => Input.GetKey(key);
     public static bool GetKeyDown(KeyCode key, bool logWarning = true) => Input.GetKeyDown(key);
     public static bool GetKeyUp(KeyCode key, bool logWarning = true) => Input.GetKeyUp(key);

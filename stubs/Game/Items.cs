@@ -35,11 +35,12 @@ public class ItemDrop : MonoBehaviour
 
     public class ItemData
     {
+        /// <summary>The game's numbers, which the plug-in's slot rules use as they are.</summary>
         public enum ItemType
         {
-            None, Material, Consumable, OneHandedWeapon, Bow, Shield, Helmet, Chest, Ammo, Customization,
-            Legs, Hands, Trophy, TwoHandedWeapon, Torch, Misc, Shoulder, Utility, Tool, Attach_Atgeir, Fish,
-            TwoHandedWeaponLeft, AmmoNonEquipable, Trinket
+            Material = 1, Consumable = 2, OneHandedWeapon = 3, Bow = 4, Shield = 5, Helmet = 6, Chest = 7, Ammo = 9,
+            Legs = 11, Trophy = 13, TwoHandedWeapon = 14, Torch = 15, Misc = 16, Shoulder = 17, Utility = 18, Tool = 19,
+            Fish = 21, TwoHandedWeaponLeft = 22, Trinket = 24
         }
 
         public class SharedData

@@ -1,7 +1,8 @@
 // Stand-in for the game's inventory grid, equipment and status effects, graves and hotkey bar
-// (InventoryGrid, InventoryElement, StatusEffect, SEMan, TombStone, HotkeyBar, GuiBar, Console,
-// Menu, TextInput, Minimap): a grid that draws a cell per inventory slot and takes dropped items,
-// worn gear that gives its effect, and a grave that holds a dead player's items.
+// (InventoryGrid, InventoryElement, UIInputHandler, UITooltip, StatusEffect, SEMan, TombStone,
+// HotkeyBar, GuiBar, Console, Menu, TextInput, Minimap): a grid that draws a cell per inventory
+// slot, hands on clicks on a cell and takes dropped items, worn gear that gives its effect, and a
+// grave that holds a dead player's items.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -15,6 +16,30 @@ public class InventoryElement : MonoBehaviour
     public Image m_icon;
     public TMP_Text m_amount;
     public Vector2i m_pos;
+    public UITooltip m_tooltip;
+}
+
+/// <summary>Clicks of the mouse on a piece of UI, handed to whoever listens.</summary>
+public class UIInputHandler : MonoBehaviour
+{
+    public Action<UIInputHandler> m_onLeftClick;
+    public Action<UIInputHandler> m_onRightClick;
+
+    /// <summary>A click on it with the left, or the right, mouse button.</summary>
+    public void Click(bool right = false) => (right ? m_onRightClick : m_onLeftClick)?.Invoke(this);
+}
+
+/// <summary>The text shown while the mouse rests on a piece of UI.</summary>
+public class UITooltip : MonoBehaviour
+{
+    public string m_topic = "";
+    public string m_text = "";
+
+    public void Set(string topic, string text)
+    {
+        m_topic = topic;
+        m_text = text;
+    }
 }
 
 /// <summary>Draws a cell per slot of an inventory (width x height) and takes items dropped on a cell.</summary>
@@ -24,6 +49,9 @@ public class InventoryGrid : MonoBehaviour
 
     public RectTransform m_gridRoot;
     public float m_elementSpace = 70f;
+    /// <summary>A click on a cell, with the modifier key held (Shift splits, Ctrl moves across).</summary>
+    public Action<InventoryGrid, ItemDrop.ItemData, Vector2i, Modifier> m_onSelected;
+    public Action<InventoryGrid, ItemDrop.ItemData, Vector2i> m_onRightClick;
     private Inventory m_inventory;
     private readonly List<InventoryElement> m_elements = new List<InventoryElement>();
 
@@ -62,6 +90,8 @@ public class InventoryGrid : MonoBehaviour
             el.m_icon.enabled = item != null && item != dragItem;
             el.m_icon.sprite = item?.GetIcon();
             el.m_amount.text = item != null && item.m_shared.m_maxStackSize > 1 ? item.m_stack + "/" + item.m_shared.m_maxStackSize : "";
+            if (item != null) el.m_tooltip.Set(item.m_shared.m_name, ItemDrop.ItemData.GetTooltip(item, item.m_quality, false, item.m_worldLevel));
+            else el.m_tooltip.Set("", "");
         }
     }
 
@@ -77,7 +107,24 @@ public class InventoryGrid : MonoBehaviour
         el.m_icon = Child(go, "icon").AddComponent<Image>();
         el.m_amount = Child(go, "amount").AddComponent<TextMeshProUGUI>();
         Child(go, "binding").AddComponent<TextMeshProUGUI>();
+        el.m_tooltip = go.AddComponent<UITooltip>();
+        var input = go.AddComponent<UIInputHandler>();
+        input.m_onLeftClick = OnLeftClick;
+        input.m_onRightClick = OnRightClick;
         return el;
+    }
+
+    private void OnLeftClick(UIInputHandler clicked)
+    {
+        Vector2i pos = clicked.GetComponent<InventoryElement>().m_pos;
+        Modifier mod = Input.GetKey(KeyCode.LeftShift) ? Modifier.Split : Input.GetKey(KeyCode.LeftControl) ? Modifier.Move : Modifier.Select;
+        m_onSelected?.Invoke(this, m_inventory.GetItemAt(pos.x, pos.y), pos, mod);
+    }
+
+    private void OnRightClick(UIInputHandler clicked)
+    {
+        Vector2i pos = clicked.GetComponent<InventoryElement>().m_pos;
+        m_onRightClick?.Invoke(this, m_inventory.GetItemAt(pos.x, pos.y), pos);
     }
 
     private static GameObject Child(GameObject parent, string name)
@@ -152,7 +199,7 @@ public class SEMan
 }
 
 /// <summary>A dead player's grave: a container holding their items.</summary>
-public class TombStone : MonoBehaviour
+public class TombStone : MonoBehaviour, Interactable
 {
     private Container m_container;
 

@@ -6,7 +6,7 @@ using System.Linq;
 using UnityEngine;
 
 /// <summary>A use point on a station: using it calls m_onUse with the item in hand, if any.</summary>
-public class Switch : MonoBehaviour
+public class Switch : MonoBehaviour, Hoverable, Interactable
 {
     public delegate bool Callback(Switch caller, Humanoid user, ItemDrop.ItemData item);
     public delegate string TooltipCallback();
@@ -148,7 +148,7 @@ public class Smelter : MonoBehaviour
     private string OnHoverAddFuel() => m_name + " ( " + m_fuelItem?.m_itemData.m_shared.m_name + " " + Mathf.CeilToInt(GetFuel()) + "/" + m_maxFuel + " )";
 }
 
-public class CookingStation : MonoBehaviour
+public class CookingStation : MonoBehaviour, Hoverable
 {
     public enum Status { NotDone, Done, Burnt }
 
@@ -271,6 +271,11 @@ public class CookingStation : MonoBehaviour
             user.Message(MessageHud.MessageType.Center, "Nothing to cook");
             return false;
         }
+        if (!IsFireLit())
+        {
+            user.Message(MessageHud.MessageType.Center, "Needs fire");
+            return false;
+        }
         int slot = GetFreeSlot();
         if (slot < 0)
         {
@@ -291,7 +296,7 @@ public class CookingStation : MonoBehaviour
     private string OnHoverFuelSwitch() => m_name + " ( " + Mathf.CeilToInt(GetFuel()) + "/" + m_maxFuel + " )";
 }
 
-public class Fermenter : MonoBehaviour
+public class Fermenter : MonoBehaviour, Hoverable, Interactable
 {
     public enum Status { Empty, Fermenting, Exposed, Ready }
 

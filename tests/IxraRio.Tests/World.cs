@@ -151,6 +151,33 @@ namespace IxraRio.Tests
         public static object Call(object target, string method, params object[] args) =>
             AccessTools.Method(target.GetType(), method).Invoke(target, args);
 
+        /// <summary>Puts the crosshair on the target and returns the HUD's text for it after a frame.</summary>
+        public string Hover(GameObject target)
+        {
+            Player.m_hovering = target;
+            Step();
+            return Hud.instance.m_hoverName.text;
+        }
+
+        /// <summary>Presses Use with the crosshair on the target, with AltPlace held when alt.</summary>
+        public void Use(GameObject target, bool alt = false)
+        {
+            Player.m_hovering = target;
+            if (alt) ZInput.Press("AltPlace");
+            ZInput.Press("Use");
+            Step();
+            ZInput.Release("Use");
+            if (alt) ZInput.Release("AltPlace");
+        }
+
+        /// <summary>The cell of a grid of the open inventory window at (x, y), as last drawn.</summary>
+        public static InventoryElement Cell(InventoryGrid grid, int x, int y) =>
+            grid.m_gridRoot.GetComponentsInChildren<InventoryElement>().Single(e => e.m_pos == new Vector2i(x, y));
+
+        /// <summary>Clicks a cell of a grid, with the left or the right mouse button.</summary>
+        public static void Click(InventoryGrid grid, int x, int y, bool right = false) =>
+            Cell(grid, x, y).GetComponent<UIInputHandler>().Click(right);
+
         /// <summary>Runs a line typed in the chat and returns what the chat printed for it.</summary>
         public string Type(string line)
         {

@@ -111,7 +111,7 @@ namespace IxraRio.Tests.Addons
             foreach (float x in new[] { 1f, 2f, 5f, 30f }) Place(w, crop.GetComponent<Pickable>(), x, 0);
             w.Player.m_stamina = 12.5f;
 
-            Assert.True(clicked.Interact(w.Player, false, true));
+            w.Use(clicked.gameObject, alt: true);
             Assert.Equal(3, w.Player.GetInventory().CountItems("$item_carrot"));
             Assert.Equal(new[] { 5f, 30f }, GameObject.FindObjectsOfType<Pickable>().Where(p => p.CanBePicked() && p.name == "Pickable_Carrot")
                 .Select(p => p.transform.position.x).OrderBy(x => x));
@@ -125,7 +125,7 @@ namespace IxraRio.Tests.Addons
             w.Player.m_stamina = 100f;
             Pickable first = Place(w, berries, 10, 10).GetComponent<Pickable>();
             Place(w, berries, 11, 10);
-            Assert.True(first.Interact(w.Player, false, true));
+            w.Use(first.gameObject, alt: true);
             Assert.Equal("Picked 2 bushes", MessageHud.Shown.Last());
         }
 
@@ -163,13 +163,13 @@ namespace IxraRio.Tests.Addons
             Pickable wild = Place(w, pick, 8, 8).GetComponent<Pickable>();
             HarmonyLib.AccessTools.Field(typeof(ZNetView), "m_zdo").SetValue(wild.GetComponent<ZNetView>(), ZDOMan.instance.CreateNewZDO(Vector3.zero));
 
-            Assert.True(planted.Interact(w.Player, false, false));
+            w.Use(planted.gameObject);
             Assert.Equal(3, w.Player.GetInventory().CountItems("$item_raspberry"));
             MeshFilter shown = planted.transform.Find("visual").GetComponent<MeshFilter>();
             Assert.True(shown.gameObject.activeSelf);
             Assert.NotSame(leaves, shown.sharedMesh);
             Assert.Equal(1f, shown.sharedMesh.vertices.Max(v => v.y));
-            Assert.StartsWith("$item_raspberry\nGrows back in <color=#AAFFAAFF>2m 00s</color>", planted.GetHoverText());
+            Assert.StartsWith("$item_raspberry\nGrows back in <color=#AAFFAAFF>2m 00s</color>", w.Hover(planted.gameObject));
 
             w.Step(121f);
             Assert.True(planted.CanBePicked());
@@ -186,7 +186,7 @@ namespace IxraRio.Tests.Addons
             Plant plant = Place(w, sapling, 0, 0).GetComponent<Plant>();
             plant.m_growTime = 3000f;
             w.Step(1f);
-            Assert.Equal("Carrot sapling ( Healthy )\nReady in <color=#AAFFAAFF>49m 59s</color>", plant.GetHoverText());
+            Assert.Equal("Carrot sapling ( Healthy )\nReady in <color=#AAFFAAFF>49m 59s</color>", w.Hover(plant.gameObject));
 
             GameObject wolf = w.Make("Wolf");
             wolf.AddComponent<ZNetView>();
@@ -194,21 +194,21 @@ namespace IxraRio.Tests.Addons
             var tame = wolf.AddComponent<Tameable>();
             tame.m_tamingTime = 600f;
             tame.Tame(150f);
-            Assert.Equal("Wolf ( wild )\nTameness <color=#AAFFAAFF>25%</color>, tame in <color=#AAFFAAFF>7m 30s</color>", tame.GetHoverText());
+            Assert.Equal("Wolf ( wild )\nTameness <color=#AAFFAAFF>25%</color>, tame in <color=#AAFFAAFF>7m 30s</color>", w.Hover(wolf));
 
             GameObject barrel = w.Make("fermenter");
             barrel.AddComponent<ZNetView>();
             var fermenter = barrel.AddComponent<Fermenter>();
             fermenter.m_conversion.Add(new Fermenter.ItemConversion { m_from = w.Item("MeadBaseTasty"), m_to = w.Item("MeadTasty") });
             w.Player.GetInventory().AddItem(w.Stack("MeadBaseTasty", 1));
-            fermenter.Interact(w.Player, false, false);
+            w.Use(barrel);
             w.Step(100f);
-            Assert.StartsWith("Fermenter ( Fermenting )\nReady in <color=#AAFFAAFF>38m ", fermenter.GetHoverText());
+            Assert.StartsWith("Fermenter ( Fermenting )\nReady in <color=#AAFFAAFF>38m ", w.Hover(barrel));
 
             Runtime.Settings.GrowthTimers = false;
             Runtime.Settings.Revision++;
             w.Step(1f);
-            Assert.Equal("Carrot sapling ( Healthy )", plant.GetHoverText());
+            Assert.Equal("Carrot sapling ( Healthy )", w.Hover(plant.gameObject));
         }
     }
 }

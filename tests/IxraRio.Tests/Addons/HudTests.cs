@@ -8,8 +8,12 @@ namespace IxraRio.Tests.Addons
 {
     public class HudTests
     {
-        private static void Drag(World w, ItemDrop.ItemData item) =>
-            World.Call(InventoryGui.instance, "OnSelectedItem", InventoryGui.instance.m_playerGrid, item, item.m_gridPos, InventoryGrid.Modifier.Select);
+        /// <summary>Picks the item up from its cell of the open window.</summary>
+        private static void Drag(World w, ItemDrop.ItemData item)
+        {
+            w.Step();
+            World.Click(InventoryGui.instance.m_playerGrid, item.m_gridPos.x, item.m_gridPos.y);
+        }
 
         private static Recipe Sword(World w)
         {

@@ -30,10 +30,12 @@ namespace IxraRio.Tests.Addons
             return effect;
         }
 
+        /// <summary>Picks the item up from its cell and puts it down on cell (x, y) of the open window.</summary>
         private static void DropOn(World w, ItemDrop.ItemData item, int x, int y)
         {
-            World.Call(InventoryGui.instance, "OnSelectedItem", InventoryGui.instance.m_playerGrid, item, item.m_gridPos, InventoryGrid.Modifier.Select);
-            World.Call(InventoryGui.instance, "OnSelectedItem", InventoryGui.instance.m_playerGrid, null, new Vector2i(x, y), InventoryGrid.Modifier.Select);
+            w.Step();
+            World.Click(InventoryGui.instance.m_playerGrid, item.m_gridPos.x, item.m_gridPos.y);
+            World.Click(InventoryGui.instance.m_playerGrid, x, y);
         }
 
         [Fact]
@@ -67,11 +69,17 @@ namespace IxraRio.Tests.Addons
             using var w = new World();
             ItemDrop.ItemData sword = Give(w, "SwordIron", ItemDrop.ItemData.ItemType.OneHandedWeapon);
             ItemDrop.ItemData helmet = Give(w, "HelmetBronze", ItemDrop.ItemData.ItemType.Helmet);
+            ItemDrop.ItemData arrows = Give(w, "ArrowWood", ItemDrop.ItemData.ItemType.Ammo);
+            ItemDrop.ItemData belt = Give(w, "BeltStrength", ItemDrop.ItemData.ItemType.Utility);
             InventoryGui.instance.Show(null, 1);
             DropOn(w, sword, 0, 6);
             Assert.Equal(new Vector2i(0, 0), sword.m_gridPos);
             DropOn(w, helmet, 0, 6);
             Assert.Equal(new Vector2i(0, 6), helmet.m_gridPos);
+            DropOn(w, arrows, 0, 5);
+            Assert.Equal(new Vector2i(0, 5), arrows.m_gridPos);
+            DropOn(w, belt, 6, 5);
+            Assert.Equal(new Vector2i(6, 5), belt.m_gridPos);
 
             Inventory inv = w.Player.GetInventory();
             Assert.Equal(31, inv.GetEmptySlots());
@@ -116,16 +124,26 @@ namespace IxraRio.Tests.Addons
             TombStone grave = Object.FindObjectsOfType<TombStone>().Single();
             Assert.True(grave.GetComponent<Container>().GetInventory().GetAllItems().All(i => i.m_gridPos.y < 4));
 
+            // Another peer takes the sword: the grave reloads from its saved data.
+            ZDO saved = grave.GetComponent<ZNetView>().GetZDO();
+            var copy = new Inventory("Grave", null, 8, 4);
+            copy.Load(new ZPackage(saved.GetString("items")));
+            copy.RemoveItem(copy.GetAllItems().Single(i => i.m_shared.m_name == "$item_swordiron"));
+            var written = new ZPackage();
+            copy.Save(written);
+            saved.Set("items", written.GetBase64());
+            w.Step();
+
             w.Player.SetHealth(100);
-            Assert.True(grave.Interact(w.Player, false, false));
+            w.Use(grave.gameObject);
             Inventory inv = w.Player.GetInventory();
             Assert.Equal("$item_meadhealthminor", inv.GetItemAt(0, 4).m_shared.m_name);
-            Assert.Equal(3, inv.NrOfItems());
+            Assert.Equal(2, inv.NrOfItems());
             Assert.False(grave);
 
             Container chest = w.Chest(new Vector3(2, 0, 0), ("MeadHealthMinor", 1));
-            chest.Interact(w.Player, false, false);
-            World.Call(InventoryGui.instance, "OnStackAll");
+            w.Use(chest.gameObject);
+            InventoryGui.instance.m_stackAllButton.onClick.Invoke();
             Assert.Equal("$item_meadhealthminor", inv.GetItemAt(0, 4)?.m_shared.m_name);
             InventoryGui.instance.Hide();
         }
@@ -166,27 +184,32 @@ namespace IxraRio.Tests.Addons
         {
             using var w = new World();
             var keys = (KeyboardShortcut[])typeof(Runtime).Assembly.GetType("IxraRio.Addons.SlotBars").GetField("Keys").GetValue(null);
-            keys[0] = new KeyboardShortcut(KeyCode.Z, KeyCode.LeftAlt);
+            // The hotkey shares its key with Use.
+            keys[0] = new KeyboardShortcut(KeyCode.E, KeyCode.LeftAlt);
             ItemDrop.ItemData potion = Give(w, "MeadHealthMinor", ItemDrop.ItemData.ItemType.Consumable, 0, 4);
             potion.m_shared.m_maxStackSize = 10;
             potion.m_stack = 3;
+            Container chest = w.Chest(new Vector3(2, 0, 0));
             w.Step(0.2f);
             Assert.NotNull(Hud.instance.m_rootObject.transform.Find("NCH_SlotBars"));
 
-            w.Hold(KeyCode.LeftAlt);
-            w.Hold(KeyCode.Z);
-            ZInput.Press("Use");
             try
             {
-                MonoBehaviour.StepFrame();
+                Input.Press(KeyCode.LeftAlt);
+                w.Use(chest.gameObject);
+                Input.Release(KeyCode.LeftAlt);
                 Assert.Equal(2, potion.m_stack);
                 Assert.True(w.Player.GetSEMan().HaveStatusEffect(potion.m_shared.m_consumeStatusEffect.NameHash()));
-                Assert.False(ZInput.GetButtonDown("Use"));
+                Assert.False(InventoryGui.instance.IsContainerOpen(chest));
+
+                w.Use(chest.gameObject);
+                Assert.Equal(2, potion.m_stack);
+                Assert.True(InventoryGui.instance.IsContainerOpen(chest));
             }
             finally
             {
-                ZInput.Release("Use");
                 keys[0] = KeyboardShortcut.Empty;
+                InventoryGui.instance.Hide();
             }
         }
     }

@@ -123,6 +123,7 @@ namespace IxraRio.Tests.Addons
             using var w = new World();
             Character boar = Creature(w, "Boar", 5), lizard = Creature(w, "Lizard", 6), boss = Creature(w, "Boss", 8);
             boss.m_boss = true;
+            w.Player.m_mount = Creature(w, "Horse", 1);
             boar.SetHealth(57.4f);
             w.Player.m_hovering = boar.gameObject;
             Runtime.Settings.ObjectHealthColours = false;
@@ -139,6 +140,9 @@ namespace IxraRio.Tests.Addons
             Assert.True(BarOf(boar).activeSelf);
             Assert.True(BarOf(boss).activeSelf);
             Assert.False(BarOf(lizard).activeSelf);
+            Assert.True(BarOf(w.Player.m_mount).activeSelf);
+            Assert.Null(BarOf(w.Player.m_mount).transform.Find("NCH_HealthNumbers"));
+            w.Player.m_mount = null;
 
             Runtime.Settings.CreatureBarsOnlyFocused = false;
             Runtime.Settings.Revision++;
@@ -158,13 +162,6 @@ namespace IxraRio.Tests.Addons
             return go;
         }
 
-        private static string Hover(World w, GameObject target)
-        {
-            w.Player.m_hovering = target;
-            w.Step();
-            return Hud.instance.m_hoverName.text;
-        }
-
         [Fact]
         public void TheHealthOfWhatTheCrosshairIsOnShowsInItsHoverText()
         {
@@ -172,27 +169,27 @@ namespace IxraRio.Tests.Addons
             Game.instance.m_worldLevelMineHPMultiplier = 0.5f;
             GameObject fir = Thing<TreeBase>(w, "FirTree", 40f);
             fir.GetComponent<ZNetView>().GetZDO().Set("health", 47f);
-            Assert.Equal("Fir\n<size=+2><color=#B8E07A>47</color>/60</size>", WithLevel(1, () => Hover(w, fir)));
+            Assert.Equal("Fir\n<size=+2><color=#B8E07A>47</color>/60</size>", WithLevel(1, () => w.Hover(fir)));
 
             Runtime.Settings.ObjectHealthColours = false;
             GameObject deposit = Thing<MineRock5>(w, "rock4_copper", 100f);
             deposit.GetComponent<MineRock5>().Damage(1, 30f);
             deposit.GetComponent<MineRock5>().Damage(2, 150f);
-            Assert.Equal("Rock\n<size=+2>270/400</size>", Hover(w, deposit));
+            Assert.Equal("Rock\n<size=+2>270/400</size>", w.Hover(deposit));
 
             GameObject stump = Thing<Destructible>(w, "Beech1_Stub", 20f);
             stump.AddComponent<HoverText>().m_text = "Stump";
-            Assert.Equal("Stump\n<size=+2>20/20</size>", Hover(w, stump));
+            Assert.Equal("Stump\n<size=+2>20/20</size>", w.Hover(stump));
             Runtime.Settings.ObjectHealthTrees = false;
-            Assert.Equal("Stump", Hover(w, stump));
-            Assert.Equal("Rock\n<size=+2>15/15</size>", Hover(w, Thing<Destructible>(w, "Rock_3", 15f)));
+            Assert.Equal("Stump", w.Hover(stump));
+            Assert.Equal("Rock\n<size=+2>15/15</size>", w.Hover(Thing<Destructible>(w, "Rock_3", 15f)));
 
             WearNTear wall = Wall(w, 3, 0);
-            Assert.Equal("", Hover(w, wall.gameObject));
+            Assert.Equal("", w.Hover(wall.gameObject));
             wall.Damage(25f);
-            Assert.Equal("Wood wall\n<size=+2>75/100</size>", Hover(w, wall.gameObject));
+            Assert.Equal("Wood wall\n<size=+2>75/100</size>", w.Hover(wall.gameObject));
             Runtime.Settings.ShowObjectHealth = false;
-            Assert.Equal("", Hover(w, wall.gameObject));
+            Assert.Equal("", w.Hover(wall.gameObject));
         }
 
         private static T WithLevel<T>(int level, Func<T> f)

@@ -26,11 +26,31 @@ namespace IxraRio.Tests.Integration
             Assert.True(w.Player.HaveRequirements(recipe, false, 1));
 
             InventoryGui.instance.m_craftRecipe = recipe;
-            World.Call(InventoryGui.instance, "DoCrafting", w.Player);
+            InventoryGui.instance.m_craftButton.onClick.Invoke();
 
             Assert.Equal(1, w.Player.GetInventory().CountItems("$item_axebronze"));
             Assert.Equal(0, w.Player.GetInventory().CountItems("$item_wood"));
             Assert.Equal(new[] { 48 }, chest.GetInventory().GetAllItems().Select(i => i.m_stack));
+        }
+
+        [Fact]
+        public void UpgradingTakesTheNextQualitysMaterialsFromChests()
+        {
+            using var w = new World();
+            Recipe recipe = Axe(w, new Piece.Requirement { m_resItem = w.Item("Bronze"), m_amount = 8, m_amountPerLevel = 4 });
+            ItemDrop.ItemData axe = w.Stack("AxeBronze", 1);
+            axe.m_shared.m_maxQuality = 3;
+            w.Player.GetInventory().AddItem(axe);
+            Container chest = w.Chest(new Vector3(5, 0, 0), ("Bronze", 5));
+
+            InventoryGui.instance.m_craftRecipe = recipe;
+            InventoryGui.instance.m_craftUpgradeItem = axe;
+            InventoryGui.instance.m_craftButton.onClick.Invoke();
+            InventoryGui.instance.m_craftUpgradeItem = null;
+
+            Assert.Equal(2, axe.m_quality);
+            Assert.Equal(1, w.Player.GetInventory().CountItems("$item_axebronze"));
+            Assert.Equal(1, chest.GetInventory().CountItems("$item_bronze"));
         }
 
         [Fact]
@@ -97,6 +117,11 @@ namespace IxraRio.Tests.Integration
             InventoryGui.SetupRequirement(row.transform, w.Needs("Wood", 5), w.Player, true, 1);
             Assert.Equal("3/5", amount.text);
             Assert.Equal(Color.red, amount.color);
+
+            w.Player.GetInventory().AddItem(w.Stack("Wood", 4));
+            InventoryGui.SetupRequirement(row.transform, w.Needs("Wood", 5), w.Player, true, 1);
+            Assert.Equal("7/5", amount.text);
+            Assert.Equal(Color.white, amount.color);
 
             Runtime.Settings.ShowAvailableInUi = false;
             InventoryGui.SetupRequirement(row.transform, w.Needs("Wood", 5), w.Player, true, 1);

@@ -16,16 +16,16 @@ namespace IxraRio.Tests.Integration
             Runtime.Settings.HoverMaxItems = 2;
             Runtime.Settings.HoverEntryFormat = "{1} x{0}";
 
-            Assert.Equal("Chest\nWood x30\n$item_flint x12\n<color=#AAAAAAFF>+1 more</color>\n<color=#AAAAAAFF>3/8 slots</color>", chest.GetHoverText());
+            Assert.Equal("Chest\nWood x30\n$item_flint x12\n<color=#AAAAAAFF>+1 more</color>\n<color=#AAAAAAFF>3/8 slots</color>", w.Hover(chest.gameObject));
 
             Runtime.Settings.HoverSortBy = ContentsSort.Name;
             Runtime.Settings.HoverSortAscending = true;
             Runtime.Settings.HoverEntryFormat = "{9}";
             Runtime.Settings.Revision++;
-            Assert.StartsWith("Chest\n<color=#FFFFAAFF>30</color> <color=#AAFFAAFF>Wood</color>\n<color=#FFFFAAFF>5</color> <color=#AAFFAAFF>$item_stone</color>\n", chest.GetHoverText());
+            Assert.StartsWith("Chest\n<color=#FFFFAAFF>30</color> <color=#AAFFAAFF>Wood</color>\n<color=#FFFFAAFF>5</color> <color=#AAFFAAFF>$item_stone</color>\n", w.Hover(chest.gameObject));
 
             Runtime.Settings.ShowContentsOnHover = false;
-            Assert.Equal("Chest", chest.GetHoverText());
+            Assert.Equal("Chest", w.Hover(chest.gameObject));
         }
 
         [Fact]
@@ -33,9 +33,12 @@ namespace IxraRio.Tests.Integration
         {
             using var w = new World();
             w.Chest(new Vector3(5, 0, 0), ("Wood", 30));
-            ItemDrop.ItemData wood = w.Stack("Wood", 7);
+            w.Player.GetInventory().AddItem(w.Stack("Wood", 7));
             Runtime.Settings.ShowPrefabName = true;
-            string tip = ItemDrop.ItemData.GetTooltip(wood, 1, false, 0);
+            InventoryGui.instance.Show(null, 1);
+            w.Step();
+            string tip = World.Cell(InventoryGui.instance.m_playerGrid, 0, 0).m_tooltip.m_text;
+            InventoryGui.instance.Hide();
             Assert.EndsWith("\nType: <color=orange>Material</color>\nStack: <color=orange>7/50</color>" +
                 "\nIn nearby chests: <color=orange>30</color>\nRules name: <color=orange>Wood</color>", tip);
 

@@ -70,7 +70,7 @@ namespace IxraRio.Tests.Integration
             nview.GetZDO().SetOwner(Other);
             ZNet.Sent.Clear();
 
-            chest.Interact(w.Player, false, false);
+            w.Use(chest.gameObject);
             nview.Deliver(Other, "OpenResponse", false);
             Assert.Equal(new[] { "RequestOpen", "NCH_SharedOpen" }, ZNet.Sent.Select(c => c.Method));
             Assert.Empty(MessageHud.Shown);
@@ -79,7 +79,8 @@ namespace IxraRio.Tests.Integration
             Assert.True(InventoryGui.instance.IsContainerOpen(chest));
 
             ItemDrop.ItemData wood = chest.GetInventory().GetAllItems()[0];
-            World.Call(InventoryGui.instance, "OnSelectedItem", InventoryGui.instance.m_containerGrid, wood, wood.m_gridPos, InventoryGrid.Modifier.Move);
+            w.Hold(KeyCode.LeftControl);
+            World.Click(InventoryGui.instance.m_containerGrid, wood.m_gridPos.x, wood.m_gridPos.y);
             Assert.Equal("NCH_SharedEdit", ZNet.Sent.Last().Method);
             Assert.Equal(0, w.Player.GetInventory().CountItems("$item_wood"));
 
@@ -96,7 +97,7 @@ namespace IxraRio.Tests.Integration
             using var w = new World();
             Container chest = w.Chest(new Vector3(3, 0, 0), ("Wood", 10));
             chest.GetComponent<ZNetView>().GetZDO().SetOwner(Other);
-            chest.Interact(w.Player, false, false);
+            w.Use(chest.gameObject);
             chest.GetComponent<ZNetView>().Deliver(Other, "OpenResponse", false);
             w.Step(2f);
             Runtime.Tick();

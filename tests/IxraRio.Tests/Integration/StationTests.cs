@@ -29,36 +29,47 @@ namespace IxraRio.Tests.Integration
             Smelter smelter = Smelter(w, maxOre: 1);
             Container chest = w.Chest(new Vector3(4, 0, 0), ("CopperOre", 3));
 
-            Assert.True(smelter.m_addOreSwitch.Interact(w.Player, false, false));
+            w.Use(smelter.m_addOreSwitch.gameObject);
             Assert.Equal(1, Queued(smelter));
             Assert.Equal(2, chest.GetInventory().CountItems("$item_copperore"));
             Assert.Equal(0, w.Player.GetInventory().NrOfItems());
 
-            Assert.False(smelter.m_addOreSwitch.Interact(w.Player, false, false));
+            w.Use(smelter.m_addOreSwitch.gameObject);
             Assert.Equal("$msg_itsfull", MessageHud.Shown[^1]);
             Assert.Equal(2, chest.GetInventory().CountItems("$item_copperore"));
 
             Runtime.Settings.UseForStations = false;
             Smelter other = Smelter(w);
-            Assert.False(other.m_addOreSwitch.Interact(w.Player, false, false));
+            w.Use(other.m_addOreSwitch.gameObject);
+            Assert.Equal(0, Queued(other));
+        }
+
+        private static CookingStation Grill(World w)
+        {
+            GameObject go = w.Make("piece_cookingstation", new Vector3(2, 0, 0));
+            go.SetActive(false);
+            go.AddComponent<ZNetView>();
+            var station = go.AddComponent<CookingStation>();
+            station.m_slots = new[] { w.Make("slot0").transform, w.Make("slot1").transform };
+            station.m_conversion.Add(new CookingStation.ItemConversion { m_from = w.Item("RawMeat"), m_to = w.Item("CookedMeat"), m_cookTime = 20f });
+            station.m_overCookedItem = w.Item("Coal");
+            station.m_addFoodSwitch = w.Make("add_food").AddComponent<Switch>();
+            go.SetActive(true);
+            return station;
         }
 
         [Fact]
         public void AnUnusedLoanGoesBackToItsChest()
         {
             using var w = new World();
-            GameObject go = w.Make("piece_cookingstation", new Vector3(2, 0, 0));
-            go.AddComponent<ZNetView>();
-            var station = go.AddComponent<CookingStation>();
+            CookingStation station = Grill(w);
             station.m_useFuel = true;
-            station.m_fuelItem = w.Item("Wood");
-            Container chest = w.Chest(new Vector3(4, 0, 0), ("Wood", 3));
-            Runtime.Settings.Revision++;
+            Container chest = w.Chest(new Vector3(4, 0, 0), ("RawMeat", 3));
 
-            Assert.True((bool)World.Call(station, "OnAddFuelSwitch", null, w.Player, null));
-            Assert.Equal(2, chest.GetInventory().CountItems("$item_wood"));
-            World.Call(station, "OnInteract", w.Player);
-            Assert.Equal(2, chest.GetInventory().CountItems("$item_wood"));
+            // The player carries no meat: the station is offered a piece from the chest and refuses it.
+            w.Use(station.m_addFoodSwitch.gameObject);
+            Assert.Equal("Needs fire", MessageHud.Shown[^1]);
+            Assert.Equal(3, chest.GetInventory().CountItems("$item_rawmeat"));
             Assert.Equal(0, w.Player.GetInventory().NrOfItems());
         }
 
@@ -70,7 +81,7 @@ namespace IxraRio.Tests.Integration
             w.Player.GetInventory().AddItem(w.Stack("CopperOre", 2));
             Container chest = w.Chest(new Vector3(4, 0, 0), ("CopperOre", 10));
 
-            Assert.True(smelter.m_addOreSwitch.Interact(w.Player, false, true));
+            w.Use(smelter.m_addOreSwitch.gameObject, alt: true);
             Assert.Equal(5, Queued(smelter));
             Assert.Equal(0, w.Player.GetInventory().NrOfItems());
             Assert.Equal(7, chest.GetInventory().CountItems("$item_copperore"));
@@ -80,32 +91,26 @@ namespace IxraRio.Tests.Integration
         public void CookingStationsShowACountdownPerSlot()
         {
             using var w = new World();
-            GameObject go = w.Make("piece_cookingstation", new Vector3(2, 0, 0));
-            go.SetActive(false);
-            go.AddComponent<ZNetView>();
-            var station = go.AddComponent<CookingStation>();
-            station.m_slots = new[] { w.Make("slot0").transform, w.Make("slot1").transform };
-            station.m_conversion.Add(new CookingStation.ItemConversion { m_from = w.Item("RawMeat"), m_to = w.Item("CookedMeat"), m_cookTime = 20f });
-            station.m_overCookedItem = w.Item("Coal");
-            go.SetActive(true);
+            CookingStation station = Grill(w);
+            GameObject food = station.m_addFoodSwitch.gameObject;
             w.Player.GetInventory().AddItem(w.Stack("RawMeat", 2));
             Runtime.Settings.CookingReadyInFormat = "{0} in {1}";
             Runtime.Settings.CookingBurnsFormat = "{0} burns in {1}";
             Runtime.Settings.CookingBurntFormat = "{0} burnt";
 
-            World.Call(station, "OnInteract", w.Player);
+            w.Use(food);
             w.Step(4.5f);
-            World.Call(station, "OnInteract", w.Player);
-            Assert.Equal("Cooking station\n$item_cookedmeat in 0:16\n$item_cookedmeat in 0:20", station.GetHoverText());
+            w.Use(food);
+            Assert.Equal("Cooking station\n$item_cookedmeat in 0:16\n$item_cookedmeat in 0:20", w.Hover(food));
 
             station.m_useFuel = true;
             w.Step(3f);
-            Assert.EndsWith("0:20 <color=#AAAAAAFF>(no heat)</color>", station.GetHoverText());
+            Assert.EndsWith("0:20 <color=#AAAAAAFF>(no heat)</color>", w.Hover(food));
             station.m_useFuel = false;
             w.Step(20.3f);
-            Assert.Equal("Cooking station\n$item_cookedmeat burns in 0:16\n$item_cookedmeat burns in 0:20", station.GetHoverText());
+            Assert.Equal("Cooking station\n$item_cookedmeat burns in 0:16\n$item_cookedmeat burns in 0:20", w.Hover(food));
             w.Step(20f);
-            Assert.Equal("Cooking station\n$item_coal burnt\n$item_coal burnt", station.GetHoverText());
+            Assert.Equal("Cooking station\n$item_coal burnt\n$item_coal burnt", w.Hover(station.gameObject));
         }
     }
 }
