@@ -69,8 +69,8 @@ namespace IxraRio.Tests.Addons
             using var w = new World();
             ItemDrop.ItemData sword = Give(w, "SwordIron", ItemDrop.ItemData.ItemType.OneHandedWeapon);
             ItemDrop.ItemData helmet = Give(w, "HelmetBronze", ItemDrop.ItemData.ItemType.Helmet);
-            ItemDrop.ItemData arrows = Give(w, "ArrowWood", ItemDrop.ItemData.ItemType.Ammo);
-            ItemDrop.ItemData belt = Give(w, "BeltStrength", ItemDrop.ItemData.ItemType.Utility);
+            ItemDrop.ItemData arrows = Give(w, "Arrows", ItemDrop.ItemData.ItemType.Ammo);
+            ItemDrop.ItemData belt = Give(w, "Belt", ItemDrop.ItemData.ItemType.Utility);
             InventoryGui.instance.Show(null, 1);
             DropOn(w, sword, 0, 6);
             Assert.Equal(new Vector2i(0, 0), sword.m_gridPos);
@@ -102,7 +102,7 @@ namespace IxraRio.Tests.Addons
             w.Player.UnequipItem(helmet);
             Assert.True(helmet.m_gridPos.y < 4);
 
-            ItemDrop.ItemData belt = Give(w, "BeltStrength", ItemDrop.ItemData.ItemType.Utility, 6, 5);
+            ItemDrop.ItemData belt = Give(w, "Belt", ItemDrop.ItemData.ItemType.Utility, 6, 5);
             belt.m_shared.m_equipStatusEffect = Effect("SE_Strength");
             w.Step(0.2f);
             Assert.True(w.Player.GetSEMan().HaveStatusEffect(belt.m_shared.m_equipStatusEffect.NameHash()));
