@@ -32,14 +32,7 @@ public class UIInputHandler : MonoBehaviour
 /// <summary>The text shown while the mouse rests on a piece of UI.</summary>
 public class UITooltip : MonoBehaviour
 {
-    public string m_topic = "";
     public string m_text = "";
-
-    public void Set(string topic, string text)
-    {
-        m_topic = topic;
-        m_text = text;
-    }
 }
 
 /// <summary>Draws a cell per slot of an inventory (width x height) and takes items dropped on a cell.</summary>
@@ -90,8 +83,7 @@ public class InventoryGrid : MonoBehaviour
             el.m_icon.enabled = item != null && item != dragItem;
             el.m_icon.sprite = item?.GetIcon();
             el.m_amount.text = item != null && item.m_shared.m_maxStackSize > 1 ? item.m_stack + "/" + item.m_shared.m_maxStackSize : "";
-            if (item != null) el.m_tooltip.Set(item.m_shared.m_name, ItemDrop.ItemData.GetTooltip(item, item.m_quality, false, item.m_worldLevel));
-            else el.m_tooltip.Set("", "");
+            el.m_tooltip.m_text = item != null ? ItemDrop.ItemData.GetTooltip(item, item.m_quality, false, item.m_worldLevel) : "";
         }
     }
 
