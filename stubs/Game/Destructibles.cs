@@ -162,14 +162,15 @@ public class EnemyHud : MonoBehaviour
         {
             Character c = pair.Key;
             HudData hud = pair.Value;
-            if (c == null || c.GetHealth() <= 0f || Vector3.Distance(c.transform.position, player.transform.position) > m_maxShowDistance)
+            // A bar is made anew when its creature becomes or stops being the mount.
+            if (c == null || c.GetHealth() <= 0f || Vector3.Distance(c.transform.position, player.transform.position) > m_maxShowDistance
+                || hud.m_isMount != (c == player.m_mount))
             {
                 Destroy(hud.m_gui);
                 m_huds.Remove(c);
                 continue;
             }
             if (c != hovered) hud.m_hoverTimer += dt;
-            hud.m_isMount = c == player.m_mount;
             bool show = c.IsBoss() || c.IsPlayer() || hud.m_isMount || hud.m_hoverTimer < m_hoverShowDuration;
             if (hud.m_gui.activeSelf != show) hud.m_gui.SetActive(show);
             hud.m_healthFast.sizeDelta = new Vector2(100f * c.GetHealth() / c.GetMaxHealth(), 8f);
@@ -189,6 +190,7 @@ public class EnemyHud : MonoBehaviour
         name.transform.SetParent(gui.transform, false);
         name.rectTransform.anchoredPosition = new Vector2(0, 14);
         name.text = Localization.instance.Localize(c.m_name);
-        return new HudData { m_character = c, m_gui = gui, m_name = name, m_healthFast = (RectTransform)fast.transform };
+        bool isMount = Player.m_localPlayer != null && c == Player.m_localPlayer.m_mount;
+        return new HudData { m_character = c, m_gui = gui, m_name = name, m_healthFast = (RectTransform)fast.transform, m_isMount = isMount };
     }
 }

@@ -121,16 +121,19 @@ namespace IxraRio.Tests.Addons
         public void CreatureBarsShowHealthNumbersAndOnlyTheFocusedOneStays()
         {
             using var w = new World();
-            Character boar = Creature(w, "Boar", 5), lizard = Creature(w, "Lizard", 6), boss = Creature(w, "Boss", 8);
+            Character boar = Creature(w, "Boar", 5), lizard = Creature(w, "Lizard", 6), boss = Creature(w, "Boss", 8), horse = Creature(w, "Horse", 1);
             boss.m_boss = true;
-            w.Player.m_mount = Creature(w, "Horse", 1);
             boar.SetHealth(57.4f);
-            w.Player.m_hovering = boar.gameObject;
             Runtime.Settings.ObjectHealthColours = false;
-            w.Step(0.2f);
-
             var huds = (System.Collections.IDictionary)HarmonyLib.AccessTools.Field(typeof(EnemyHud), "m_huds").GetValue(EnemyHud.instance);
             GameObject BarOf(Character c) => ((EnemyHud.HudData)huds[c]).m_gui;
+            w.Player.m_hovering = horse.gameObject;
+            w.Step(0.2f);
+            Assert.True(BarOf(horse).activeSelf);
+
+            w.Player.m_mount = horse;
+            w.Player.m_hovering = boar.gameObject;
+            w.Step(0.2f);
             TMPro.TextMeshProUGUI numbers = BarOf(boar).transform.Find("NCH_HealthNumbers").GetComponent<TMPro.TextMeshProUGUI>();
             Assert.Equal("58/200", numbers.text);
             Assert.Equal(1f, numbers.alpha);
@@ -140,9 +143,11 @@ namespace IxraRio.Tests.Addons
             Assert.True(BarOf(boar).activeSelf);
             Assert.True(BarOf(boss).activeSelf);
             Assert.False(BarOf(lizard).activeSelf);
-            Assert.True(BarOf(w.Player.m_mount).activeSelf);
-            Assert.Null(BarOf(w.Player.m_mount).transform.Find("NCH_HealthNumbers"));
+            Assert.True(BarOf(horse).activeSelf);
+            Assert.Null(BarOf(horse).transform.Find("NCH_HealthNumbers"));
             w.Player.m_mount = null;
+            w.Step(1f);
+            Assert.False(huds.Contains(horse) && BarOf(horse).activeSelf);
 
             Runtime.Settings.CreatureBarsOnlyFocused = false;
             Runtime.Settings.Revision++;
