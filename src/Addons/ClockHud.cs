@@ -65,8 +65,7 @@ namespace IxraRio.Addons
 
             _hud.Show(true);
 
-            // The clamped size is used for the style and the text. The placement height uses the
-            // raw setting.
+            // The clamped size is used for the style, the text and the placement height.
             var fontSize = Mathf.Clamp(s.ClockFontSize, 8, 96);
 
             // Style and position are rebuilt only when the settings revision or the screen size
@@ -78,7 +77,7 @@ namespace IxraRio.Addons
                 _screenH = Screen.height;
                 _hud.SetStyle(fontSize, ParseColor(s.ClockColor, Color.white), s.ClockShadow);
                 WorldClock.Position(s.ClockPosition, _screenW, _screenH, out var x, out var y);
-                _hud.Place(x, y, _screenW, s.ClockFontSize * 3f);
+                _hud.Place(x, y, _screenW, fontSize * 3f);
                 // Resetting the cached minute forces the text to be rebuilt on this same frame.
                 _minute = -1; // the template may have changed too
             }

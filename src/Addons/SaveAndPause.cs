@@ -75,10 +75,10 @@ namespace IxraRio.Addons
 
             if (!On)
             {
-                // Switching the feature off lifts the hold and drops any vote on this machine
-                // only. No RPC is sent, so peers keep their own state until they switch it off
-                // too.
-                if (s_hold || s_vote != null) { s_hold = false; s_vote = null; s_voteOpen = false; s_line = ""; }
+                // Switching the feature off lifts the hold and drops any vote and resume countdown
+                // on this machine only. No RPC is sent, so peers keep their own state until they
+                // switch it off too.
+                if (s_hold || s_vote != null) { s_hold = false; s_vote = null; s_voteOpen = false; s_line = ""; s_resumeAt = double.NaN; }
                 return;
             }
             // A zero s_lineUntil means the line stays until it is replaced. Only timed lines

@@ -61,9 +61,9 @@ internal sealed class SlotBars : MonoBehaviour
     private int           _styleTries;
 
     /// <summary>
-    /// True when any slot hotkey went down this frame. It is worked out once per frame and cached
-    /// because the GetButtonDown postfix asks on every button query. Every read within one frame
-    /// gets the same answer.
+    /// True when any shown slot's hotkey went down this frame. It is worked out once per frame
+    /// and cached because the GetButtonDown postfix asks on every button query. Every read within
+    /// one frame gets the same answer.
     /// </summary>
     public static bool HotkeyFiring
     {
@@ -85,7 +85,7 @@ internal sealed class SlotBars : MonoBehaviour
 
             for (int i = 0; i < Keys.Length; i++)
             {
-                if (IsDown(Keys[i]))
+                if (IsDown(Keys[i]) && SlotLayout.IsShown(i, Runtime.Settings.Slots))
                 {
                     s_firing = true;
                     break;

@@ -422,13 +422,15 @@ namespace IxraRio.Addons {
                 s_store = File.Exists(StorePath) ? TeleportMarkerStore.Parse(File.ReadAllText(StorePath), problems) : new TeleportMarkerStore();
                 foreach (string line in problems) Log.Warn("teleport-markers.txt: " + line);
             } catch (Exception ex) {
-                Log.Warn("Teleport markers could not be read (" + ex.Message + "); starting with none. The file was not changed.");
-                s_store = new TeleportMarkerStore();
+                // Not kept: the next use reads the file again, and until then nothing is saved over it.
+                Log.Warn("Teleport markers could not be read (" + ex.Message + "); showing none for now. The file was not changed.");
+                return new TeleportMarkerStore();
             }
             return s_store;
         }
 
         private static void Save() {
+            if (s_store == null) { Log.Warn("Teleport markers were not saved: their file could not be read."); return; }
             try {
                 Directory.CreateDirectory(Path.GetDirectoryName(StorePath));
                 // Writes to a temp file first, so a failed write leaves the existing file whole.

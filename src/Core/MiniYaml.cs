@@ -141,7 +141,8 @@ namespace IxraRio.Core
             for (int i = 0; i < line.Length; i++) {
                 char c = line[i];
                 if (quoted) { if (c == q) quoted = false; continue; }
-                if (c == '"' || c == '\'') { quoted = true; q = c; }
+                // A quote right after a letter or digit, as in "don't", opens no quoted text.
+                if ((c == '"' || c == '\'') && (i == 0 || !char.IsLetterOrDigit(line[i - 1]))) { quoted = true; q = c; }
                 else if (c == '#' && (i == 0 || line[i - 1] == ' ' || line[i - 1] == '\t')) {
                     return line.Substring(0, i).TrimEnd();
                 }

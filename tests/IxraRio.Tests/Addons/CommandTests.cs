@@ -27,6 +27,17 @@ namespace IxraRio.Tests.Addons
             Assert.Equal(new Vector3(10, 0, 0), w.Player.transform.position);
             Assert.Contains("wait", w.Type("/tp Harbour"));
 
+            // A new game session whose first read of the file fails, as it is locked, saves
+            // nothing over the markers in it.
+            string path = Path.Combine(BepInEx.Paths.ConfigPath, "IxraRio", "teleport-markers.txt");
+            HarmonyLib.AccessTools.Field(HarmonyLib.AccessTools.TypeByName("IxraRio.Addons.TeleportCommands"), "s_store").SetValue(null, null);
+            using (File.Open(path, FileMode.Open, FileAccess.Read, FileShare.None))
+            {
+                Assert.EndsWith("no markers in this world yet: /tp create <name>", w.Type("/tp list"));
+            }
+            Assert.EndsWith("marker <b>Camp</b> saved here (2/50).", w.Type("/tp create Camp"));
+            Assert.Contains("Harbour", File.ReadAllText(path));
+
             Runtime.Settings.MaxMarkersPerWorld = 1;
             Assert.EndsWith("You already have 1 markers in this world. Delete one first (/tp delete <name>).", w.Type("/tp create Mine"));
             Assert.EndsWith("marker <b>Harbour</b> deleted.", w.Type("/tp delete harbour"));
