@@ -156,18 +156,18 @@ namespace IxraRio
             if (version.Value < 2)
             {
                 // Two-line template: the date goes under the large time, smaller and dimmer.
-                if (_clockTemplate.Value == "Day {2}  <b>{0}</b>")
+                if (_clockTemplate.Value == ModSettings.OldClockTemplate)
                 {
-                    _clockTemplate.Value = "<size={3}>Day {2}</size>\n<b>{0}</b>";
+                    _clockTemplate.Value = ModSettings.DefaultClockTemplate;
                 }
                 if (_clockFontSize.Value == 22)
                 {
                     _clockFontSize.Value = 24;
                 }
             }
-            if (version.Value < 3 && string.Equals(_findColor.Value, "FFC04DFF", StringComparison.OrdinalIgnoreCase))
+            if (version.Value < 3 && string.Equals(_findColor.Value, ModSettings.OldFindGlowColor, StringComparison.OrdinalIgnoreCase))
             {
-                _findColor.Value = "FF2A1AFF";
+                _findColor.Value = ModSettings.DefaultFindGlowColor;
             }
             // A value of 0 now means the game's own regrow time, so the old 30-minute default
             // becomes 0 instead of staying as a fixed override.
@@ -209,7 +209,7 @@ namespace IxraRio
             gameObject.AddComponent<IxraRio.Addons.ShipHud>();
             gameObject.AddComponent<SlotBars>();
             gameObject.AddComponent<SaveAndPause>();
-            IxraRio.Core.Pictograms.PrepareInBackground(96);
+            IxraRio.Core.Pictograms.PrepareInBackground(InventorySlots.HintPixels);
 
             // The Harmony id is the plugin Guid, so UnpatchAll(Guid) in OnDestroy removes only this
             // mod's patches.
@@ -333,11 +333,11 @@ namespace IxraRio
             _hoverAscending = Config.Bind("6 - Chest Contents", "SortAscending", false,
                 "Reverse the order (smallest first / Z to A).");
             _hoverEntry = Config.Bind("6 - Chest Contents", "EntryFormat",
-                "<color=#FFFFAAFF>{0}</color> <color=#AAFFAAFF>{1}</color>",
+                ModSettings.DefaultEntryFormat,
                 "One line per item. {0} = total amount, {1} = item name. Rich text colours allowed.");
-            _hoverOverflow = Config.Bind("6 - Chest Contents", "OverflowFormat", "<color=#AAAAAAFF>+{0} more</color>",
+            _hoverOverflow = Config.Bind("6 - Chest Contents", "OverflowFormat", ModSettings.DefaultOverflowFormat,
                 "Shown when there are more items than MaxEntries. {0} = how many are not listed. Empty = nothing.");
-            _hoverCapacity = Config.Bind("6 - Chest Contents", "CapacityFormat", "<color=#AAAAAAFF>{0}/{1} slots</color>",
+            _hoverCapacity = Config.Bind("6 - Chest Contents", "CapacityFormat", ModSettings.DefaultCapacityFormat,
                 "{0} = slots in use, {1} = total slots. Empty = nothing.");
 
             _itemType = Config.Bind("7 - Item Tooltip", "ShowItemType", true,
@@ -353,23 +353,23 @@ namespace IxraRio
 
             _cookingBurnTime = Config.Bind("8 - Cooking Timers", "ShowBurnTime", true,
                 "When an item is cooked, also show how long until it burns.");
-            _cookReadyIn = Config.Bind("8 - Cooking Timers", "ReadyInFormat", "<color=#FFFFAAFF>{0}</color> ready in <color=#AAFFAAFF>{1}</color>",
+            _cookReadyIn = Config.Bind("8 - Cooking Timers", "ReadyInFormat", ModSettings.DefaultCookingReadyIn,
                 "Item still cooking. {0} = item it becomes, {1} = time left (m:ss).");
-            _cookDone = Config.Bind("8 - Cooking Timers", "DoneFormat", "<color=#FFFFAAFF>{0}</color> <color=#AAFFAAFF>ready</color>",
+            _cookDone = Config.Bind("8 - Cooking Timers", "DoneFormat", ModSettings.DefaultCookingDone,
                 "Item cooked (used when ShowBurnTime is off or the station never burns food). {0} = item.");
             _cookBurns = Config.Bind("8 - Cooking Timers", "BurnsFormat",
-                "<color=#FFFFAAFF>{0}</color> <color=#AAFFAAFF>ready</color>, burns in <color=#FF9988FF>{1}</color>",
+                ModSettings.DefaultCookingBurns,
                 "Item cooked and waiting. {0} = item, {1} = time until it burns (m:ss).");
-            _cookBurnt = Config.Bind("8 - Cooking Timers", "BurntFormat", "<color=#FF9988FF>{0}</color> (burnt)",
+            _cookBurnt = Config.Bind("8 - Cooking Timers", "BurntFormat", ModSettings.DefaultCookingBurnt,
                 "Item burnt. {0} = what it turned into.");
-            _cookPaused = Config.Bind("8 - Cooking Timers", "PausedText", "<color=#AAAAAAFF>(no heat)</color>",
+            _cookPaused = Config.Bind("8 - Cooking Timers", "PausedText", ModSettings.DefaultCookingPaused,
                 "Added to a line whose timer has stopped (fire out, no fuel). Empty = nothing.");
 
             _clockKey = Config.Bind("A - World Clock", "ToggleKey", new KeyboardShortcut(KeyCode.Home),
                 "Key that shows / hides the clock while playing.");
             _clockFormat = Config.Bind("A - World Clock", "TimeFormat", "HH:mm",
                 "HH:mm = 24 h (14:05), hh:mm tt = 12 h (02:05 PM), or 'fuzzy' for the period name (Late morning...).");
-            _clockTemplate = Config.Bind("A - World Clock", "Text", "<size={3}>Day {2}</size>\n<b>{0}</b>",
+            _clockTemplate = Config.Bind("A - World Clock", "Text", ModSettings.DefaultClockTemplate,
                 "What is shown. {0} = time, {1} = period name, {2} = day number, {3} = a smaller font size (3/4 of FontSize, for <size={3}>). \\n = new line. Rich text (<b>, <color=#FFD700>...) allowed.");
             _clockPosition = Config.Bind("A - World Clock", "Position", "50%,2%",
                 "Top-centre of the text: x,y in pixels or x%,y% of the screen.");
@@ -433,7 +433,7 @@ namespace IxraRio
                 new ConfigDescription("Metres around you that /find searches.", new AcceptableValueRange<float>(5f, 300f)));
             _findSeconds = Config.Bind("G - Find", "GlowSeconds", 5f,
                 new ConfigDescription("How long the containers glow.", new AcceptableValueRange<float>(1f, 30f)));
-            _findColor = Config.Bind("G - Find", "GlowColor", "FF2A1AFF",
+            _findColor = Config.Bind("G - Find", "GlowColor", ModSettings.DefaultFindGlowColor,
                 "Glow colour, RRGGBBAA (bright red by default, apart from SargamAutoStore's green and blue).");
 
             _shipPosition = Config.Bind("H - Ship Status", "Position", "50%,74%",
@@ -496,13 +496,13 @@ namespace IxraRio
                     new AcceptableValueRange<float>(0f, 600f)));
 
             _growReady = Config.Bind("M - Growth Timers", "ReadyInFormat",
-                "Ready in <color=#AAFFAAFF>{0}</color>",
+                ModSettings.DefaultGrowthReady,
                 "Line under a healthy crop or sapling, and under a fermenter at work. {0} = time left (1h 23m, or 12m 05s counting down to 0m 00s). Rich text colours allowed.");
             _growBack = Config.Bind("M - Growth Timers", "GrowsBackFormat",
-                "Grows back in <color=#AAFFAAFF>{0}</color>",
+                ModSettings.DefaultGrowthBack,
                 "Line under a picked berry bush, mushroom or flower. {0} = time left. Rich text colours allowed.");
             _taming = Config.Bind("M - Growth Timers", "TamingFormat",
-                "Tameness <color=#AAFFAAFF>{0}%</color>, tame in <color=#AAFFAAFF>{1}</color>",
+                ModSettings.DefaultTaming,
                 "Line under a wild animal being tamed (boar, wolf, lox...), shown from 0% on. {0} = tameness in percent, {1} = time left while it is fed and calm. Rich text colours allowed.");
 
             _recyclePercent = Config.Bind("L - Recycle", "ReturnPercent", 100f,
@@ -636,10 +636,10 @@ namespace IxraRio
             settings.GrowthTimers = _growthTimers.Value;
             // A format string with a stray brace is swapped for the built-in default here, once
             // per apply, and not on every frame it is drawn.
-            settings.GrowthReadyFormat = SafeFormat(_growReady.Value, "Ready in <color=#AAFFAAFF>{0}</color>", "1h 00m");
-            settings.GrowthBackFormat = SafeFormat(_growBack.Value, "Grows back in <color=#AAFFAAFF>{0}</color>", "1h 00m");
+            settings.GrowthReadyFormat = SafeFormat(_growReady.Value, ModSettings.DefaultGrowthReady, "1h 00m");
+            settings.GrowthBackFormat = SafeFormat(_growBack.Value, ModSettings.DefaultGrowthBack, "1h 00m");
             settings.TamingFormat = SafeFormat(_taming.Value,
-                "Tameness <color=#AAFFAAFF>{0}%</color>, tame in <color=#AAFFAAFF>{1}</color>", 50, "1h 00m");
+                ModSettings.DefaultTaming, 50, "1h 00m");
             settings.SkipIntroVideo = _skipIntro.Value;
             settings.SaveAndPause = _saveAndPause.Value;
             settings.CraftSearch = _craftSearch.Value;

@@ -137,13 +137,13 @@ namespace IxraRio.Integration
                 // Every line starts with a newline, so the text can be appended under the hover
                 // title.
                 s_sb.Append('\n').Append(Format(s.HoverEntryFormat,
-                    "<color=#FFFFAAFF>{0}</color> <color=#AAFFAAFF>{1}</color>", s_sorted[i].Amount, s_sorted[i].Label));
+                    ModSettings.DefaultEntryFormat, s_sorted[i].Amount, s_sorted[i].Label));
             }
             if (s_sorted.Count > shown && !string.IsNullOrEmpty(s.HoverOverflowFormat))
-                s_sb.Append('\n').Append(Format(s.HoverOverflowFormat, "<color=#AAAAAAFF>+{0} more</color>", s_sorted.Count - shown));
+                s_sb.Append('\n').Append(Format(s.HoverOverflowFormat, ModSettings.DefaultOverflowFormat, s_sorted.Count - shown));
             if (!string.IsNullOrEmpty(s.HoverCapacityFormat))
             {
-                s_sb.Append('\n').Append(Format(s.HoverCapacityFormat, "<color=#AAAAAAFF>{0}/{1} slots</color>",
+                s_sb.Append('\n').Append(Format(s.HoverCapacityFormat, ModSettings.DefaultCapacityFormat,
                     inv.NrOfItems(), inv.GetWidth() * inv.GetHeight()));
             }
             return s_sb.ToString();
