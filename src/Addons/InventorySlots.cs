@@ -1233,7 +1233,7 @@ namespace IxraRio.Addons
             float panelH = (panelRows - 1f) * space + bRect.height;
             panel.pivot = new Vector2(0f, 1f);
             // At least as high as the inventory background of four rows
-            float backpack = bkg.height - (SlotLayout.PlayerRows - 4) * space;
+            float backpack = bkg.height - (SlotLayout.PlayerRows - DefaultRows) * space;
             panel.sizeDelta = new Vector2(panelW + insetL * 2f,
                 Mathf.Max(backpack, panelH + insetB * 2f));
             Log.Debug($"Extra slots: panel {panel.sizeDelta.x:0} x {panel.sizeDelta.y:0}"
@@ -1576,7 +1576,7 @@ namespace IxraRio.Addons
             // The row count is read from the local character's data
             if (player == Player.m_localPlayer || Player.m_localPlayer == null)
             {
-                // The saved count is not clamped here.
+                // SetPlayerRows clamps the saved count.
                 int rows = player.m_customData.TryGetValue(RowsKey, out string saved)
                     && int.TryParse(saved, out int value)
                     ? value : DefaultRows;
@@ -1597,9 +1597,9 @@ namespace IxraRio.Addons
             Dictionary<string, string> data = player.m_customData;
             // The marker is set after the first run, so the import runs once per character even if
             // parts of it find nothing.
-            if (!data.ContainsKey("NCH_SlotsImported"))
+            if (!data.ContainsKey(SlotImport.ImportedKey))
             {
-                data.TryGetValue("ExtraSlotsInventoryBackup", out string backup);
+                data.TryGetValue(SlotImport.BackupKey, out string backup);
                 int extra = SlotImport.ExtraRows(backup);
                 List<ItemDrop.ItemData> odd = new List<ItemDrop.ItemData>();
                 if (extra > 0)
@@ -1668,7 +1668,7 @@ namespace IxraRio.Addons
                 }
 
                 int keptHere = 0, keptThere = 0;
-                if (data.TryGetValue("ExtraSlotsDeferredInventory", out string deferred) && !string.IsNullOrEmpty(deferred))
+                if (data.TryGetValue(SlotImport.DeferredKey, out string deferred) && !string.IsNullOrEmpty(deferred))
                 {
                     List<ItemDrop.ItemData> recovered = ReadDeferred(deferred);
                     if (recovered != null)
@@ -1701,7 +1701,7 @@ namespace IxraRio.Addons
                         {
                             keptHere = recovered.Count;
                             keptThere = noRoom.Count;
-                            data.Remove("ExtraSlotsDeferredInventory");
+                            data.Remove(SlotImport.DeferredKey);
                         }
                         else
                         {
@@ -1714,7 +1714,7 @@ namespace IxraRio.Addons
                 }
 
                 // The import runs once per character
-                data["NCH_SlotsImported"] = "1";
+                data[SlotImport.ImportedKey] = "1";
 
                 int held = odd.Count + keptThere;
                 Log.Info($"Extra slots: taken over from ExtraSlots (extra rows {extra}, {keptHere} item(s) it"
