@@ -154,7 +154,7 @@ internal static class CreatureHealth
     /// <summary>Hides a bar: its hover timer is set past the show duration and its panel is
     /// switched off.</summary>
     private static void Hide(EnemyHud hud, Label label)
-    { s_hoverTimer!.SetValue(label.Data, (float)hud.m_hoverShowDuration + 1f); label.Gui!.SetActive(false); }
+    { s_hoverTimer!.SetValue(label.Data, hud.m_hoverShowDuration + 1f); label.Gui!.SetActive(false); }
 
     private static Label? Create(object data)
     {

@@ -58,7 +58,8 @@ namespace IxraRio.Core
 
         /// <summary>The panel text: sail setting, speed, heading and compass point, optionally
         /// the wind factor and the world position.</summary>
-        /// <param name="position">World X and Z.</param>
+        /// <param name="x">World X.</param>
+        /// <param name="z">World Z.</param>
         public static string Text(float speed, int sail, float heading, float windFactor,
             bool showWind, float x, float z, bool showPosition)
         {
@@ -66,14 +67,14 @@ namespace IxraRio.Core
             var inv = CultureInfo.InvariantCulture;
             string text = "<b>" + Sail(sail) + "</b>\n"
                 + Math.Abs(speed).ToString("0.0", inv) + " m/s  ·  "
-                + Math.Round((double)heading).ToString("000", inv) + "° "
+                + Math.Round(heading).ToString("000", inv) + "° "
                 + Compass(heading);
             if (showWind)
                 text += "\nWind " + Math.Round(Math.Max(0f, Math.Min(1f, windFactor)) * 100f)
                                             .ToString(inv) + "% (" + Wind(windFactor) + ")";
             if (showPosition)
-                text += "\nX " + Math.Round((double)x).ToString(inv)
-                      + "  Z " + Math.Round((double)z).ToString(inv);
+                text += "\nX " + Math.Round(x).ToString(inv)
+                      + "  Z " + Math.Round(z).ToString(inv);
             return text;
         }
     }
