@@ -59,7 +59,7 @@ namespace IxraRio.Addons {
                 return;
             }
 
-            // Restyles only when the settings revision has moved on. A newly found or made button
+            // Restyles only when the settings revision has moved on. A newly made button
             // has revision -1, so it always gets styled once.
             if (s_buttonRevision != settings.Revision) {
                 Style(settings);

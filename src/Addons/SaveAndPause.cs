@@ -8,7 +8,7 @@ using UnityEngine;
 
 namespace IxraRio.Addons
 {
-    // 18 - Features → SaveAndPause: hold the co-op game so everyone can step away.
+    // 0 - Features → SaveAndPause: hold the co-op game so everyone can step away.
     //
     // The host, or a player alone, holds it at once with /pause or the pause key. With others
     // connected /pause opens a vote that players answer with 1 (pause) or 2 (keep playing).

@@ -3,8 +3,8 @@ using System.Collections.Generic;
 namespace IxraRio.Core
 {
     /// <summary>
-    /// Whether a body fits in a grave: the free cells at its place, and the
-    /// weight its loot would add on top of what its owner carries.
+    /// Whether a grave's loot fits into its owner's inventory: the free cells there, and the
+    /// weight the loot would add on top of what the owner carries.
     /// </summary>
     /// <remarks>
     /// Pure, so it is tested without the game.

@@ -96,7 +96,7 @@ namespace IxraRio.Core
             foreach ((string suffix, string repl) in new[] { ("_log_half", " log"), ("_log", " log"), ("_stub", " stump") })
                 if (l.EndsWith(suffix)) return PrettyName(prefab.Substring(0, prefab.Length - suffix.Length)) + repl;
             // Only the part before the first underscore is used; digits are dropped and a space
-            // goes in at each lower-to-upper change, so "SwampTreeX_2" becomes "Swamp tree".
+            // goes in at each lower-to-upper change, so "SwampTreeX_2" becomes "Swamp tree x".
             string head = prefab.Split('_')[0];
             var sb = new StringBuilder(head.Length + 4);
             for (int i = 0; i < head.Length; i++) {

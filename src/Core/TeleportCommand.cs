@@ -4,7 +4,7 @@ using System.Linq;
 
 namespace IxraRio.Core
 {
-    // 'tele' parsing and 'tele help' text - the pure half of the chat-command handler:
+    // 'tp' parsing and 'tp help' text - the pure half of the chat-command handler:
     // the handler does the find/notify/start, the interpreter decides what was asked.
     public readonly struct TeleportCommand
     {
@@ -19,10 +19,10 @@ namespace IxraRio.Core
             Name = name;
         }
 
-        // Words after 'tele'. No words: help. First word is 'save'/'rm'/'player', else go.
+        // Words after 'tp'. No words: help. First word is 'list'/'save'/'rm'/'player'/'bring', else go.
         public static TeleportCommand Parse(IList<string> words)
         {
-            // No words at all means help, so a bare 'tele' never tries to go to a marker with an
+            // No words at all means help, so a bare 'tp' never tries to go to a marker with an
             // empty name.
             if (words == null || words.Count == 0) return new TeleportCommand(Kind.Help, "");
             var verb = words[0].ToLowerInvariant();
@@ -54,7 +54,7 @@ namespace IxraRio.Core
                 case "summon":
                 case "bring":
                     return new TeleportCommand(Kind.Bring, name);
-                // An unknown first word is part of the marker name, so 'tele my base' goes to the
+                // An unknown first word is part of the marker name, so 'tp my base' goes to the
                 // cleaned form of 'my base' and not to 'base'.
                 default:
                     return new TeleportCommand(Kind.Go, TeleportMarkerStore.CleanName(string.Join(" ", words)));

@@ -124,7 +124,7 @@ namespace IxraRio.Integration
             }
         }
 
-        /// <summary>Withdraw from own containers into the inventory; returns how much was actually moved.</summary>
+        /// <summary>Withdraw from own containers, which the items leave for good; returns how much was actually taken.</summary>
         public static int TakeFromOwnContainers(string itemName, int amount, int quality)
         {
             // No Active check, so fallback takes still finish after the mod is toggled off while
@@ -160,7 +160,7 @@ namespace IxraRio.Integration
             SharedContainers.Tick();
         }
 
-        /// <summary>Withdraw from nearby storages into the inventory; returns how much was actually moved.</summary>
+        /// <summary>Withdraw from nearby storages, which the items leave for good; returns how much was actually taken.</summary>
         public static int TakeNearby(string itemName, int amount, int quality)
         {
             if (!Active || amount <= 0) return 0;
